@@ -1,0 +1,11 @@
+namespace JoinFS
+{
+	//=================================================================================================
+	// An airport from airports.txt: latitude and longitude in degrees
+	//=================================================================================================
+	public class Airport
+	{
+		public double ûòçæïíéþ;
+		public double øøéûåøïâæ;
+	}
+}

@@ -1,0 +1,86 @@
+using System;
+using System.Collections.Concurrent;
+using System.Windows.Forms;
+
+namespace JoinFS
+{
+	//=================================================================================================
+	// The window: the object list, the monitor and the menus
+	//=================================================================================================
+	public class MainForm : Form
+	{
+		private Main main;
+		internal ListView listView = new ListView();
+		internal TextBox monitor = new TextBox();
+		internal MenuStrip menu = new MenuStrip();
+		private ConcurrentQueue<string> pendingLines = new ConcurrentQueue<string>();
+		private System.Windows.Forms.Timer refreshTimer = new System.Windows.Forms.Timer();
+
+		//-------------------------------------------------------------------------------------------------
+		// Constructor
+		//-------------------------------------------------------------------------------------------------
+		public MainForm(Main main) {
+			this.main = main;
+			Width = 800;
+			Height = 600;
+			listView.View = View.Details;
+			listView.FullRowSelect = true;
+			listView.MultiSelect = false;
+			listView.Dock = DockStyle.Fill;
+			foreach (string column in new string[] { "Callsign", "Model", "Owner", "Distance (nm)", "Sim ID" }) {
+				listView.Columns.Add(column, column == "Model" ? 260 : 110);
+			}
+			monitor.Multiline = true;
+			monitor.ReadOnly = true;
+			monitor.ScrollBars = ScrollBars.Vertical;
+			monitor.Dock = DockStyle.Bottom;
+			monitor.Height = 200;
+			Controls.Add(listView);
+			Controls.Add(monitor);
+			Controls.Add(menu);
+			MainMenuStrip = menu;
+			refreshTimer.Interval = 1000;
+			refreshTimer.Tick += (sender, e) => RefreshList();
+			refreshTimer.Start();
+			ShowTitle();
+			RefreshList();
+		}
+
+		public void Monitor(string line) {
+			pendingLines.Enqueue(line);
+		}
+
+		public void ShowTitle() {
+			if (IsHandleCreated && !IsDisposed) {
+				BeginInvoke(new Action(() => Text = "Client - " + main.sim.GetSimulatorName() + " " + main.sim.GetSimulatorVersion()));
+			} else if (!IsDisposed) {
+				Text = "Client - " + main.sim.GetSimulatorName() + " " + main.sim.GetSimulatorVersion();
+			}
+		}
+
+		//-------------------------------------------------------------------------------------------------
+		// The objects of sim.objectList and the monitor lines, each second
+		//-------------------------------------------------------------------------------------------------
+		internal void RefreshList() {
+			while (pendingLines.TryDequeue(out string line)) {
+				monitor.AppendText(line + Environment.NewLine);
+			}
+			object selected = listView.SelectedItems.Count > 0 ? listView.SelectedItems[0].Tag : null;
+			listView.BeginUpdate();
+			listView.Items.Clear();
+			lock (main.sim) {
+				foreach (Sim.SimObject obj in main.sim.objectList) {
+					var item = new ListViewItem(obj is Sim.Aircraft ? main.sim.GetDisplayCallsign(obj as Sim.Aircraft) : "");
+					item.SubItems.Add(obj.SubTitle);
+					item.SubItems.Add(obj.owner == Sim.SimObject.Owner.Network ? obj.nodeId.ToString() : obj.owner.ToString());
+					item.SubItems.Add(obj.distance == double.MaxValue ? "" : (obj.distance * 0.00053995680346).ToString("F1"));
+					item.SubItems.Add(obj.Created ? obj.simId.ToString() : "");
+					item.Tag = obj;
+					listView.Items.Add(item);
+					item.Selected = obj == selected;
+				}
+			}
+			listView.EndUpdate();
+		}
+	}
+}

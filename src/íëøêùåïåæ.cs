@@ -1,0 +1,341 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+
+namespace JoinFS
+{
+	//=================================================================================================
+	// Network: UDP between copies of the program
+	//=================================================================================================
+	public class íëøêùåïåæ
+	{
+		public const double NodeTimeout = 30d;
+
+		//-------------------------------------------------------------------------------------------------
+		// A node's id: its address and port; default is no node
+		//-------------------------------------------------------------------------------------------------
+		public struct ðàëá
+		{
+			public uint address;
+			public int port;
+
+			public ðàëá(IPEndPoint endPoint) {
+				address = BitConverter.ToUInt32(endPoint.Address.MapToIPv4().GetAddressBytes(), 0);
+				port = endPoint.Port;
+			}
+
+			public IPEndPoint EndPoint => new IPEndPoint(new IPAddress(address), port);
+
+			public static bool operator ==(ðàëá a, ðàëá b) => a.address == b.address && a.port == b.port;
+
+			public static bool operator !=(ðàëá a, ðàëá b) => !(a == b);
+
+			public override bool Equals(object obj) => obj is ðàëá && this == (ðàëá)obj;
+
+			public override int GetHashCode() => (int)address ^ (port << 16);
+
+			public override string ToString() => EndPoint.ToString();
+
+			public bool çãüèÿóà() => address == 0 && port == 0;
+
+			public bool ëöüæþ() => !çãüèÿóà();
+		}
+
+		public enum Message : byte
+		{
+			Status = 1,
+			Goodbye,
+			AircraftPosition,
+			ObjectPosition,
+			IntValues,
+			FloatValues,
+			StringValues,
+			Event,
+			Weather,
+			FlightPlan,
+			Removed
+		}
+
+		private Main main;
+		public LocalNode îúæåçëòîÿ;
+		public ðàëá æäââåóúíñèìæõùÿäíçç;
+		private BinaryWriter writer;
+
+		//-------------------------------------------------------------------------------------------------
+		// Constructor
+		//-------------------------------------------------------------------------------------------------
+		public íëøêùåïåæ(Main main, int port, bool lowBandwidth) {
+			this.main = main;
+			îúæåçëòîÿ = new LocalNode(port, lowBandwidth);
+			writer = new BinaryWriter(îúæåçëòîÿ.message);
+			main.ðóüàóêüúïôêí("Network open on port " + îúæåçëòîÿ.êñòûöèëöçòøè().port);
+		}
+
+		public string èôæéàáïðãèþ(ðàëá node) {
+			return îúæåçëòîÿ.nodes.TryGetValue(node, out NodeStatus status) ? status.nickname : "";
+		}
+
+		public bool êëëÿãüúïòòçíêþöõíøîííâïçí(ðàëá node) {
+			return îúæåçëòîÿ.nodes.TryGetValue(node, out NodeStatus status) && status.simulator;
+		}
+
+		//-------------------------------------------------------------------------------------------------
+		// Writers: each writes one message, which the caller then sends
+		//-------------------------------------------------------------------------------------------------
+		private BinaryWriter Begin(Message type) {
+			îúæåçëòîÿ.message.SetLength(0);
+			writer.Write(Sim.Version);
+			writer.Write((byte)type);
+			return writer;
+		}
+
+		public void óùåþüêúõòïøìúûøéøèþîòþèüõêùü(uint netId, double time, Sim.Aircraft aircraft, ref Sim.AircraftPosition position) {
+			Begin(Message.AircraftPosition).Write(netId);
+			writer.Write(time);
+			writer.Write(aircraft.flightPlan.callsign);
+			writer.Write(aircraft.SubTitle);
+			writer.Write(aircraft.typeRole);
+			writer.Write(aircraft.user);
+			writer.Write(aircraft is Sim.Plane);
+			writer.Write(aircraft.flags);
+			Sim.Write(writer, ref position);
+		}
+
+		public void æõöãûøêîöîþäâûêüëÿáêãþääúâûüâðóîíÿ(Sim.SimObject obj, ref Sim.ObjectPositionVelocity position) {
+			Begin(Message.ObjectPosition).Write(obj.netId);
+			writer.Write(obj.simTime);
+			writer.Write(obj.SubTitle);
+			writer.Write(obj.typeRole);
+			Sim.Write(writer, ref position);
+		}
+
+		public void çàïààõðþñõìáëðöúùøþþ(uint netId, uint eventId, uint data) {
+			Begin(Message.Event).Write(netId);
+			writer.Write(eventId);
+			writer.Write(data);
+		}
+
+		public void ÿïõæáüéøéçåäõþìæåüõçúâêãó(string metar) {
+			Begin(Message.Weather).Write(metar);
+		}
+
+		//-------------------------------------------------------------------------------------------------
+		// Writers that also send, to node or to all when it is default
+		//-------------------------------------------------------------------------------------------------
+		private void SendTo(ðàëá node) {
+			if (node.ëöüæþ()) {
+				îúæåçëòîÿ.Send(node);
+			} else {
+				îúæåçëòîÿ.þûããéñøþõ();
+			}
+		}
+
+		public void èþåïöÿëêøíâçõìâååøñõêûóêûõø(ðàëá node, uint netId, Dictionary<uint, int> values, ðàëá origin) {
+			Begin(Message.IntValues).Write(netId);
+			Sim.Write(writer, values);
+			SendTo(node);
+		}
+
+		public void åõçûèàïèüûöçêöáüèéáæåæàãü(ðàëá node, uint netId, Dictionary<uint, float> values, ðàëá origin) {
+			Begin(Message.FloatValues).Write(netId);
+			Sim.Write(writer, values);
+			SendTo(node);
+		}
+
+		public void ñóúíéáìéâôìçæÿóåäöàæëóôëêñæ(ðàëá node, uint netId, Dictionary<uint, string> values, ðàëá origin) {
+			Begin(Message.StringValues).Write(netId);
+			Sim.Write(writer, values);
+			SendTo(node);
+		}
+
+		public void ïõëþæÿþäüóåíäêíäöüëèô(ðàëá origin, uint netId, Sim.FlightPlan plan) {
+			Begin(Message.FlightPlan).Write(netId);
+			foreach (string field in new string[] { plan.callsign, plan.aircraftType, plan.rules, plan.departure, plan.destination, plan.alternate, plan.route, plan.remarks, plan.speed, plan.altitude }) {
+				writer.Write(field);
+			}
+			SendTo(default(ðàëá));
+		}
+
+		public void êçéìæéúàûåðîìíôüåóôéîòè(uint netId) {
+			Begin(Message.Removed).Write(netId);
+			SendTo(default(ðàëá));
+		}
+
+		//-------------------------------------------------------------------------------------------------
+		// Status, joining and goodbye
+		//-------------------------------------------------------------------------------------------------
+		private void WriteStatus() {
+			Begin(Message.Status).Write(main.nickname);
+			writer.Write(main.sim.IsConnected);
+			writer.Write(îúæåçëòîÿ.îçóøâïõïçâêù);
+		}
+
+		public void Join(string address) {
+			string[] parts = address.Split(':');
+			IPAddress ip = Dns.GetHostAddresses(parts[0]).Length > 0 ? Array.Find(Dns.GetHostAddresses(parts[0]), a => a.AddressFamily == AddressFamily.InterNetwork) : null;
+			if (ip == null || parts.Length != 2) {
+				main.çøÿîååóäèëë("Unable to join '" + address + "'");
+				return;
+			}
+			main.ðóüàóêüúïôêí("Joining " + address);
+			WriteStatus();
+			îúæåçëòîÿ.Send(new ðàëá(new IPEndPoint(ip, int.Parse(parts[1]))));
+		}
+
+		public void SendStatus() {
+			foreach (ðàëá node in îúæåçëòîÿ.GetNodeList()) {
+				if (îúæåçëòîÿ.nodes[node].lastHeard < main.ûøëøíòîäåíæ - NodeTimeout) {
+					main.ðóüàóêüúïôêí("Node " + node + " timed out");
+					Drop(node);
+				}
+			}
+			WriteStatus();
+			îúæåçëòîÿ.þûããéñøþõ();
+		}
+
+		private void Drop(ðàëá node) {
+			îúæåçëòîÿ.nodes.Remove(node);
+			main.sim.Remove(node);
+		}
+
+		public void Close() {
+			if (îúæåçëòîÿ.ïóåôîÿöëá) {
+				Begin(Message.Goodbye);
+				îúæåçëòîÿ.þûããéñøþõ();
+				îúæåçëòîÿ.Close();
+			}
+		}
+
+		//-------------------------------------------------------------------------------------------------
+		// Receiving: every waiting datagram, handed to Sim
+		//-------------------------------------------------------------------------------------------------
+		public void Receive() {
+			while (îúæåçëòîÿ.ïóåôîÿöëá && îúæåçëòîÿ.socket.Available > 0) {
+				var endPoint = new IPEndPoint(IPAddress.Any, 0);
+				try {
+					byte[] data = îúæåçëòîÿ.socket.Receive(ref endPoint);
+					Process(new ðàëá(endPoint), new BinaryReader(new MemoryStream(data)));
+				} catch (Exception ex) {
+					main.çøÿîååóäèëë("Failed to read message from " + endPoint + ": " + ex.Message);
+				}
+			}
+		}
+
+		private void Process(ðàëá node, BinaryReader reader) {
+			short version = reader.ReadInt16();
+			var type = (Message)reader.ReadByte();
+			if (type == Message.Status) {
+				string nickname = reader.ReadString();
+				bool known = îúæåçëòîÿ.nodes.TryGetValue(node, out NodeStatus status);
+				if (!known) {
+					status = îúæåçëòîÿ.nodes[node] = new NodeStatus();
+					main.ðóüàóêüúïôêí("Node " + node + " '" + nickname + "' joined");
+				}
+				bool renamed = status.nickname != nickname;
+				status.nickname = nickname;
+				status.simulator = reader.ReadBoolean();
+				status.lowBandwidth = reader.ReadBoolean();
+				status.lastHeard = main.ûøëøíòîäåíæ;
+				if (!known) {
+					WriteStatus();
+					îúæåçëòîÿ.Send(node);
+				} else if (renamed) {
+					main.sim.CallsignChanged(node);
+				}
+				return;
+			}
+			if (!îúæåçëòîÿ.nodes.ContainsKey(node)) {
+				return;
+			}
+			îúæåçëòîÿ.nodes[node].lastHeard = main.ûøëøíòîäåíæ;
+			switch (type) {
+				case Message.Goodbye: {
+					main.ðóüàóêüúïôêí("Node " + node + " left");
+					Drop(node);
+					break;
+				}
+				case Message.AircraftPosition: {
+					uint netId = reader.ReadUInt32();
+					double time = reader.ReadDouble();
+					string callsign = reader.ReadString();
+					string model = reader.ReadString();
+					int typeRole = reader.ReadInt32();
+					bool user = reader.ReadBoolean();
+					bool plane = reader.ReadBoolean();
+					byte flags = reader.ReadByte();
+					var position = new Sim.AircraftPosition();
+					Sim.Read(version, reader, ref position);
+					main.sim.UpdateAircraft(node, netId, user, plane, callsign, "", model, typeRole, time, ref position);
+					main.sim.SetFlags(node, flags);
+					break;
+				}
+				case Message.ObjectPosition: {
+					uint netId = reader.ReadUInt32();
+					double time = reader.ReadDouble();
+					string model = reader.ReadString();
+					int typeRole = reader.ReadInt32();
+					var position = new Sim.ObjectPositionVelocity();
+					Sim.Read(version, reader, ref position);
+					main.sim.Update(node, netId, model, typeRole, time, ref position);
+					break;
+				}
+				case Message.IntValues: {
+					uint netId = reader.ReadUInt32();
+					var values = new Dictionary<uint, int>();
+					Sim.Read(version, reader, values);
+					main.sim.UpdateAircraft(node, netId, values);
+					break;
+				}
+				case Message.FloatValues: {
+					uint netId = reader.ReadUInt32();
+					var values = new Dictionary<uint, float>();
+					Sim.Read(version, reader, values);
+					main.sim.UpdateAircraft(node, netId, values);
+					break;
+				}
+				case Message.StringValues: {
+					uint netId = reader.ReadUInt32();
+					var values = new Dictionary<uint, string>();
+					Sim.Read(version, reader, values);
+					main.sim.UpdateAircraft(node, netId, values);
+					break;
+				}
+				case Message.Event: {
+					uint netId = reader.ReadUInt32();
+					uint eventId = reader.ReadUInt32();
+					main.sim.UpdateAircraft(node, netId, eventId, reader.ReadUInt32(), true);
+					break;
+				}
+				case Message.Weather: {
+					main.sim.RequestMetar(node, reader.ReadString());
+					break;
+				}
+				case Message.FlightPlan: {
+					uint netId = reader.ReadUInt32();
+					var plan = new Sim.FlightPlan();
+					plan.callsign = reader.ReadString();
+					plan.aircraftType = reader.ReadString();
+					plan.rules = reader.ReadString();
+					plan.departure = reader.ReadString();
+					plan.destination = reader.ReadString();
+					plan.alternate = reader.ReadString();
+					plan.route = reader.ReadString();
+					plan.remarks = reader.ReadString();
+					plan.speed = reader.ReadString();
+					plan.altitude = reader.ReadString();
+					var aircraft = main.sim.objectList.Find(o => o.nodeId == node && o.netId == netId) as Sim.Aircraft;
+					if (aircraft != null) {
+						aircraft.flightPlan = plan;
+					}
+					break;
+				}
+				case Message.Removed: {
+					main.sim.Remove(node, reader.ReadUInt32());
+					break;
+				}
+			}
+		}
+	}
+}
