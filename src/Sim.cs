@@ -64,6 +64,7 @@ namespace JoinFS
         public int frameCount = 0;
         private int connectAttempts = 0;
         private Main main;
+        private Simulator simulator;
         public SimObject trackObject;
         public SimObject bearingObject;
 
@@ -206,6 +207,7 @@ namespace JoinFS
 
         public void DoWork()
 		{
+			simulator?.Pump(this);
 			if (pendingMetar != null) {
 				pendingMetar = null;
 			}
@@ -272,7 +274,7 @@ namespace JoinFS
 					if (obj.owner != SimObject.Owner.Me && time > obj.expiry) {
 						removeList.Add(obj);
 					} else {
-						obj.distance = ñèáäÿé.àüðíæâøáîèõùáéùæ(obj.netPosition.geo.x, obj.netPosition.geo.z, lon, lat);
+						obj.distance = ñèáäÿé.àüðíæâøáîèõùáéùæ((obj.Position ?? obj.netPosition).geo.x, (obj.Position ?? obj.netPosition).geo.z, lon, lat);
 						if (obj.IsRemote && obj.Created && obj.distance * 0.00053995680346 > alt + ExpireTime) {
 							Unload(obj);
 						}
@@ -721,6 +723,7 @@ namespace JoinFS
         }
 
         public void SetData(Enum definition, uint simId, object data) {
+			simulator?.SetData(definition, simId, data);
         }
 
 		public void Unload(SimObject obj)
@@ -872,9 +875,11 @@ namespace JoinFS
 
 		public void Update(SimObject obj, ref ObjectPosition position) {
 			obj.simTime = main.ûøëøíòîäåíæ;
+			SetData(Definition.ObjectPosition, obj.simId, position);
         }
 
         public void Update(SimObject obj, ref ObjectVelocity velocity) {
+			SetData(Definition.ObjectVelocity, obj.simId, velocity);
         }
 
         public void Update(SimObject obj, Pos position) {
@@ -1280,6 +1285,7 @@ namespace JoinFS
 		}
 
 		public void TransmitEvent(uint simId, Event simEvent, uint data) {
+			simulator?.TransmitEvent(simId, simEvent, data);
 		}
 
         public void TransmitEvent(íëøêùåïåæ.ðàëá nodeId, uint eventId, uint data) {
@@ -1322,7 +1328,7 @@ namespace JoinFS
 		}
 
 		public bool IsConnected {
-			get { return false; }
+			get { return simulator != null; }
 		}
 
 		public bool CanConnect {
@@ -1344,6 +1350,8 @@ namespace JoinFS
 			}
 			ProcessRemoveList();
 			userAircraft = null;
+			simulator?.Close();
+			simulator = null;
 			simulatorName = "";
 			connectAttempts = MaxConnectAttempts;
 			connectTimer.Reset();
@@ -1352,7 +1360,13 @@ namespace JoinFS
 		}
 
 		public void TryConnect() {
-			_ = IsConnected;
+			if (IsConnected) {
+				return;
+			}
+			simulator = Simulator.Open(main.ùéíúæõóöþáñ);
+			if (simulator == null) {
+				main.ðóüàóêüúïôêí("Unable to connect to simulator");
+			}
 		}
 
 		private int GetSendRateMask(SimObject obj, SimObject node) {
