@@ -938,6 +938,7 @@ namespace JoinFS
 				obj.expiry = main.ûøëøíòîäåíæ + ExpireTime;
 				if (!model.Equals(obj.modelTitle)) {
 					if (injecting != obj) {
+						obj.modelTitle = model;
 						Unload(obj);
 					}
 				} else {
