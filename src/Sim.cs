@@ -64,7 +64,7 @@ namespace JoinFS
         public int frameCount = 0;
         private int connectAttempts = 0;
         private Main main;
-        private Simulator simulator;
+        internal Simulator simulator;
         public SimObject trackObject;
         public SimObject bearingObject;
 
@@ -120,6 +120,9 @@ namespace JoinFS
 
         private void CallsignChanged(Aircraft aircraft)
 		{
+			if (IsConnected && aircraft.Created) {
+				SetData(Definition.AircraftSetId, aircraft.simId, new AircraftId { callsign = GetDisplayCallsign(aircraft), airline = "", number = "" });
+			}
 		}
 
         public void CallsignChanged(íëøêùåïåæ.ðàëá nodeId) {
@@ -735,6 +738,7 @@ namespace JoinFS
                 } else {
 					main.ðóüàóêüúïôêí("Removing object - User '" + ((obj.owner == SimObject.Owner.Network) ? obj.nodeId.ToString() : "Me") + "' - ID '" + obj.simId + "' - Sub '" + obj.SubTitle + "'");
                 }
+                simulator.Remove(obj.simId);
                 obj.simId = uint.MaxValue;
 				CreateVariableSet(obj);
 			}
@@ -1320,9 +1324,21 @@ namespace JoinFS
         #endregion
 
 		private void AnimateSlow() {
+			if (IsConnected && injecting == null) {
+				injecting = objectList.Find(o => o.IsRemote && !o.Created && !o.injectFailed && o.NetValid && o != shadowAircraft && o.distance * 0.00053995680346 <= main.øååìéòùççùäçêÿïõíôëÿñõ);
+				if (injecting != null) {
+					simulator.Create(injecting.SubTitle, new ObjectPlacement(injecting.netPosition));
+				}
+			}
 		}
 
 		private void AnimateFast() {
+			foreach (SimObject obj in objectList) {
+				if (obj.Created && obj.netControlled && obj.NetValid && !obj.paused) {
+					double period = obj.smoothTime + (main.ûøëøíòîäåíæ - obj.localTime) - obj.netTime;
+					Update(obj, obj.netPosition.Extrapolate(obj.netVelocity, period), obj.netVelocity.Extrapolate(period));
+				}
+			}
 		}
 
 		private void AnimateDoors() {
@@ -1606,6 +1622,16 @@ namespace JoinFS
 		}
 
 		public void OnRecvRequestComplete(uint objectId, uint requestId) {
+			if (injecting != null) {
+				SimObject obj = injecting;
+				injecting = null;
+				obj.simId = objectId;
+				main.ðóüàóêüúïôêí("Injected " + ((obj is Aircraft) ? "aircraft '" + (obj as Aircraft).flightPlan.callsign + "'" : "object") + " - User '" + ((obj.owner == SimObject.Owner.Network) ? obj.nodeId.ToString() : "Recorder") + "' - ID '" + obj.simId + "' - Sub '" + obj.SubTitle + "'");
+				CreateVariableSet(obj);
+				if (obj is Aircraft) {
+					CallsignChanged(obj as Aircraft);
+				}
+			}
 		}
 
 		public void OnRecvEventObjectAddRemove(uint eventId, uint data) {

@@ -15,21 +15,23 @@ namespace JoinFS
 		public const string Name = "Stand-in";
 		const double EarthRadius = 6371000.0;
 
-		class Item
+		internal class Item
 		{
 			public uint id;
 			public Sim.ObjectInfo info;
 			public double latitude, longitude, altitude, heading, pitch, bank, speed;
 			public float rudder, elevator, aileron;
+			public bool created;
 		}
 
 		private string filename;
-		private List<Item> items = new List<Item>();
+		internal List<Item> items = new List<Item>();
 		private string weather;
 		private Queue<Action<Sim>> pending = new Queue<Action<Sim>>();
 		private Stopwatch clock = Stopwatch.StartNew();
 		private double lastTime;
 		private double infoTime = -1;
+		private uint lastId;
 
 		//-------------------------------------------------------------------------------------------------
 		// Opens the connection: null while simulator.txt is missing
@@ -46,7 +48,7 @@ namespace JoinFS
 				if (line.StartsWith("METAR ")) {
 					weather = line.Substring(6);
 				} else if (parts.Length == 10) {
-					var item = new Item { id = (uint)items.Count + 1 };
+					var item = new Item { id = ++lastId };
 					item.info = new Sim.ObjectInfo { category = parts[0], title = parts[1], callsign = parts[2], atcModel = parts[3], isUser = (parts[4] == "1" || parts[4].ToLower() == "true") ? 1 : 0 };
 					item.latitude = Parse(parts[5]) * Math.PI / 180;
 					item.longitude = Parse(parts[6]) * Math.PI / 180;
@@ -84,6 +86,11 @@ namespace JoinFS
 			foreach (Item item in items) {
 				item.latitude += item.speed * Math.Cos(item.heading) * period / EarthRadius;
 				item.longitude += item.speed * Math.Sin(item.heading) * period / (EarthRadius * Math.Cos(item.latitude));
+				if (item.created) {
+					var placed = new Sim.ObjectPosition { latitude = item.latitude, longitude = item.longitude, altitude = item.altitude, heading = (float)item.heading, pitch = (float)item.pitch, bank = (float)item.bank };
+					sim.OnRecvSimObjectData(item.id, (uint)Sim.Request.ObjectPosition, placed);
+					continue;
+				}
 				if (info) {
 					sim.OnRecvSimObjectData(item.id, (uint)Sim.Request.GetInfo, item.info);
 				}
@@ -120,7 +127,30 @@ namespace JoinFS
 				item.bank = position.bank;
 			} else if (data is Sim.ObjectVelocity) {
 				item.speed = ((Sim.ObjectVelocity)data).velocityZ;
+			} else if (data is Sim.AircraftId) {
+				item.info.callsign = ((Sim.AircraftId)data).callsign;
 			}
+		}
+
+		//-------------------------------------------------------------------------------------------------
+		// Creates an object: answered with its id, or refused (exception 22) when the title is empty
+		//-------------------------------------------------------------------------------------------------
+		public void Create(string title, Sim.ObjectPlacement placement) {
+			if (title.Length == 0) {
+				pending.Enqueue(sim => sim.OnRecvException(22));
+				return;
+			}
+			var item = new Item { id = ++lastId, created = true, info = new Sim.ObjectInfo { title = title, callsign = "" } };
+			item.latitude = placement.latitude;
+			item.longitude = placement.longitude;
+			item.altitude = placement.altitude;
+			item.heading = placement.heading;
+			items.Add(item);
+			pending.Enqueue(sim => sim.OnRecvRequestComplete(item.id, 0));
+		}
+
+		public void Remove(uint simId) {
+			items.RemoveAll(i => i.id == simId);
 		}
 
 		public void TransmitEvent(uint simId, Sim.Event simEvent, uint data) {

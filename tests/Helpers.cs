@@ -38,6 +38,32 @@ namespace JoinFS.Tests
 			return false;
 		}
 
+		// A has a simulator and broadcasts its boat; B (with simulator.txt when given) joins A
+		public static Main[] Pair(string simulator, params string[] options) {
+			Main a = NewMain(NewFolder("simulator.txt", SimulatorTests.Objects, "broadcast.txt", "Ferry\n"), "-nickname", "Alice");
+			var args = new System.Collections.Generic.List<string> { "-join", "127.0.0.1:" + a.äéôìöåå.îúæåçëòîÿ.êñòûöèëöçòøè().port };
+			args.AddRange(options);
+			Main b = NewMain(simulator != null ? NewFolder("simulator.txt", simulator) : NewFolder(), args.ToArray());
+			Assert.True(WaitFor(b, () => b.sim.objectList.FindAll(o => o.IsRemote).Count == 2, 5));
+			return new Main[] { a, b };
+		}
+
+		public static Sim.Aircraft RemoteUser(Main b) {
+			return b.sim.objectList.Find(o => o is Sim.Aircraft && o.IsRemote) as Sim.Aircraft;
+		}
+
+		public static string Capture(Action action) {
+			TextWriter original = Console.Out;
+			var output = new StringWriter();
+			Console.SetOut(output);
+			try {
+				action();
+			} finally {
+				Console.SetOut(original);
+			}
+			return output.ToString();
+		}
+
 		public static íëøêùåïåæ.ðàëá Node(int port) {
 			return new íëøêùåïåæ.ðàëá(new IPEndPoint(IPAddress.Loopback, port));
 		}

@@ -7,27 +7,13 @@ namespace JoinFS.Tests
 	{
 		static readonly uint Heading = äçøöâîâêüøô.òöîûøëÿÿôã("sim/cockpit/autopilot/heading_mag");
 
-		// A has a simulator and broadcasts its boat; B joins A
-		static Main[] Pair(params string[] options) {
-			Main a = Helpers.NewMain(Helpers.NewFolder("simulator.txt", SimulatorTests.Objects, "broadcast.txt", "Ferry\n"), "-nickname", "Alice");
-			var args = new List<string> { "-join", "127.0.0.1:" + a.äéôìöåå.îúæåçëòîÿ.êñòûöèëöçòøè().port };
-			args.AddRange(options);
-			Main b = Helpers.NewMain(Helpers.NewFolder(), args.ToArray());
-			Assert.True(Helpers.WaitFor(b, () => b.sim.objectList.Count == 2, 5));
-			return new Main[] { a, b };
-		}
-
-		static Sim.Aircraft RemoteUser(Main b) {
-			return b.sim.objectList.Find(o => o is Sim.Aircraft) as Sim.Aircraft;
-		}
-
 		[Fact]
 		public void AircraftAndBoatReachTheJoinedNodeAndMove() {
-			Main[] nodes = Pair();
+			Main[] nodes = Helpers.Pair(null);
 			try {
 				Main b = nodes[1];
 				Sim.SimObject boat = b.sim.objectList.Find(o => !(o is Sim.Aircraft));
-				Assert.Equal("N172SP", RemoteUser(b).flightPlan.callsign);
+				Assert.Equal("N172SP", Helpers.RemoteUser(b).flightPlan.callsign);
 				Assert.Equal("Ferry", boat.modelTitle);
 				Assert.Equal(nodes[0].äéôìöåå.îúæåçëòîÿ.êñòûöèëöçòøè().port, boat.nodeId.port);
 				double latitude = boat.netPosition.geo.z;
@@ -41,13 +27,13 @@ namespace JoinFS.Tests
 
 		[Fact]
 		public void ValuesFlightPlanAndMetarReachTheJoinedNode() {
-			Main[] nodes = Pair();
+			Main[] nodes = Helpers.Pair(null);
 			try {
 				lock (nodes[0].sim) {
 					nodes[0].sim.userAircraft.variableSet.çãáàúåüæåðþìø(Heading, 123);
 					nodes[0].sim.userAircraft.flightPlan.destination = "EGKK";
 				}
-				Sim.Aircraft aircraft = RemoteUser(nodes[1]);
+				Sim.Aircraft aircraft = Helpers.RemoteUser(nodes[1]);
 				Assert.True(Helpers.WaitFor(nodes[1], () => aircraft.variableSet.éãõççþÿõ[Heading] == 123, 3));
 				Assert.True(Helpers.WaitFor(nodes[1], () => aircraft.flightPlan.destination == "EGKK", 7));
 				Assert.True(Helpers.WaitFor(nodes[1], () => aircraft.metar == "EGLL 141150Z 24010KT 9999 Q1015", 3));
@@ -59,7 +45,7 @@ namespace JoinFS.Tests
 
 		[Fact]
 		public void GoodbyeAndTimeoutRemoveTheNode() {
-			Main[] nodes = Pair();
+			Main[] nodes = Helpers.Pair(null);
 			Main c = Helpers.NewMain(Helpers.NewFolder(), "-join", "127.0.0.1:" + nodes[1].äéôìöåå.îúæåçëòîÿ.êñòûöèëöçòøè().port);
 			Main b = nodes[1];
 			try {
@@ -78,11 +64,11 @@ namespace JoinFS.Tests
 
 		[Fact]
 		public void NicknameShownAsCallsign() {
-			Main[] nodes = Pair();
+			Main[] nodes = Helpers.Pair(null);
 			try {
 				Properties.Settings.Default.ShowNicknames = true;
 				lock (nodes[1].sim) {
-					Assert.Equal("Alice", nodes[1].sim.GetDisplayCallsign(RemoteUser(nodes[1])));
+					Assert.Equal("Alice", nodes[1].sim.GetDisplayCallsign(Helpers.RemoteUser(nodes[1])));
 				}
 			} finally {
 				Properties.Settings.Default.ShowNicknames = false;
@@ -93,9 +79,9 @@ namespace JoinFS.Tests
 
 		[Fact]
 		public void NodeWithoutSimulatorGetsOnePositionIn32() {
-			Main[] nodes = Pair();
+			Main[] nodes = Helpers.Pair(null);
 			try {
-				Sim.Aircraft aircraft = RemoteUser(nodes[1]);
+				Sim.Aircraft aircraft = Helpers.RemoteUser(nodes[1]);
 				var times = new HashSet<double>();
 				Helpers.WaitFor(nodes[1], () => !times.Add(aircraft.netTime) && false, 2);
 				Assert.InRange(times.Count, 2, 20);

@@ -8,18 +8,6 @@ namespace JoinFS.Tests
 	{
 		public const string Objects = "Airplane|Cessna 172|N172SP|C172|1|51.47|-0.46|300|90|60\nAirplane|Boeing 737|BAW123|B737|0|51.48|-0.45|1000|270|120\nBoat|Ferry|||0|51.46|-0.47|0|0|5\nMETAR EGLL EGLL 141150Z 24010KT 9999 Q1015\n";
 
-		static string Capture(Action action) {
-			TextWriter original = Console.Out;
-			var output = new StringWriter();
-			Console.SetOut(output);
-			try {
-				action();
-			} finally {
-				Console.SetOut(original);
-			}
-			return output.ToString();
-		}
-
 		[Fact]
 		public void ConnectListMoveAndQuit() {
 			string folder = Helpers.NewFolder("simulator.txt", Objects);
@@ -43,7 +31,7 @@ namespace JoinFS.Tests
 		public void FailedAttemptThenConnect() {
 			string folder = Helpers.NewFolder();
 			Main main = null;
-			string output = Capture(() => {
+			string output = Helpers.Capture(() => {
 				main = Helpers.NewMain(folder);
 				System.Threading.Thread.Sleep(300);
 			});
@@ -66,7 +54,7 @@ namespace JoinFS.Tests
 		public void HeightsLoadOnConnectAndSave() {
 			string folder = Helpers.NewFolder("simulator.txt", Objects, "models.txt", "Cessna 172|1|1|\n", "heights - Stand-in.txt", "Cessna 172=25\ngarbage\n");
 			Main main = null;
-			string output = Capture(() => {
+			string output = Helpers.Capture(() => {
 				main = Helpers.NewMain(folder);
 				Helpers.WaitFor(main, () => main.sim.userAircraft != null, 3);
 			});
