@@ -15,6 +15,7 @@ namespace JoinFS
 		internal MenuStrip menu = new MenuStrip();
 		private ConcurrentQueue<string> pendingLines = new ConcurrentQueue<string>();
 		private System.Windows.Forms.Timer refreshTimer = new System.Windows.Forms.Timer();
+		private ToolStripMenuItem connectItem;
 
 		//-------------------------------------------------------------------------------------------------
 		// Constructor
@@ -39,12 +40,57 @@ namespace JoinFS
 			Controls.Add(monitor);
 			Controls.Add(menu);
 			MainMenuStrip = menu;
+			ToolStripMenuItem simulatorMenu = Menu("Simulator");
+			connectItem = Item(simulatorMenu, "Connect", () => Locked(main.sim.Connect));
+			Item(simulatorMenu, "Load heights", () => Locked(main.sim.LoadHeightAdjustments));
+			Item(simulatorMenu, "Save heights", () => Locked(main.sim.SaveHeightAdjustments));
+			Item(simulatorMenu, "Save variables", () => Locked(main.sim.SaveVariables));
+			ToolStripMenuItem objectMenu = Menu("Object");
+			Item(objectMenu, "Follow", () => main.sim.RequestFollow(Selected as Sim.Aircraft));
+			Item(objectMenu, "Shadow", () => main.sim.RequestShadow(Selected as Sim.Aircraft));
+			Item(objectMenu, "Unshadow", main.sim.RequestUnshadow);
+			Item(objectMenu, "Track", () => Locked(() => { main.sim.trackObject = Selected; main.sim.bearingObject = null; }));
+			Item(objectMenu, "Bearing", () => Locked(() => { main.sim.bearingObject = Selected; main.sim.trackObject = null; }));
+			Item(objectMenu, "Weather from this aircraft", () => Locked(() => main.sim.SetWeatherAircraft(Selected as Sim.Aircraft)));
+			Item(objectMenu, "Hand control to this pilot", () => Locked(() => main.äéôìöåå.æäââåóúíñèìæõùÿäíçç = Selected?.nodeId ?? default(íëøêùåïåæ.ðàëá)));
+			Item(objectMenu, "Take control back", () => Locked(() => main.äéôìöåå.æäââåóúíñèìæõùÿäíçç = default(íëøêùåïåæ.ðàëá)));
+			Item(objectMenu, "Height +10 cm", () => Locked(() => main.sim.SetHeightAdjustment(Selected?.subModel, main.sim.GetHeightAdjustment(Selected?.subModel) + 10)));
+			Item(objectMenu, "Height -10 cm", () => Locked(() => main.sim.SetHeightAdjustment(Selected?.subModel, main.sim.GetHeightAdjustment(Selected?.subModel) - 10)));
+			Item(objectMenu, "Unload this model", () => main.sim.RequestUnloadModel(Selected?.modelTitle));
+			Item(objectMenu, "Remove all", main.sim.RequestRemoveAll);
+			ToolStripMenuItem optionsMenu = Menu("Options");
+			foreach (string setting in new string[] { "ShowNicknames", "AutoBroadcast", "BroadcastTacpack", "ElevationCorrection" }) {
+				var option = new ToolStripMenuItem(setting) { CheckOnClick = true, Checked = (bool)Properties.Settings.Default[setting] };
+				option.CheckedChanged += (sender, e) => { Properties.Settings.Default[setting] = option.Checked; Properties.Settings.Default.Save(); };
+				optionsMenu.DropDownItems.Add(option);
+			}
 			refreshTimer.Interval = 1000;
 			refreshTimer.Tick += (sender, e) => RefreshList();
 			refreshTimer.Start();
 			ShowTitle();
 			RefreshList();
 		}
+
+		private ToolStripMenuItem Menu(string text) {
+			var item = new ToolStripMenuItem(text);
+			menu.Items.Add(item);
+			return item;
+		}
+
+		private ToolStripMenuItem Item(ToolStripMenuItem parent, string text, Action action) {
+			var item = new ToolStripMenuItem(text);
+			item.Click += (sender, e) => action();
+			parent.DropDownItems.Add(item);
+			return item;
+		}
+
+		private void Locked(Action action) {
+			lock (main.sim) {
+				action();
+			}
+		}
+
+		private Sim.SimObject Selected => listView.SelectedItems.Count > 0 ? listView.SelectedItems[0].Tag as Sim.SimObject : null;
 
 		public void Monitor(string line) {
 			pendingLines.Enqueue(line);
@@ -81,6 +127,7 @@ namespace JoinFS
 				}
 			}
 			listView.EndUpdate();
+			connectItem.Enabled = main.sim.CanConnect;
 		}
 	}
 }

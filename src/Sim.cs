@@ -212,6 +212,7 @@ namespace JoinFS
 		{
 			simulator?.Pump(this);
 			if (pendingMetar != null) {
+				simulator?.SetWeather(pendingMetar);
 				pendingMetar = null;
 			}
 			if (followRequest != null) {

@@ -153,6 +153,10 @@ namespace JoinFS
 			items.RemoveAll(i => i.id == simId);
 		}
 
+		public void SetWeather(string metar) {
+			weather = "USER " + metar;
+		}
+
 		public void TransmitEvent(uint simId, Sim.Event simEvent, uint data) {
 			Item item = items.Find(i => i.id == simId);
 			float value = -(short)data / 16384f;

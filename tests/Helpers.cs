@@ -38,12 +38,12 @@ namespace JoinFS.Tests
 			return false;
 		}
 
-		// A has a simulator and broadcasts its boat; B (with simulator.txt when given) joins A
-		public static Main[] Pair(string simulator, params string[] options) {
+		// A has a simulator and broadcasts its boat; B, with options and the files given, joins A
+		public static Main[] Pair(string[] options, params string[] files) {
 			Main a = NewMain(NewFolder("simulator.txt", SimulatorTests.Objects, "broadcast.txt", "Ferry\n"), "-nickname", "Alice");
 			var args = new System.Collections.Generic.List<string> { "-join", "127.0.0.1:" + a.äéôìöåå.îúæåçëòîÿ.êñòûöèëöçòøè().port };
 			args.AddRange(options);
-			Main b = NewMain(simulator != null ? NewFolder("simulator.txt", simulator) : NewFolder(), args.ToArray());
+			Main b = NewMain(NewFolder(files), args.ToArray());
 			Assert.True(WaitFor(b, () => b.sim.objectList.FindAll(o => o.IsRemote).Count == 2, 5));
 			return new Main[] { a, b };
 		}

@@ -13,7 +13,7 @@ namespace JoinFS.Tests
 
 		[Fact]
 		public void RemoteAircraftAppearsAndMovesInTheSimulator() {
-			Main[] nodes = Helpers.Pair(Cub);
+			Main[] nodes = Helpers.Pair(new string[0], "simulator.txt", Cub);
 			Main b = nodes[1];
 			try {
 				Sim.Aircraft aircraft = Helpers.RemoteUser(b);
@@ -32,7 +32,7 @@ namespace JoinFS.Tests
 		[Fact]
 		public void InjectedAircraftTakesTheNickname() {
 			Properties.Settings.Default.ShowNicknames = true;
-			Main[] nodes = Helpers.Pair(Cub);
+			Main[] nodes = Helpers.Pair(new string[0], "simulator.txt", Cub);
 			Main b = nodes[1];
 			try {
 				Sim.Aircraft aircraft = Helpers.RemoteUser(b);
@@ -47,7 +47,7 @@ namespace JoinFS.Tests
 
 		[Fact]
 		public void RemovedBeyondRangeAndWhenTheNodeCloses() {
-			Main[] nodes = Helpers.Pair(Cub, "-range", "5");
+			Main[] nodes = Helpers.Pair(new[] { "-range", "5" }, "simulator.txt", Cub);
 			Main b = nodes[1];
 			try {
 				Sim.Aircraft aircraft = Helpers.RemoteUser(b);
@@ -85,7 +85,7 @@ namespace JoinFS.Tests
 
 		[Fact]
 		public void ShadowedAircraftDrivesTheUserAircraft() {
-			Main[] nodes = Helpers.Pair(Cub);
+			Main[] nodes = Helpers.Pair(new string[0], "simulator.txt", Cub);
 			Main b = nodes[1];
 			try {
 				Sim.Aircraft remote = Helpers.RemoteUser(b);

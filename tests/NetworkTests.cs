@@ -9,7 +9,7 @@ namespace JoinFS.Tests
 
 		[Fact]
 		public void AircraftAndBoatReachTheJoinedNodeAndMove() {
-			Main[] nodes = Helpers.Pair(null);
+			Main[] nodes = Helpers.Pair(new string[0]);
 			try {
 				Main b = nodes[1];
 				Sim.SimObject boat = b.sim.objectList.Find(o => !(o is Sim.Aircraft));
@@ -27,7 +27,7 @@ namespace JoinFS.Tests
 
 		[Fact]
 		public void ValuesFlightPlanAndMetarReachTheJoinedNode() {
-			Main[] nodes = Helpers.Pair(null);
+			Main[] nodes = Helpers.Pair(new string[0]);
 			try {
 				lock (nodes[0].sim) {
 					nodes[0].sim.userAircraft.variableSet.çãáàúåüæåðþìø(Heading, 123);
@@ -45,7 +45,7 @@ namespace JoinFS.Tests
 
 		[Fact]
 		public void GoodbyeAndTimeoutRemoveTheNode() {
-			Main[] nodes = Helpers.Pair(null);
+			Main[] nodes = Helpers.Pair(new string[0]);
 			Main c = Helpers.NewMain(Helpers.NewFolder(), "-join", "127.0.0.1:" + nodes[1].äéôìöåå.îúæåçëòîÿ.êñòûöèëöçòøè().port);
 			Main b = nodes[1];
 			try {
@@ -64,7 +64,7 @@ namespace JoinFS.Tests
 
 		[Fact]
 		public void NicknameShownAsCallsign() {
-			Main[] nodes = Helpers.Pair(null);
+			Main[] nodes = Helpers.Pair(new string[0]);
 			try {
 				Properties.Settings.Default.ShowNicknames = true;
 				lock (nodes[1].sim) {
@@ -79,7 +79,7 @@ namespace JoinFS.Tests
 
 		[Fact]
 		public void NodeWithoutSimulatorGetsOnePositionIn32() {
-			Main[] nodes = Helpers.Pair(null);
+			Main[] nodes = Helpers.Pair(new string[0]);
 			try {
 				Sim.Aircraft aircraft = Helpers.RemoteUser(nodes[1]);
 				var times = new HashSet<double>();
