@@ -96,6 +96,7 @@ namespace JoinFS
 					try {
 						äéôìöåå.Receive();
 						sim.DoWork();
+						êúüåáûàæ.DoWork();
 						if (åùóìòóúéôûô.Elapsed(ûøëøíòîäåíæ)) {
 							äéôìöåå.SendStatus();
 						}

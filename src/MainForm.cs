@@ -58,6 +58,10 @@ namespace JoinFS
 			Item(objectMenu, "Height -10 cm", () => Locked(() => main.sim.SetHeightAdjustment(Selected?.subModel, main.sim.GetHeightAdjustment(Selected?.subModel) - 10)));
 			Item(objectMenu, "Unload this model", () => main.sim.RequestUnloadModel(Selected?.modelTitle));
 			Item(objectMenu, "Remove all", main.sim.RequestRemoveAll);
+			ToolStripMenuItem recorderMenu = Menu("Recorder");
+			Item(recorderMenu, "Record", () => Locked(main.êúüåáûàæ.Record));
+			Item(recorderMenu, "Stop", () => Locked(main.êúüåáûàæ.Stop));
+			Item(recorderMenu, "Play", () => Locked(main.êúüåáûàæ.Play));
 			ToolStripMenuItem optionsMenu = Menu("Options");
 			foreach (string setting in new string[] { "ShowNicknames", "AutoBroadcast", "BroadcastTacpack", "ElevationCorrection" }) {
 				var option = new ToolStripMenuItem(setting) { CheckOnClick = true, Checked = (bool)Properties.Settings.Default[setting] };
