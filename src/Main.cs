@@ -29,6 +29,8 @@ namespace JoinFS
 		public string øíîëììòçòóñøåîèÿïï = "";
 		public Dictionary<string, Airport> ëåäëîùÿãòëá = new Dictionary<string, Airport>();
 		internal Timer åùóìòóúéôûô = new Timer(5d);
+		private Timer updateTimer = new Timer(5d);
+		private string updateFolder;
 		private Stopwatch stopwatch = Stopwatch.StartNew();
 		private Thread thread;
 		private volatile bool running = true;
@@ -60,11 +62,13 @@ namespace JoinFS
 					case "-nickname": nickname = value; break;
 					case "-range": øååìéòùççùäçêÿïõíôëÿñõ = double.Parse(value, CultureInfo.InvariantCulture); break;
 					case "-atc": ëûññÿóìòóïñ = true; øíîëììòçòóñøåîèÿïï = value.ToUpperInvariant(); break;
+					case "-update": updateFolder = value; break;
 					default: continue;
 				}
 				index++;
 			}
 			Directory.CreateDirectory(ùéíúæõóöþáñ);
+			CheckUpdate();
 			string airports = ProgramFolder + "airports.txt";
 			if (File.Exists(airports)) {
 				foreach (string line in File.ReadAllLines(airports)) {
@@ -100,11 +104,28 @@ namespace JoinFS
 						if (åùóìòóúéôûô.Elapsed(ûøëøíòîäåíæ)) {
 							äéôìöåå.SendStatus();
 						}
+						if (updateTimer.Elapsed(ûøëøíòîäåíæ)) {
+							CheckUpdate();
+						}
 					} catch (Exception ex) {
 						çøÿîååóäèëë(ex.Message);
 					}
 				}
 				Thread.Sleep(10);
+			}
+		}
+
+		//-------------------------------------------------------------------------------------------------
+		// Update: DIR\version.txt holds a version number, then the installer's file name in DIR
+		//-------------------------------------------------------------------------------------------------
+		private void CheckUpdate() {
+			string filename = updateFolder + "\\version.txt";
+			if (updateFolder != null && Update == null && File.Exists(filename)) {
+				string[] lines = File.ReadAllLines(filename);
+				if (lines.Length > 1 && int.TryParse(lines[0].Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int version) && version > Sim.Version) {
+					Update = Path.GetFullPath(Path.Combine(updateFolder, lines[1].Trim()));
+					ðóüàóêüúïôêí("Update " + version + " found: " + Update);
+				}
 			}
 		}
 
