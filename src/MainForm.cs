@@ -40,12 +40,12 @@ namespace JoinFS
 			Controls.Add(monitor);
 			Controls.Add(menu);
 			MainMenuStrip = menu;
-			ToolStripMenuItem simulatorMenu = Menu("Simulator");
+			ToolStripMenuItem simulatorMenu = AddMenu("Simulator");
 			connectItem = Item(simulatorMenu, "Connect", () => Locked(main.sim.Connect));
 			Item(simulatorMenu, "Load heights", () => Locked(main.sim.LoadHeightAdjustments));
 			Item(simulatorMenu, "Save heights", () => Locked(main.sim.SaveHeightAdjustments));
 			Item(simulatorMenu, "Save variables", () => Locked(main.sim.SaveVariables));
-			ToolStripMenuItem objectMenu = Menu("Object");
+			ToolStripMenuItem objectMenu = AddMenu("Object");
 			Item(objectMenu, "Follow", () => main.sim.RequestFollow(Selected as Sim.Aircraft));
 			Item(objectMenu, "Shadow", () => main.sim.RequestShadow(Selected as Sim.Aircraft));
 			Item(objectMenu, "Unshadow", main.sim.RequestUnshadow);
@@ -58,11 +58,11 @@ namespace JoinFS
 			Item(objectMenu, "Height -10 cm", () => Locked(() => main.sim.SetHeightAdjustment(Selected?.subModel, main.sim.GetHeightAdjustment(Selected?.subModel) - 10)));
 			Item(objectMenu, "Unload this model", () => main.sim.RequestUnloadModel(Selected?.modelTitle));
 			Item(objectMenu, "Remove all", main.sim.RequestRemoveAll);
-			ToolStripMenuItem recorderMenu = Menu("Recorder");
+			ToolStripMenuItem recorderMenu = AddMenu("Recorder");
 			Item(recorderMenu, "Record", () => Locked(main.êúüåáûàæ.Record));
 			Item(recorderMenu, "Stop", () => Locked(main.êúüåáûàæ.Stop));
 			Item(recorderMenu, "Play", () => Locked(main.êúüåáûàæ.Play));
-			ToolStripMenuItem optionsMenu = Menu("Options");
+			ToolStripMenuItem optionsMenu = AddMenu("Options");
 			foreach (string setting in new string[] { "ShowNicknames", "AutoBroadcast", "BroadcastTacpack", "ElevationCorrection" }) {
 				var option = new ToolStripMenuItem(setting) { CheckOnClick = true, Checked = (bool)Properties.Settings.Default[setting] };
 				option.CheckedChanged += (sender, e) => { Properties.Settings.Default[setting] = option.Checked; Properties.Settings.Default.Save(); };
@@ -75,7 +75,7 @@ namespace JoinFS
 			RefreshList();
 		}
 
-		private ToolStripMenuItem Menu(string text) {
+		private ToolStripMenuItem AddMenu(string text) {
 			var item = new ToolStripMenuItem(text);
 			menu.Items.Add(item);
 			return item;
