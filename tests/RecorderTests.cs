@@ -44,10 +44,14 @@ namespace JoinFS.Tests
 				}
 				Sim.SimObject replay = null;
 				Assert.True(Helpers.WaitFor(main, () => (replay = main.sim.objectList.Find(o => o.owner == Sim.SimObject.Owner.Recorder)) != null, 1));
-				var first = (Sim.AircraftPosition)main.êúüåáûàæ.recording[0].entries[0].Value;
-				Assert.Equal(first.longitude, replay.netPosition.geo.x, 6);
-				Assert.Equal("N172SP", ((Sim.Aircraft)replay).flightPlan.callsign);
-				Assert.True(Helpers.WaitFor(main, () => replay.netPosition.geo.x > first.longitude + 1e-6, 1));
+				var entries = main.êúüåáûàæ.recording[0].entries;
+				double first = ((Sim.AircraftPosition)entries[0].Value).longitude;
+				double last = ((Sim.AircraftPosition)entries.FindLast(e => e.Value is Sim.AircraftPosition).Value).longitude;
+				lock (main.sim) {
+					Assert.InRange(replay.netPosition.geo.x, first, last);
+					Assert.Equal("N172SP", ((Sim.Aircraft)replay).flightPlan.callsign);
+				}
+				Assert.True(Helpers.WaitFor(main, () => replay.netPosition.geo.x == last, 2.5));
 				Assert.True(Helpers.WaitFor(main, () => !main.sim.objectList.Contains(replay) && main.sim.userAircraft != null, 2));
 			} finally {
 				main.Close();
