@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 
@@ -42,7 +43,7 @@ namespace JoinFS
 		//-------------------------------------------------------------------------------------------------
 		// Constructor
 		//-------------------------------------------------------------------------------------------------
-		public Main() : this(Environment.GetCommandLineArgs().Length > 1 ? new List<string>(Environment.GetCommandLineArgs()).GetRange(1, Environment.GetCommandLineArgs().Length - 1).ToArray() : new string[0]) {
+		public Main() : this(Environment.GetCommandLineArgs().Skip(1).ToArray()) {
 		}
 
 		public Main(string[] args) {

@@ -101,10 +101,11 @@ namespace JoinFS
 		}
 
 		public void ShowTitle() {
+			string title = "Client - " + main.sim.GetSimulatorName() + " " + main.sim.GetSimulatorVersion();
 			if (IsHandleCreated && !IsDisposed) {
-				BeginInvoke(new Action(() => Text = "Client - " + main.sim.GetSimulatorName() + " " + main.sim.GetSimulatorVersion()));
+				BeginInvoke(new Action(() => Text = title));
 			} else if (!IsDisposed) {
-				Text = "Client - " + main.sim.GetSimulatorName() + " " + main.sim.GetSimulatorVersion();
+				Text = title;
 			}
 		}
 

@@ -35,7 +35,7 @@ namespace JoinFS
 		//=================================================================================================
 		public class îâù
 		{
-			private List<KeyValuePair<string, uint>> variables = new List<KeyValuePair<string, uint>>();
+			private List<uint> variables = new List<uint>();
 			public Dictionary<uint, int> éãõççþÿõ = new Dictionary<uint, int>();
 			public Dictionary<uint, float> òðøéïë = new Dictionary<uint, float>();
 			public Dictionary<uint, string> úêãþáèþä = new Dictionary<uint, string>();
@@ -57,7 +57,7 @@ namespace JoinFS
 								case "string": úêãþáèþä[id] = ""; break;
 								default: continue;
 							}
-							variables.Add(new KeyValuePair<string, uint>(parts[0], id));
+							variables.Add(id);
 						}
 					}
 				}
@@ -99,7 +99,7 @@ namespace JoinFS
 				if (index < 0 || index >= variables.Count) {
 					return;
 				}
-				uint id = variables[index].Value;
+				uint id = variables[index];
 				if (content is Sim.IntegerValue) {
 					éãõççþÿõ[id] = ((Sim.IntegerValue)content).value;
 				} else if (content is Sim.FloatValue) {

@@ -174,7 +174,7 @@ namespace JoinFS
 
 		public void Join(string address) {
 			string[] parts = address.Split(':');
-			IPAddress ip = Dns.GetHostAddresses(parts[0]).Length > 0 ? Array.Find(Dns.GetHostAddresses(parts[0]), a => a.AddressFamily == AddressFamily.InterNetwork) : null;
+			IPAddress ip = Array.Find(Dns.GetHostAddresses(parts[0]), a => a.AddressFamily == AddressFamily.InterNetwork);
 			if (ip == null || parts.Length != 2) {
 				main.çøÿîååóäèëë("Unable to join '" + address + "'");
 				return;

@@ -10,6 +10,8 @@ namespace JoinFS.Tests
 {
 	static class Helpers
 	{
+		public const string Cub = "Airplane|Piper Cub|N3|J3|1|51.47|-0.44|300|0|0\n";
+
 		public static string NewFolder(params string[] files) {
 			string folder = Path.Combine(Path.GetTempPath(), "client-tests-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(folder);

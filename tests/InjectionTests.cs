@@ -5,7 +5,6 @@ namespace JoinFS.Tests
 {
 	public class InjectionTests
 	{
-		const string Cub = "Airplane|Piper Cub|N3|J3|1|51.47|-0.44|300|0|0\n";
 
 		static double Metres(Sim.Pos a, Sim.Pos b) {
 			return ñèáäÿé.àüðíæâøáîèõùáéùæ(a.geo.x, a.geo.z, b.geo.x, b.geo.z);
@@ -13,7 +12,7 @@ namespace JoinFS.Tests
 
 		[Fact]
 		public void RemoteAircraftAppearsAndMovesInTheSimulator() {
-			Main[] nodes = Helpers.Pair(new string[0], "simulator.txt", Cub);
+			Main[] nodes = Helpers.Pair(new string[0], "simulator.txt", Helpers.Cub);
 			Main b = nodes[1];
 			try {
 				Sim.Aircraft aircraft = Helpers.RemoteUser(b);
@@ -32,7 +31,7 @@ namespace JoinFS.Tests
 		[Fact]
 		public void InjectedAircraftTakesTheNickname() {
 			Properties.Settings.Default.ShowNicknames = true;
-			Main[] nodes = Helpers.Pair(new string[0], "simulator.txt", Cub);
+			Main[] nodes = Helpers.Pair(new string[0], "simulator.txt", Helpers.Cub);
 			Main b = nodes[1];
 			try {
 				Sim.Aircraft aircraft = Helpers.RemoteUser(b);
@@ -47,7 +46,7 @@ namespace JoinFS.Tests
 
 		[Fact]
 		public void RemovedBeyondRangeAndWhenTheNodeCloses() {
-			Main[] nodes = Helpers.Pair(new[] { "-range", "5" }, "simulator.txt", Cub);
+			Main[] nodes = Helpers.Pair(new[] { "-range", "5" }, "simulator.txt", Helpers.Cub);
 			Main b = nodes[1];
 			try {
 				Sim.Aircraft aircraft = Helpers.RemoteUser(b);
@@ -65,7 +64,7 @@ namespace JoinFS.Tests
 
 		[Fact]
 		public void EmptyModelRefusedOnce() {
-			Main main = Helpers.NewMain(Helpers.NewFolder("simulator.txt", Cub));
+			Main main = Helpers.NewMain(Helpers.NewFolder("simulator.txt", Helpers.Cub));
 			try {
 				Assert.True(Helpers.WaitFor(main, () => main.sim.userAircraft != null, 3));
 				Sim.SimObject obj = null;
@@ -85,7 +84,7 @@ namespace JoinFS.Tests
 
 		[Fact]
 		public void ShadowedAircraftDrivesTheUserAircraft() {
-			Main[] nodes = Helpers.Pair(new string[0], "simulator.txt", Cub);
+			Main[] nodes = Helpers.Pair(new string[0], "simulator.txt", Helpers.Cub);
 			Main b = nodes[1];
 			try {
 				Sim.Aircraft remote = Helpers.RemoteUser(b);

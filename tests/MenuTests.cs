@@ -8,12 +8,11 @@ namespace JoinFS.Tests
 {
 	public class MenuTests
 	{
-		const string Cub = "Airplane|Piper Cub|N3|J3|1|51.47|-0.44|300|0|0\n";
 		static readonly uint Heading = äçøöâîâêüøô.òöîûøëÿÿôã("sim/cockpit/autopilot/heading_mag");
 
 		// B (with Cub's simulator and a window) joined A; A's user aircraft listed at B
 		static Main[] Window(params string[] files) {
-			Main[] nodes = Helpers.Pair(new string[0], files.Concat(new[] { "simulator.txt", Cub }).ToArray());
+			Main[] nodes = Helpers.Pair(new string[0], files.Concat(new[] { "simulator.txt", Helpers.Cub }).ToArray());
 			nodes[1].Initialize();
 			nodes[1].MainForm.Show();
 			Assert.True(Helpers.WaitFor(nodes[1], () => nodes[1].sim.userAircraft?.SimValid == true && Helpers.RemoteUser(nodes[1]).NetValid, 3));
@@ -48,7 +47,7 @@ namespace JoinFS.Tests
 			try {
 				main.Initialize();
 				Assert.True(Helpers.WaitFor(main, () => !main.sim.IsConnected, 1));
-				File.WriteAllText(Path.Combine(folder, "simulator.txt"), Cub);
+				File.WriteAllText(Path.Combine(folder, "simulator.txt"), Helpers.Cub);
 				main.MainForm.RefreshList();
 				Assert.True(main.MainForm.menu.Items.Cast<ToolStripMenuItem>().First().DropDownItems[0].Enabled);
 				Click(main, "Simulator", "Connect");
