@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
@@ -17,6 +18,7 @@ namespace JoinFS
 		public bool Headless = false;
 		public string Update = null;
 		public MainForm MainForm = null;
+		internal ConcurrentQueue<string> monitorLines = new ConcurrentQueue<string>();
 		public Sim sim;
 		public íëøêùåïåæ äéôìöåå;
 		public þëèÿíôáéçùõð éçóâãúòçðïçå;
@@ -153,7 +155,9 @@ namespace JoinFS
 		public void ðóüàóêüúïôêí(string text) {
 			string line = DateTime.Now.ToString("HH:mm:ss", CultureInfo.InvariantCulture) + " " + text;
 			Console.WriteLine(line);
-			MainForm?.Monitor(line);
+			if (!Headless) {
+				monitorLines.Enqueue(line);
+			}
 		}
 
 		public void öúïâêæîöüíÿïïá(string text) {

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Windows.Forms;
 
 namespace JoinFS
@@ -13,7 +12,6 @@ namespace JoinFS
 		internal ListView listView = new ListView();
 		internal TextBox monitor = new TextBox();
 		internal MenuStrip menu = new MenuStrip();
-		private ConcurrentQueue<string> pendingLines = new ConcurrentQueue<string>();
 		private System.Windows.Forms.Timer refreshTimer = new System.Windows.Forms.Timer();
 		private ToolStripMenuItem connectItem;
 
@@ -96,10 +94,6 @@ namespace JoinFS
 
 		private Sim.SimObject Selected => listView.SelectedItems.Count > 0 ? listView.SelectedItems[0].Tag as Sim.SimObject : null;
 
-		public void Monitor(string line) {
-			pendingLines.Enqueue(line);
-		}
-
 		public void ShowTitle() {
 			string title = "Client - " + main.sim.GetSimulatorName() + " " + main.sim.GetSimulatorVersion();
 			if (IsHandleCreated && !IsDisposed) {
@@ -113,7 +107,7 @@ namespace JoinFS
 		// The objects of sim.objectList and the monitor lines, each second
 		//-------------------------------------------------------------------------------------------------
 		internal void RefreshList() {
-			while (pendingLines.TryDequeue(out string line)) {
+			while (main.monitorLines.TryDequeue(out string line)) {
 				monitor.AppendText(line + Environment.NewLine);
 			}
 			object selected = listView.SelectedItems.Count > 0 ? listView.SelectedItems[0].Tag : null;
@@ -132,7 +126,7 @@ namespace JoinFS
 				}
 			}
 			listView.EndUpdate();
-			connectItem.Enabled = main.sim.CanConnect;
+			connectItem.Enabled = !main.sim.IsConnected;
 		}
 	}
 }

@@ -1364,9 +1364,12 @@ namespace JoinFS
 			foreach (SimObject obj in objectList) {
 				if (!obj.IsRemote) {
 					removeList.Add(obj);
+				} else {
+					obj.simId = uint.MaxValue;
 				}
 			}
 			ProcessRemoveList();
+			injecting = null;
 			userAircraft = null;
 			simulator?.Close();
 			simulator = null;

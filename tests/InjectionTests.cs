@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Xunit;
 
 namespace JoinFS.Tests
@@ -22,6 +23,13 @@ namespace JoinFS.Tests
 				lock (nodes[0].sim) {
 					Assert.InRange(Metres(aircraft.simPosition, nodes[0].sim.userAircraft.simPosition), 0, 50);
 				}
+				File.Delete(Path.Combine(b.ùéíúæõóöþáñ, "simulator.txt"));
+				Assert.True(Helpers.WaitFor(b, () => !b.sim.IsConnected && !aircraft.Created, 2));
+				File.WriteAllText(Path.Combine(b.ùéíúæõóöþáñ, "simulator.txt"), Helpers.Cub);
+				lock (b.sim) {
+					b.sim.Connect();
+				}
+				Assert.True(Helpers.WaitFor(b, () => aircraft.Created && b.sim.simulator.items.Exists(i => i.id == aircraft.simId && i.info.title == "Cessna 172"), 5));
 			} finally {
 				b.Close();
 				nodes[0].Close();

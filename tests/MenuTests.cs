@@ -41,20 +41,23 @@ namespace JoinFS.Tests
 		}
 
 		[Fact]
-		public void ConnectAndSaveVariables() {
-			string folder = Helpers.NewFolder("variables.txt", "Piper Cub|Plane.txt\n");
-			Main main = Helpers.NewMain(folder);
+		public void ConnectAfterNoconnectAndAfterAQuit() {
+			string folder = Helpers.NewFolder("variables.txt", "Piper Cub|Plane.txt\n", "simulator.txt", Helpers.Cub);
+			Main main = new Main(new[] { "-folder", folder, "-port", "0", "-noconnect" });
 			try {
 				main.Initialize();
-				Assert.True(Helpers.WaitFor(main, () => !main.sim.IsConnected, 1));
-				File.WriteAllText(Path.Combine(folder, "simulator.txt"), Helpers.Cub);
 				main.MainForm.RefreshList();
+				Assert.StartsWith("Network open on port", main.MainForm.monitor.Lines[0].Substring(9));
 				Assert.True(main.MainForm.menu.Items.Cast<ToolStripMenuItem>().First().DropDownItems[0].Enabled);
 				Click(main, "Simulator", "Connect");
 				Assert.True(Helpers.WaitFor(main, () => main.sim.IsConnected, 2));
 				Click(main, "Simulator", "Save variables");
 				Assert.False(main.MainForm.menu.Items.Cast<ToolStripMenuItem>().First().DropDownItems[0].Enabled);
 				Assert.Equal("Piper Cub[+]Plane.txt", File.ReadAllText(Path.Combine(folder, "variables.txt")).Trim());
+				File.Delete(Path.Combine(folder, "simulator.txt"));
+				Assert.True(Helpers.WaitFor(main, () => !main.sim.IsConnected, 2));
+				main.MainForm.RefreshList();
+				Assert.True(main.MainForm.menu.Items.Cast<ToolStripMenuItem>().First().DropDownItems[0].Enabled);
 			} finally {
 				main.MainForm.Close();
 				main.Close();
