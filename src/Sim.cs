@@ -1413,7 +1413,7 @@ namespace JoinFS
 			callsign = callsign.TrimStart(' ', '\t').TrimEnd(' ', '\t');
 			SimObject obj = objectList.Find(o => o.simId == simId);
 			if (obj == null) {
-				obj = new Plane(simId, callsign, aircraftType, model, user);
+				obj = plane ? (SimObject)new Plane(simId, callsign, aircraftType, model, user) : new Helicopter(simId, callsign, aircraftType, model, user);
 				main.éçóâãúòçðïçå?.àîúùûðèãíõ(model, out obj.subModel, out obj.subType);
 				if (main.éçóâãúòçðïçå != null) {
 					obj.typeRole = main.éçóâãúòçðïçå.æöäæåôøåêüà(obj.modelTitle);
@@ -1521,7 +1521,8 @@ namespace JoinFS
 								objectList.Add(obj);
 								if (obj.owner == SimObject.Owner.Me && obj is Aircraft) {
 									userAircraft = obj as Aircraft;
-									userFlightPlan = userAircraft.flightPlan;
+									userAircraft.flightPlan = userFlightPlan;
+									userFlightPlan.aircraftType = atcModel;
 								}
 								if (obj is Aircraft) {
 									Aircraft aircraft = obj as Aircraft;
