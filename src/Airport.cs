@@ -5,7 +5,7 @@ namespace JoinFS
 	//=================================================================================================
 	public class Airport
 	{
-		public double ûòçæïíéþ;
-		public double øøéûåøïâæ;
+		public double latitude;
+		public double longitude;
 	}
 }

@@ -20,14 +20,14 @@ namespace JoinFS
 		//-------------------------------------------------------------------------------------------------
 		// True when the callsign is listed in hide.txt
 		//-------------------------------------------------------------------------------------------------
-		public bool æâäáíóæêíû(string callsign) {
+		public bool IsHidden(string callsign) {
 			return Read("hide.txt").Contains(callsign.Trim());
 		}
 
 		//-------------------------------------------------------------------------------------------------
 		// True when the model is listed in broadcast.txt
 		//-------------------------------------------------------------------------------------------------
-		public bool îèòçòîöæðûòåé(string title) {
+		public bool IsBroadcast(string title) {
 			return Read("broadcast.txt").Contains(title.Trim());
 		}
 

@@ -12,37 +12,37 @@ namespace JoinFS
 	public class LocalNode
 	{
 		public UdpClient socket;
-		public bool îçóøâïõïçâêù;
-		public Dictionary<íëøêùåïåæ.ðàëá, NodeStatus> nodes = new Dictionary<íëøêùåïåæ.ðàëá, NodeStatus>();
+		public bool lowBandwidth;
+		public Dictionary<Network.NodeId, NodeStatus> nodes = new Dictionary<Network.NodeId, NodeStatus>();
 		public MemoryStream message = new MemoryStream();
 
 		public LocalNode(int port, bool lowBandwidth) {
 			socket = new UdpClient(port);
-			îçóøâïõïçâêù = lowBandwidth;
+			this.lowBandwidth = lowBandwidth;
 		}
 
-		public bool ïóåôîÿöëá => socket != null;
+		public bool IsOpen => socket != null;
 
-		public bool ëîìõïòøìæâéæêèëá(íëøêùåïåæ.ðàëá node) {
+		public bool IsLowBandwidth(Network.NodeId node) {
 			return nodes.TryGetValue(node, out NodeStatus status) && status.lowBandwidth;
 		}
 
-		public íëøêùåïåæ.ðàëá êñòûöèëöçòøè() {
-			return socket != null ? new íëøêùåïåæ.ðàëá((IPEndPoint)socket.Client.LocalEndPoint) : default(íëøêùåïåæ.ðàëá);
+		public Network.NodeId GetNodeId() {
+			return socket != null ? new Network.NodeId((IPEndPoint)socket.Client.LocalEndPoint) : default(Network.NodeId);
 		}
 
-		public íëøêùåïåæ.ðàëá[] GetNodeList() {
-			return new List<íëøêùåïåæ.ðàëá>(nodes.Keys).ToArray();
+		public Network.NodeId[] GetNodeList() {
+			return new List<Network.NodeId>(nodes.Keys).ToArray();
 		}
 
-		public void Send(íëøêùåïåæ.ðàëá node) {
-			if (socket != null && node.ëöüæþ()) {
+		public void Send(Network.NodeId node) {
+			if (socket != null && node.IsValid()) {
 				socket.Send(message.GetBuffer(), (int)message.Length, node.EndPoint);
 			}
 		}
 
-		public void þûããéñøþõ() {
-			foreach (íëøêùåïåæ.ðàëá node in GetNodeList()) {
+		public void SendAll() {
+			foreach (Network.NodeId node in GetNodeList()) {
 				Send(node);
 			}
 		}

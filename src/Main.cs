@@ -20,25 +20,25 @@ namespace JoinFS
 		public MainForm MainForm = null;
 		internal ConcurrentQueue<string> monitorLines = new ConcurrentQueue<string>();
 		public Sim sim;
-		public íëøêùåïåæ äéôìöåå;
-		public þëèÿíôáéçùõð éçóâãúòçðïçå;
-		public ûîðöðùöÿ êúüåáûàæ;
+		public Network network;
+		public Substitution substitution;
+		public Recorder recorder;
 		public Lists log;
-		public string ùéíúæõóöþáñ;
+		public string storageFolder;
 		public string nickname = Environment.UserName;
-		public bool ðñþîäèöôàûþôèìêóíñüþûòó = true;
-		public double øååìéòùççùäçêÿïõíôëÿñõ = 100;
-		public bool ëûññÿóìòóïñ = false;
-		public string øíîëììòçòóñøåîèÿïï = "";
-		public Dictionary<string, Airport> ëåäëîùÿãòëá = new Dictionary<string, Airport>();
-		internal Timer åùóìòóúéôûô = new Timer(5d);
+		public bool autoConnect = true;
+		public double range = 100;
+		public bool atcMode = false;
+		public string atcAirport = "";
+		public Dictionary<string, Airport> airports = new Dictionary<string, Airport>();
+		internal Timer statusTimer = new Timer(5d);
 		private Timer updateTimer = new Timer(5d);
 		private string updateFolder;
 		private Stopwatch stopwatch = Stopwatch.StartNew();
 		private Thread thread;
 		private volatile bool running = true;
 
-		public double ûøëøíòîäåíæ => stopwatch.Elapsed.TotalSeconds;
+		public double Time => stopwatch.Elapsed.TotalSeconds;
 
 		public static string ProgramFolder => Path.GetDirectoryName(typeof(Main).Assembly.Location) + "\\";
 
@@ -49,7 +49,7 @@ namespace JoinFS
 		}
 
 		public Main(string[] args) {
-			ùéíúæõóöþáñ = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Assembly.GetExecutingAssembly().GetName().Name);
+			storageFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Assembly.GetExecutingAssembly().GetName().Name);
 			int port = 6112;
 			string join = null;
 			bool lowBandwidth = false;
@@ -57,37 +57,37 @@ namespace JoinFS
 				string value = index + 1 < args.Length ? args[index + 1] : "";
 				switch (args[index].ToLowerInvariant()) {
 					case "-headless": Headless = true; continue;
-					case "-noconnect": ðñþîäèöôàûþôèìêóíñüþûòó = false; continue;
+					case "-noconnect": autoConnect = false; continue;
 					case "-lowbandwidth": lowBandwidth = true; continue;
-					case "-folder": ùéíúæõóöþáñ = value; break;
+					case "-folder": storageFolder = value; break;
 					case "-port": port = int.Parse(value, CultureInfo.InvariantCulture); break;
 					case "-join": join = value; break;
 					case "-nickname": nickname = value; break;
-					case "-range": øååìéòùççùäçêÿïõíôëÿñõ = double.Parse(value, CultureInfo.InvariantCulture); break;
-					case "-atc": ëûññÿóìòóïñ = true; øíîëììòçòóñøåîèÿïï = value.ToUpperInvariant(); break;
+					case "-range": range = double.Parse(value, CultureInfo.InvariantCulture); break;
+					case "-atc": atcMode = true; atcAirport = value.ToUpperInvariant(); break;
 					case "-update": updateFolder = value; break;
 					default: continue;
 				}
 				index++;
 			}
-			Directory.CreateDirectory(ùéíúæõóöþáñ);
+			Directory.CreateDirectory(storageFolder);
 			CheckUpdate();
-			string airports = ProgramFolder + "airports.txt";
-			if (File.Exists(airports)) {
-				foreach (string line in File.ReadAllLines(airports)) {
+			string filename = ProgramFolder + "airports.txt";
+			if (File.Exists(filename)) {
+				foreach (string line in File.ReadAllLines(filename)) {
 					string[] parts = line.Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
 					if (parts.Length == 3) {
-						ëåäëîùÿãòëá[parts[0].ToUpperInvariant()] = new Airport { ûòçæïíéþ = double.Parse(parts[1], CultureInfo.InvariantCulture), øøéûåøïâæ = double.Parse(parts[2], CultureInfo.InvariantCulture) };
+						airports[parts[0].ToUpperInvariant()] = new Airport { latitude = double.Parse(parts[1], CultureInfo.InvariantCulture), longitude = double.Parse(parts[2], CultureInfo.InvariantCulture) };
 					}
 				}
 			}
-			log = new Lists(ùéíúæõóöþáñ);
-			éçóâãúòçðïçå = new þëèÿíôáéçùõð(ùéíúæõóöþáñ);
-			êúüåáûàæ = new ûîðöðùöÿ(this);
-			äéôìöåå = new íëøêùåïåæ(this, port, lowBandwidth);
+			log = new Lists(storageFolder);
+			substitution = new Substitution(storageFolder);
+			recorder = new Recorder(this);
+			network = new Network(this, port, lowBandwidth);
 			sim = new Sim(this);
 			if (join != null) {
-				äéôìöåå.Join(join);
+				network.Join(join);
 			}
 			thread = new Thread(Work);
 			thread.IsBackground = true;
@@ -101,17 +101,17 @@ namespace JoinFS
 			while (running) {
 				lock (sim) {
 					try {
-						äéôìöåå.Receive();
+						network.Receive();
 						sim.DoWork();
-						êúüåáûàæ.DoWork();
-						if (åùóìòóúéôûô.Elapsed(ûøëøíòîäåíæ)) {
-							äéôìöåå.SendStatus();
+						recorder.DoWork();
+						if (statusTimer.Elapsed(Time)) {
+							network.SendStatus();
 						}
-						if (updateTimer.Elapsed(ûøëøíòîäåíæ)) {
+						if (updateTimer.Elapsed(Time)) {
 							CheckUpdate();
 						}
 					} catch (Exception ex) {
-						çøÿîååóäèëë(ex.Message);
+						MonitorError(ex.Message);
 					}
 				}
 				Thread.Sleep(10);
@@ -127,7 +127,7 @@ namespace JoinFS
 				string[] lines = File.ReadAllLines(filename);
 				if (lines.Length > 1 && int.TryParse(lines[0].Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int version) && version > Sim.Version) {
 					Update = Path.GetFullPath(Path.Combine(updateFolder, lines[1].Trim()));
-					ðóüàóêüúïôêí("Update " + version + " found: " + Update);
+					Monitor("Update " + version + " found: " + Update);
 				}
 			}
 		}
@@ -144,7 +144,7 @@ namespace JoinFS
 			running = false;
 			thread.Join();
 			lock (sim) {
-				äéôìöåå.Close();
+				network.Close();
 				sim.Close();
 			}
 		}
@@ -152,7 +152,7 @@ namespace JoinFS
 		//-------------------------------------------------------------------------------------------------
 		// Monitor
 		//-------------------------------------------------------------------------------------------------
-		public void ðóüàóêüúïôêí(string text) {
+		public void Monitor(string text) {
 			string line = DateTime.Now.ToString("HH:mm:ss", CultureInfo.InvariantCulture) + " " + text;
 			Console.WriteLine(line);
 			if (!Headless) {
@@ -160,29 +160,29 @@ namespace JoinFS
 			}
 		}
 
-		public void öúïâêæîöüíÿïïá(string text) {
-			ðóüàóêüúïôêí("SIM - " + text);
+		public void MonitorSimulator(string text) {
+			Monitor("SIM - " + text);
 		}
 
-		public void çøÿîååóäèëë(string text) {
-			ðóüàóêüúïôêí("ERROR - " + text);
+		public void MonitorError(string text) {
+			Monitor("ERROR - " + text);
 		}
 
 		//-------------------------------------------------------------------------------------------------
 		// Simulator connection
 		//-------------------------------------------------------------------------------------------------
-		public void ÿòñåãêâüöãþêøøþõãööîüçåö() {
+		public void LoadHeightAdjustments() {
 			sim.LoadHeightAdjustments();
 		}
 
-		public void õáñéæõëüêõöÿãñüõêúõõÿþþíòïâç() {
+		public void SimulatorConnected() {
 			MainForm?.ShowTitle();
-			åùóìòóúéôûô.Reset();
+			statusTimer.Reset();
 		}
 
-		public void ÿíòçòìáüæòôøáíôëùüéûëþíäñ() {
+		public void SimulatorDisconnected() {
 			MainForm?.ShowTitle();
-			åùóìòóúéôûô.Reset();
+			statusTimer.Reset();
 		}
 	}
 }

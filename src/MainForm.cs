@@ -50,16 +50,16 @@ namespace JoinFS
 			Item(objectMenu, "Track", () => Locked(() => { main.sim.trackObject = Selected; main.sim.bearingObject = null; }));
 			Item(objectMenu, "Bearing", () => Locked(() => { main.sim.bearingObject = Selected; main.sim.trackObject = null; }));
 			Item(objectMenu, "Weather from this aircraft", () => Locked(() => main.sim.SetWeatherAircraft(Selected as Sim.Aircraft)));
-			Item(objectMenu, "Hand control to this pilot", () => Locked(() => main.äéôìöåå.æäââåóúíñèìæõùÿäíçç = Selected?.nodeId ?? default(íëøêùåïåæ.ðàëá)));
-			Item(objectMenu, "Take control back", () => Locked(() => main.äéôìöåå.æäââåóúíñèìæõùÿäíçç = default(íëøêùåïåæ.ðàëá)));
+			Item(objectMenu, "Hand control to this pilot", () => Locked(() => main.network.controllingNode = Selected?.nodeId ?? default(Network.NodeId)));
+			Item(objectMenu, "Take control back", () => Locked(() => main.network.controllingNode = default(Network.NodeId)));
 			Item(objectMenu, "Height +10 cm", () => Locked(() => main.sim.SetHeightAdjustment(Selected?.subModel, main.sim.GetHeightAdjustment(Selected?.subModel) + 10)));
 			Item(objectMenu, "Height -10 cm", () => Locked(() => main.sim.SetHeightAdjustment(Selected?.subModel, main.sim.GetHeightAdjustment(Selected?.subModel) - 10)));
 			Item(objectMenu, "Unload this model", () => main.sim.RequestUnloadModel(Selected?.modelTitle));
 			Item(objectMenu, "Remove all", main.sim.RequestRemoveAll);
 			ToolStripMenuItem recorderMenu = AddMenu("Recorder");
-			Item(recorderMenu, "Record", () => Locked(main.êúüåáûàæ.Record));
-			Item(recorderMenu, "Stop", () => Locked(main.êúüåáûàæ.Stop));
-			Item(recorderMenu, "Play", () => Locked(main.êúüåáûàæ.Play));
+			Item(recorderMenu, "Record", () => Locked(main.recorder.Record));
+			Item(recorderMenu, "Stop", () => Locked(main.recorder.Stop));
+			Item(recorderMenu, "Play", () => Locked(main.recorder.Play));
 			ToolStripMenuItem optionsMenu = AddMenu("Options");
 			foreach (string setting in new string[] { "ShowNicknames", "AutoBroadcast", "BroadcastTacpack", "ElevationCorrection" }) {
 				var option = new ToolStripMenuItem(setting) { CheckOnClick = true, Checked = (bool)Properties.Settings.Default[setting] };

@@ -56,7 +56,7 @@ namespace JoinFS
         private List<SendRate> sendRateList = new List<SendRate>();
         private string simulatorName = "";
         private string simulatorVersion = "0";
-        private uint headingVariable = äçøöâîâêüøô.òöîûøëÿÿôã("sim/cockpit/autopilot/heading_mag");
+        private uint headingVariable = Variables.GetId("sim/cockpit/autopilot/heading_mag");
         private Dictionary<string, int> heightAdjustments = new Dictionary<string, int>();
         private int loopCount = 0;
         public Dictionary<string, List<string>> variableSets = new Dictionary<string, List<string>>();
@@ -90,12 +90,12 @@ namespace JoinFS
 			this.main = main;
 
 			timeBeginPeriod(1);
-			slowAnimateTimer.Elapsed(main.ûøëøíòîäåíæ);
-			fastAnimateTimer.Elapsed(main.ûøëøíòîäåíæ);
-			doorAnimateTimer.Elapsed(main.ûøëøíòîäåíæ);
-			headingTimer.Elapsed(main.ûøëøíòîäåíæ);
-			sendRateTimer.Elapsed(main.ûøëøíòîäåíæ);
-            connectAttempts = main.ðñþîäèöôàûþôèìêóíñüþûòó ? 0 : MaxConnectAttempts;
+			slowAnimateTimer.Elapsed(main.Time);
+			fastAnimateTimer.Elapsed(main.Time);
+			doorAnimateTimer.Elapsed(main.Time);
+			headingTimer.Elapsed(main.Time);
+			sendRateTimer.Elapsed(main.Time);
+            connectAttempts = main.autoConnect ? 0 : MaxConnectAttempts;
         }
 
         ~Sim()
@@ -110,7 +110,7 @@ namespace JoinFS
 
         public string GetDisplayCallsign(Aircraft aircraft)
 		{
-			var nickname = aircraft.user ? main.äéôìöåå.èôæéàáïðãèþ(aircraft.nodeId) : "";
+			var nickname = aircraft.user ? main.network.GetNickname(aircraft.nodeId) : "";
 			var callsign = JoinFS.Properties.Settings.Default.ShowNicknames && nickname.Length > 0 ? nickname : aircraft.flightPlan.callsign;
 			if (callsign.Length <= 10) {
 				return callsign;
@@ -125,7 +125,7 @@ namespace JoinFS
 			}
 		}
 
-        public void CallsignChanged(íëøêùåïåæ.ðàëá nodeId) {
+        public void CallsignChanged(Network.NodeId nodeId) {
 			Aircraft aircraft = objectList.Find(o => o.nodeId == nodeId && o is Aircraft && (o as Aircraft).user) as Aircraft;
 			if (aircraft != null) {
 				CallsignChanged(aircraft);
@@ -235,14 +235,14 @@ namespace JoinFS
 				RemoveAll();
 				removeAllRequest = false;
 			}
-			if (connectTimer.Elapsed(main.ûøëøíòîäåíæ) && connectAttempts < MaxConnectAttempts) {
+			if (connectTimer.Elapsed(main.Time) && connectAttempts < MaxConnectAttempts) {
 				TryConnect();
 				++connectAttempts;
 			}
 
 			double lat = 0;
 			double lon = 0;
-			double alt = main.øååìéòùççùäçêÿïõíôëÿñõ;
+			double alt = main.range;
 			if (userAircraft != null) {
 				lat = userAircraft.simPosition.geo.z;
 				lon = userAircraft.simPosition.geo.x;
@@ -250,22 +250,22 @@ namespace JoinFS
 				lat = objectList[0].netPosition.geo.z;
 				lon = objectList[0].netPosition.geo.x;
 			}
-            if (main.ëûññÿóìòóïñ && userAircraft == null) {
-                string model = main.øíîëììòçòóñøåîèÿïï;
-                if (main.ëåäëîùÿãòëá.ContainsKey(model)) {
-					lat = Math.Min(90, Math.Max(-90, main.ëåäëîùÿãòëá[model].ûòçæïíéþ)) * Math.PI / 180;
-					lon = Math.Min(180, Math.Max(-180, main.ëåäëîùÿãòëá[model].øøéûåøïâæ)) * Math.PI / 180;
+            if (main.atcMode && userAircraft == null) {
+                string model = main.atcAirport;
+                if (main.airports.ContainsKey(model)) {
+					lat = Math.Min(90, Math.Max(-90, main.airports[model].latitude)) * Math.PI / 180;
+					lon = Math.Min(180, Math.Max(-180, main.airports[model].longitude)) * Math.PI / 180;
 				}
 			}
 
-			double time = main.ûøëøíòîäåíæ;
+			double time = main.Time;
 
 			if (userAircraft != null) {
 				bool netControlled;
 				if (shadowAircraft != null) {
 					netControlled = !shadowAircraft.FlagB;
 				} else {
-					netControlled = main.äéôìöåå.æäââåóúíñèìæõùÿäíçç.ëöüæþ();
+					netControlled = main.network.controllingNode.IsValid();
 				}
 				if (!userAircraft.netControlled & netControlled) {
 					ResetTime(userAircraft);
@@ -278,11 +278,11 @@ namespace JoinFS
 					if (obj.owner != SimObject.Owner.Me && time > obj.expiry) {
 						removeList.Add(obj);
 					} else {
-						obj.distance = ñèáäÿé.àüðíæâøáîèõùáéùæ((obj.Position ?? obj.netPosition).geo.x, (obj.Position ?? obj.netPosition).geo.z, lon, lat);
+						obj.distance = Vector.Distance((obj.Position ?? obj.netPosition).geo.x, (obj.Position ?? obj.netPosition).geo.z, lon, lat);
 						if (obj.IsRemote && obj.Created && obj.distance * 0.00053995680346 > alt + ExpireTime) {
 							Unload(obj);
 						}
-						if (obj is Aircraft && obj.owner == SimObject.Owner.Sim && main.log.æâäáíóæêíû((obj as Aircraft).flightPlan.callsign) && obj.SimValid && obj.simPosition.geo.y < 30000) {
+						if (obj is Aircraft && obj.owner == SimObject.Owner.Sim && main.log.IsHidden((obj as Aircraft).flightPlan.callsign) && obj.SimValid && obj.simPosition.geo.y < 30000) {
 							obj.simPosition.geo.y = 50000;
 							Update(obj, obj.simPosition);
 						}
@@ -314,7 +314,7 @@ namespace JoinFS
 									obj = obj,
 									node = node
 								};
-								if (main.äéôìöåå.îúæåçëòîÿ.îçóøâïõïçâêù || main.äéôìöåå.îúæåçëòîÿ.ëîìõïòøìæâéæêèëá(node.nodeId)) {
+								if (main.network.localNode.lowBandwidth || main.network.localNode.IsLowBandwidth(node.nodeId)) {
 									sendRate.mask = sendRate.mask << 1;
 									++sendRate.mask;
 								}
@@ -330,14 +330,14 @@ namespace JoinFS
 					if (trackObject != null) {
 						Pos position = trackObject.Position;
 						if (position != null) {
-							userAircraft.variableSet.çãáàúåüæåðþìø(headingVariable, (int)(position.angles.y * 180 / Math.PI));
+							userAircraft.variableSet.SetValue(headingVariable, (int)(position.angles.y * 180 / Math.PI));
 						}
 					} else if (bearingObject != null) {
 						Pos position = bearingObject.Position;
 						Pos userPosition = userAircraft.Position;
 						if (position != null && userPosition != null) {
-							double bearing = ñèáäÿé.áôòæõðøôùêñçúðû(userPosition.geo.x, userPosition.geo.z, position.geo.x, position.geo.z);
-							userAircraft.variableSet.çãáàúåüæåðþìø(headingVariable, (int)(bearing * 180 / Math.PI));
+							double bearing = Vector.Bearing(userPosition.geo.x, userPosition.geo.z, position.geo.x, position.geo.z);
+							userAircraft.variableSet.SetValue(headingVariable, (int)(bearing * 180 / Math.PI));
 						}
 					}
 				}
@@ -345,22 +345,22 @@ namespace JoinFS
 
 			if (variableTimer.Elapsed(time)) {
 				foreach (SimObject obj in objectList) {
-					if (obj.variableSet != null && obj.variableHoldTime < main.ûøëøíòîäåíæ) {
-						if (main.äéôìöåå.îúæåçëòîÿ.ïóåôîÿöëá) {
+					if (obj.variableSet != null && obj.variableHoldTime < main.Time) {
+						if (main.network.localNode.IsOpen) {
 							if (obj.owner == SimObject.Owner.Me && shadowAircraft != null) {
-								main.äéôìöåå.èþåïöÿëêøíâçõìâååøñõêûóêûõø(shadowAircraft.nodeId, uint.MaxValue, obj.variableSet.éãõççþÿõ, main.äéôìöåå.îúæåçëòîÿ.êñòûöèëöçòøè());
-								main.äéôìöåå.åõçûèàïèüûöçêöáüèéáæåæàãü(shadowAircraft.nodeId, uint.MaxValue, obj.variableSet.òðøéïë, main.äéôìöåå.îúæåçëòîÿ.êñòûöèëöçòøè());
-								main.äéôìöåå.ñóúíéáìéâôìçæÿóåäöàæëóôëêñæ(shadowAircraft.nodeId, uint.MaxValue, obj.variableSet.úêãþáèþä, main.äéôìöåå.îúæåçëòîÿ.êñòûöèëöçòøè());
+								main.network.SendIntValues(shadowAircraft.nodeId, uint.MaxValue, obj.variableSet.intValues, main.network.localNode.GetNodeId());
+								main.network.SendFloatValues(shadowAircraft.nodeId, uint.MaxValue, obj.variableSet.floatValues, main.network.localNode.GetNodeId());
+								main.network.SendStringValues(shadowAircraft.nodeId, uint.MaxValue, obj.variableSet.stringValues, main.network.localNode.GetNodeId());
 							} else if (IsBroadcast(obj) && !obj.IsRemote) {
-								main.äéôìöåå.èþåïöÿëêøíâçõìâååøñõêûóêûõø(default(íëøêùåïåæ.ðàëá), obj.netId, obj.variableSet.éãõççþÿõ, main.äéôìöåå.îúæåçëòîÿ.êñòûöèëöçòøè());
-								main.äéôìöåå.åõçûèàïèüûöçêöáüèéáæåæàãü(default(íëøêùåïåæ.ðàëá), obj.netId, obj.variableSet.òðøéïë, main.äéôìöåå.îúæåçëòîÿ.êñòûöèëöçòøè());
-								main.äéôìöåå.ñóúíéáìéâôìçæÿóåäöàæëóôëêñæ(default(íëøêùåïåæ.ðàëá), obj.netId, obj.variableSet.úêãþáèþä, main.äéôìöåå.îúæåçëòîÿ.êñòûöèëöçòøè());
+								main.network.SendIntValues(default(Network.NodeId), obj.netId, obj.variableSet.intValues, main.network.localNode.GetNodeId());
+								main.network.SendFloatValues(default(Network.NodeId), obj.netId, obj.variableSet.floatValues, main.network.localNode.GetNodeId());
+								main.network.SendStringValues(default(Network.NodeId), obj.netId, obj.variableSet.stringValues, main.network.localNode.GetNodeId());
 							}
 						}
-                        if (main.êúüåáûàæ.ðãïæàõóóó && obj.record) {
-                            main.êúüåáûàæ.öøààúù(obj.recorderObj, obj.variableSet.éãõççþÿõ);
-                            main.êúüåáûàæ.öøààúù(obj.recorderObj, obj.variableSet.òðøéïë);
-                            main.êúüåáûàæ.öøààúù(obj.recorderObj, obj.variableSet.úêãþáèþä);
+                        if (main.recorder.isRecording && obj.record) {
+                            main.recorder.Append(obj.recorderObj, obj.variableSet.intValues);
+                            main.recorder.Append(obj.recorderObj, obj.variableSet.floatValues);
+                            main.recorder.Append(obj.recorderObj, obj.variableSet.stringValues);
                         }
                     }
 				}
@@ -371,7 +371,7 @@ namespace JoinFS
 					if (IsBroadcast(obj)) {
 						var aircraft = obj as Aircraft;
 						if (aircraft != null) {
-							main.äéôìöåå.ïõëþæÿþäüóåíäêíäöüëèô(main.äéôìöåå.îúæåçëòîÿ.êñòûöèëöçòøè(), obj.netId, aircraft.flightPlan);
+							main.network.SendFlightPlan(main.network.localNode.GetNodeId(), obj.netId, aircraft.flightPlan);
 						}
 					}
 				}
@@ -415,7 +415,7 @@ namespace JoinFS
                 }
             }
 
-            public Aircraft(íëøêùåïåæ.ðàëá nodeId, uint netId)
+            public Aircraft(Network.NodeId nodeId, uint netId)
 			: base(nodeId, netId) {
             }
 
@@ -448,7 +448,7 @@ namespace JoinFS
 			public Plane(uint simId, string callsign, string atcModel, string model, bool isUser) : base(simId, callsign, atcModel, model, isUser) {
             }
 
-            public Plane(íëøêùåïåæ.ðàëá nodeId, uint netId) : base(nodeId, netId) {
+            public Plane(Network.NodeId nodeId, uint netId) : base(nodeId, netId) {
             }
         }
 
@@ -456,7 +456,7 @@ namespace JoinFS
 			public Helicopter(uint simId, string callsign, string atcModel, string model, bool isUser) : base(simId, callsign, atcModel, model, isUser) {
             }
 
-            public Helicopter(íëøêùåïåæ.ðàëá nodeId, uint netId) : base(nodeId, netId) {
+            public Helicopter(Network.NodeId nodeId, uint netId) : base(nodeId, netId) {
             }
 		}
 
@@ -464,7 +464,7 @@ namespace JoinFS
 			public Boat(uint simId, string callsign, string atcModel, string model, bool isUser) : base(simId, model) {
             }
 
-            public Boat(íëøêùåïåæ.ðàëá nodeId, uint netId) : base(nodeId, netId) {
+            public Boat(Network.NodeId nodeId, uint netId) : base(nodeId, netId) {
             }
 		}
 
@@ -473,7 +473,7 @@ namespace JoinFS
 			public GroundVehicle(uint simId, string callsign, string atcModel, string model, bool isUser) : base(simId, model) {
             }
 
-            public GroundVehicle(íëøêùåïåæ.ðàëá nodeId, uint netId) : base(nodeId, netId) {
+            public GroundVehicle(Network.NodeId nodeId, uint netId) : base(nodeId, netId) {
             }
         }
 
@@ -508,12 +508,12 @@ namespace JoinFS
 			//-------------------------------------------------------------------------------------------------
 			public Owner owner;
             public uint netId = uint.MaxValue;
-            public íëøêùåïåæ.ðàëá nodeId;
+            public Network.NodeId nodeId;
             public uint simId = uint.MaxValue;
-            public þëèÿíôáéçùõð.ðèåçá subModel;
-            public þëèÿíôáéçùõð.Type subType;
+            public Substitution.Model subModel;
+            public Substitution.Type subType;
             public string modelTitle = "";
-            public äçøöâîâêüøô.îâù variableSet;
+            public Variables.Set variableSet;
             public int typeRole = 1;
             public Pos simPosition = new Pos();
             public Pos netPosition = new Pos();
@@ -527,11 +527,11 @@ namespace JoinFS
             public double smoothTime = 0;
             public double localTime = 0;
             public double simTime = 0;
-            public ñèáäÿé lastAngles;
+            public Vector lastAngles;
             public bool paused;
             public int sendCounter = 0;
             public bool record;
-            public ûîðöðùöÿ.äâô recorderObj;
+            public Recorder.RecordedObject recorderObj;
             public bool netControlled;
             public bool marked = false;
             public bool active = true;
@@ -551,14 +551,14 @@ namespace JoinFS
                 owner = Owner.Sim;
             }
 
-            public SimObject(íëøêùåïåæ.ðàëá nodeId, uint netId)
+            public SimObject(Network.NodeId nodeId, uint netId)
 			{
-				owner = (nodeId.çãüèÿóà()) ? Owner.Recorder : Owner.Network;
+				owner = (nodeId.IsNone()) ? Owner.Recorder : Owner.Network;
 				netControlled = true;
 				this.nodeId = nodeId;
 				this.netId = netId;
-				broadcast = nodeId.çãüèÿóà() ? true : false;
-				record = nodeId.çãüèÿóà() ? false : true;
+				broadcast = nodeId.IsNone() ? true : false;
+				record = nodeId.IsNone() ? false : true;
             }
 
 			public bool IsRemote => owner == Owner.Network || owner == Owner.Recorder;
@@ -585,24 +585,24 @@ namespace JoinFS
 
 			public bool Overridden => netControlled;
 
-			public string SubTitle => (subModel != null) ? subModel.óçîäè : modelTitle;
+			public string SubTitle => (subModel != null) ? subModel.title : modelTitle;
 		}
 
 		public class Pos
         {
-            public ñèáäÿé geo;
-            public ñèáäÿé angles;
+            public Vector geo;
+            public Vector angles;
             public double groundAltitude;
             public int onGround;
 
 			public Pos() {
-				geo = new ñèáäÿé();
-				angles = new ñèáäÿé();
+				geo = new Vector();
+				angles = new Vector();
 				groundAltitude = 0;
 				onGround = 0;
             }
 
-            public Pos(ñèáäÿé geo, ñèáäÿé angles, double groundAltitude, int onGround)
+            public Pos(Vector geo, Vector angles, double groundAltitude, int onGround)
 			{
 				this.geo = geo;
 				this.angles = angles;
@@ -611,22 +611,22 @@ namespace JoinFS
 			}
 
 			public Pos(ref ObjectPosition position) {
-				geo = new ñèáäÿé(position.longitude, position.altitude, position.latitude);
-				angles = new ñèáäÿé(position.pitch, position.heading, position.bank);
+				geo = new Vector(position.longitude, position.altitude, position.latitude);
+				angles = new Vector(position.pitch, position.heading, position.bank);
 				groundAltitude = position.groundAltitude;
 				onGround = position.onGround;
             }
 
 			public Pos(ref ObjectPositionVelocity position) {
-				geo = new ñèáäÿé(position.longitude, position.altitude, position.latitude);
-				angles = new ñèáäÿé(position.pitch, position.heading, position.bank);
+				geo = new Vector(position.longitude, position.altitude, position.latitude);
+				angles = new Vector(position.pitch, position.heading, position.bank);
 				groundAltitude = position.groundAltitude;
 				onGround = position.onGround;
             }
 
 			public Pos(ref AircraftPosition position) {
-				geo = new ñèáäÿé(position.longitude, position.altitude, position.latitude);
-				angles = new ñèáäÿé(position.pitch, position.heading, position.bank);
+				geo = new Vector(position.longitude, position.altitude, position.latitude);
+				angles = new Vector(position.pitch, position.heading, position.bank);
 				groundAltitude = position.groundAltitude;
 				onGround = position.onGround;
             }
@@ -637,9 +637,9 @@ namespace JoinFS
 
             public Pos Extrapolate(Vel velocity, double period)
 			{
-				double dx = ñèáäÿé.àüðíæâøáîèõùáéùæ(geo.x, geo.z, geo.x + 0.0000001, geo.z);
-				double dz = ñèáäÿé.àüðíæâøáîèõùáéùæ(geo.x, geo.z, geo.x, geo.z + 0.0000001);
-				var scale = new ñèáäÿé(1 / dx * 0.0000001, 1.0, 1 / dz * 0.0000001);
+				double dx = Vector.Distance(geo.x, geo.z, geo.x + 0.0000001, geo.z);
+				double dz = Vector.Distance(geo.x, geo.z, geo.x, geo.z + 0.0000001);
+				var scale = new Vector(1 / dx * 0.0000001, 1.0, 1 / dz * 0.0000001);
 				return new Pos(
 					geo + (velocity.velocity * period + velocity.acceleration * (period * period)) * scale,
 					angles + velocity.angularVelocity * period,
@@ -651,38 +651,38 @@ namespace JoinFS
 
         public class Vel
         {
-			public ñèáäÿé velocity;
-			public ñèáäÿé angularVelocity;
-			public ñèáäÿé acceleration;
+			public Vector velocity;
+			public Vector angularVelocity;
+			public Vector acceleration;
 
-			public Vel(ñèáäÿé velocity, ñèáäÿé angularVelocity, ñèáäÿé acceleration) {
+			public Vel(Vector velocity, Vector angularVelocity, Vector acceleration) {
                 this.velocity = velocity;
                 this.angularVelocity = angularVelocity;
                 this.acceleration = acceleration;
 			}
 
 			public Vel() {
-				velocity = new ñèáäÿé();
-                angularVelocity = new ñèáäÿé();
-                acceleration = new ñèáäÿé();
+				velocity = new Vector();
+                angularVelocity = new Vector();
+                acceleration = new Vector();
 			}
 
 			public Vel(ref ObjectPositionVelocity position) {
-				velocity = new ñèáäÿé(position.velocityX, position.velocityY, position.velocityZ);
-				angularVelocity = new ñèáäÿé(position.angularVelocityX, position.angularVelocityY, position.angularVelocityZ);
-				acceleration = new ñèáäÿé(position.accelerationX, position.accelerationY, position.accelerationZ);
+				velocity = new Vector(position.velocityX, position.velocityY, position.velocityZ);
+				angularVelocity = new Vector(position.angularVelocityX, position.angularVelocityY, position.angularVelocityZ);
+				acceleration = new Vector(position.accelerationX, position.accelerationY, position.accelerationZ);
             }
 
             public Vel(ref AircraftPosition position) {
-				velocity = new ñèáäÿé(position.velocityX, position.velocityY, position.velocityZ);
-				angularVelocity = new ñèáäÿé(position.angularVelocityX, position.angularVelocityY, position.angularVelocityZ);
-				acceleration = new ñèáäÿé(position.accelerationX, position.accelerationY, position.accelerationZ);
+				velocity = new Vector(position.velocityX, position.velocityY, position.velocityZ);
+				angularVelocity = new Vector(position.angularVelocityX, position.angularVelocityY, position.angularVelocityZ);
+				acceleration = new Vector(position.accelerationX, position.accelerationY, position.accelerationZ);
             }
 
 			public Vel(ref ObjectVelocity objectVelocity) {
-				velocity = new ñèáäÿé(objectVelocity.velocityX, objectVelocity.velocityY, objectVelocity.velocityZ);
-				angularVelocity = new ñèáäÿé(objectVelocity.angularVelocityX, objectVelocity.angularVelocityY, objectVelocity.angularVelocityZ);
-				acceleration = new ñèáäÿé(objectVelocity.accelerationX, objectVelocity.accelerationY, objectVelocity.accelerationZ);
+				velocity = new Vector(objectVelocity.velocityX, objectVelocity.velocityY, objectVelocity.velocityZ);
+				angularVelocity = new Vector(objectVelocity.angularVelocityX, objectVelocity.angularVelocityY, objectVelocity.angularVelocityZ);
+				acceleration = new Vector(objectVelocity.accelerationX, objectVelocity.accelerationY, objectVelocity.accelerationZ);
 			}
 
 			public Vel Clone() {
@@ -691,7 +691,7 @@ namespace JoinFS
 
             public Vel Extrapolate(double period)
 			{
-				return new Vel(new ñèáäÿé(velocity.x + acceleration.x * period, velocity.y + acceleration.y * period, velocity.z + acceleration.z * period), angularVelocity.Clone(), acceleration.Clone());
+				return new Vel(new Vector(velocity.x + acceleration.x * period, velocity.y + acceleration.y * period, velocity.z + acceleration.z * period), angularVelocity.Clone(), acceleration.Clone());
             }
         }
 
@@ -708,16 +708,16 @@ namespace JoinFS
         //-------------------------------------------------------------------------------------------------
         #region Event response
 
-        public void AddEvent(äçøöâîâêüøô.ñåùåóîôøàã simEvent) {
+        public void AddEvent(Variables.SimEvent simEvent) {
         }
 
-        public void RemoveEvent(äçøöâîâêüøô.ñåùåóîôøàã simEvent) {
+        public void RemoveEvent(Variables.SimEvent simEvent) {
         }
 		
-		public void EnableEvent(äçøöâîâêüøô.ñåùåóîôøàã simEvent) {
+		public void EnableEvent(Variables.SimEvent simEvent) {
 		}
 
-		public void DisableEvent(äçøöâîâêüøô.ñåùåóîôøàã simEvent) {
+		public void DisableEvent(Variables.SimEvent simEvent) {
 		}
 
 		public void RequestData(Enum request, Enum definition, uint simId) {
@@ -735,9 +735,9 @@ namespace JoinFS
 			if (IsConnected && obj.IsRemote && obj.Created) {
 				if (obj is Aircraft) {
 					var aircraft = obj as Aircraft;
-					main.ðóüàóêüúïôêí("Removing aircraft '" + aircraft.flightPlan.callsign + "' - User '" + ((aircraft.owner == SimObject.Owner.Network) ? aircraft.nodeId.ToString() : "Me") + "' - ID '" + aircraft.simId + "' - Sub '" + obj.SubTitle + "'");
+					main.Monitor("Removing aircraft '" + aircraft.flightPlan.callsign + "' - User '" + ((aircraft.owner == SimObject.Owner.Network) ? aircraft.nodeId.ToString() : "Me") + "' - ID '" + aircraft.simId + "' - Sub '" + obj.SubTitle + "'");
                 } else {
-					main.ðóüàóêüúïôêí("Removing object - User '" + ((obj.owner == SimObject.Owner.Network) ? obj.nodeId.ToString() : "Me") + "' - ID '" + obj.simId + "' - Sub '" + obj.SubTitle + "'");
+					main.Monitor("Removing object - User '" + ((obj.owner == SimObject.Owner.Network) ? obj.nodeId.ToString() : "Me") + "' - ID '" + obj.simId + "' - Sub '" + obj.SubTitle + "'");
                 }
                 simulator.Remove(obj.simId);
                 obj.simId = uint.MaxValue;
@@ -751,9 +751,9 @@ namespace JoinFS
 			if (objectList.Contains(obj)) {
 				if (obj is Aircraft) {
 					var aircraft = obj as Aircraft;
-					main.ðóüàóêüúïôêí("Delisting aircraft '" + aircraft.flightPlan.callsign + "' - User '" + ((obj.owner == SimObject.Owner.Network) ? obj.nodeId.ToString() : "Me") + "' - Model '" + obj.modelTitle + "'");
+					main.Monitor("Delisting aircraft '" + aircraft.flightPlan.callsign + "' - User '" + ((obj.owner == SimObject.Owner.Network) ? obj.nodeId.ToString() : "Me") + "' - Model '" + obj.modelTitle + "'");
                 } else {
-					main.ðóüàóêüúïôêí("Delisting object - User '" + ((obj.owner == SimObject.Owner.Network) ? obj.nodeId.ToString() : "Me") + "' - Model '" + obj.modelTitle + "'");
+					main.Monitor("Delisting object - User '" + ((obj.owner == SimObject.Owner.Network) ? obj.nodeId.ToString() : "Me") + "' - Model '" + obj.modelTitle + "'");
                 }
                 objectList.Remove(obj);
 				if (obj is Aircraft) {
@@ -779,10 +779,10 @@ namespace JoinFS
 
 				RemoveSendRates(obj);
 
-				if (IsBroadcast(obj) && main.äéôìöåå.îúæåçëòîÿ.ïóåôîÿöëá) {
-					main.äéôìöåå.êçéìæéúàûåðîìíôüåóôéîòè(obj.netId);
+				if (IsBroadcast(obj) && main.network.localNode.IsOpen) {
+					main.network.SendRemoved(obj.netId);
 				}
-				obj.variableSet?.âõóîèöööùëôä();
+				obj.variableSet?.Release();
 			}
 		}
 
@@ -791,7 +791,7 @@ namespace JoinFS
 			Delist(obj);
 		}
 
-		public void Remove(íëøêùåïåæ.ðàëá nodeId)	{
+		public void Remove(Network.NodeId nodeId)	{
 			foreach (SimObject o in objectList) {
 				if (o.nodeId == nodeId) {
 					removeList.Add(o);
@@ -800,7 +800,7 @@ namespace JoinFS
             ProcessRemoveList();
         }
 
-        public void Remove(íëøêùåïåæ.ðàëá nodeId, uint netId)	{
+        public void Remove(Network.NodeId nodeId, uint netId)	{
 			foreach (SimObject o in objectList) {
 				if (o.nodeId == nodeId && o.netId == netId) {
 					removeList.Add(o);
@@ -809,7 +809,7 @@ namespace JoinFS
             ProcessRemoveList();
         }
 
-        public void Unload(íëøêùåïåæ.ðàëá nodeId)	{
+        public void Unload(Network.NodeId nodeId)	{
 			foreach (SimObject o in objectList) {
 				if (o.nodeId == nodeId) {
 					Unload(o);
@@ -867,19 +867,19 @@ namespace JoinFS
 			}
         }
 
-        public void ResetTime(íëøêùåïåæ.ðàëá nodeId, uint netId) {
+        public void ResetTime(Network.NodeId nodeId, uint netId) {
             ResetTime(objectList.Find(o => o.nodeId == nodeId && o.netId == netId));
         }
 
         public void Update(SimObject obj, string model, int typeRole) {
 			obj.modelTitle = model;
 			obj.typeRole = typeRole;
-            main.éçóâãúòçðïçå?.Match(obj.modelTitle, obj.typeRole, out obj.subModel, out obj.subType);
+            main.substitution?.Match(obj.modelTitle, obj.typeRole, out obj.subModel, out obj.subType);
 			obj.injectFailed = false;
 		}
 
 		public void Update(SimObject obj, ref ObjectPosition position) {
-			obj.simTime = main.ûøëøíòîäåíæ;
+			obj.simTime = main.Time;
 			SetData(Definition.ObjectPosition, obj.simId, position);
         }
 
@@ -897,7 +897,7 @@ namespace JoinFS
 		public void Update(SimObject obj, Pos position, Vel velocity) {
 			if (IsConnected && obj.Created) {
                 Update(obj, position);
-                var objectVelocity = new ObjectVelocity(velocity.velocity.óêêíòúùöï(position.angles), velocity.angularVelocity, velocity.acceleration.óêêíòúùöï(position.angles));
+                var objectVelocity = new ObjectVelocity(velocity.velocity.ToBodyAxes(position.angles), velocity.angularVelocity, velocity.acceleration.ToBodyAxes(position.angles));
 				Update(obj, ref objectVelocity);
 			}
 		}
@@ -908,11 +908,11 @@ namespace JoinFS
 				Update(obj, obj.netPosition, obj.netVelocity);
 				obj.smoothTime = obj.netTime;
 			} else {
-				obj.smoothTime = obj.smoothTime + (main.ûøëøíòîäåíæ - obj.localTime);
+				obj.smoothTime = obj.smoothTime + (main.Time - obj.localTime);
 				double difference = obj.netTime - obj.smoothTime;
 				obj.smoothTime = obj.smoothTime + (difference * AdjustRate);
 			}
-			obj.localTime = main.ûøëøíòîäåíæ;
+			obj.localTime = main.Time;
         }
 
         public void Update(SimObject obj, double time, ref ObjectPositionVelocity position) {
@@ -924,11 +924,11 @@ namespace JoinFS
             }
         }
 
-        public SimObject Update(íëøêùåïåæ.ðàëá nodeId, uint netId, string model, int typeRole, double time, ref ObjectPositionVelocity position) {
+        public SimObject Update(Network.NodeId nodeId, uint netId, string model, int typeRole, double time, ref ObjectPositionVelocity position) {
             SimObject obj = objectList.Find(o => o.nodeId == nodeId && o.netId == netId);
             if (obj == null) {
 				obj = new SimObject(nodeId, netId);
-				obj.expiry = main.ûøëøíòîäåíæ + ExpireTime;
+				obj.expiry = main.Time + ExpireTime;
 
 				Update(obj, model, typeRole);
 				Update(obj, time, ref position);
@@ -936,11 +936,11 @@ namespace JoinFS
 				CreateVariableSet(obj);
 				
 				objectList.Add(obj);
-				main.ðóüàóêüúïôêí("Listing object - User '" + ((obj.owner == SimObject.Owner.Network) ? obj.nodeId.ToString() : "Me") + "' - Model '" + obj.modelTitle + "'");
+				main.Monitor("Listing object - User '" + ((obj.owner == SimObject.Owner.Network) ? obj.nodeId.ToString() : "Me") + "' - Model '" + obj.modelTitle + "'");
 
 				return obj;
 			} else {
-				obj.expiry = main.ûøëøíòîäåíæ + ExpireTime;
+				obj.expiry = main.Time + ExpireTime;
 				if (!model.Equals(obj.modelTitle)) {
 					if (injecting != obj) {
 						obj.modelTitle = model;
@@ -953,23 +953,23 @@ namespace JoinFS
 			return obj;
         }
 
-        public void SetPaused(íëøêùåïåæ.ðàëá nodeId, uint netId, bool paused) {
+        public void SetPaused(Network.NodeId nodeId, uint netId, bool paused) {
             SimObject obj = objectList.Find(o => o.nodeId == nodeId && o.netId == netId && o != null);
             if (obj != null) {
 				obj.paused = paused;
             }
         }
 
-		public void KeepAlive(íëøêùåïåæ.ðàëá nodeId, uint netId) {
+		public void KeepAlive(Network.NodeId nodeId, uint netId) {
 			SimObject obj = objectList.Find(o => o.nodeId == nodeId && o.netId == netId && o != null);
 			if (obj != null) {
-				obj.expiry = main.ûøëøíòîäåíæ + ExpireTime;
+				obj.expiry = main.Time + ExpireTime;
 			}
 		}
 
 		private SimObject GetTarget(SimObject obj) {
 			if (userAircraft != null) {
-				if (obj == shadowAircraft || (userAircraft.netControlled && obj.nodeId == main.äéôìöåå.æäââåóúíñèìæõùÿäíçç && obj is Aircraft && (obj as Aircraft).user)) {
+				if (obj == shadowAircraft || (userAircraft.netControlled && obj.nodeId == main.network.controllingNode && obj is Aircraft && (obj as Aircraft).user)) {
 					return userAircraft;
 				}
 			}
@@ -995,7 +995,7 @@ namespace JoinFS
 				obj.owner != SimObject.Owner.Network && 
 				height < 150000 && (
 					obj.broadcast || 
-					main.log.îèòçòîöæðûòåé(obj.SubTitle) || 
+					main.log.IsBroadcast(obj.SubTitle) || 
 					JoinFS.Properties.Settings.Default.AutoBroadcast || 
 					(JoinFS.Properties.Settings.Default.BroadcastTacpack && IsTacpack(obj.SubTitle))
 				)
@@ -1044,7 +1044,7 @@ namespace JoinFS
 		//-------------------------------------------------------------------------------------------------
 		#region Network aircraft
 
-		public Aircraft UpdateAircraft(íëøêùåïåæ.ðàëá nodeId, uint netId, bool user, bool plane, string callsign, string unused, string model, int typeRole, double time, ref AircraftPosition position)
+		public Aircraft UpdateAircraft(Network.NodeId nodeId, uint netId, bool user, bool plane, string callsign, string unused, string model, int typeRole, double time, ref AircraftPosition position)
 		{
 			Aircraft aircraft = objectList.Find(o => o.nodeId == nodeId && o.netId == netId) as Aircraft;
 			
@@ -1061,12 +1061,12 @@ namespace JoinFS
 				
 				objectList.Add(aircraft);
 				
-				main.ðóüàóêüúïôêí("Listing aircraft '" + aircraft.flightPlan.callsign + "' from '" + ((aircraft.owner == SimObject.Owner.Network) ? aircraft.nodeId.ToString() : "Me") + "' - Model '" + aircraft.modelTitle + "'");
+				main.Monitor("Listing aircraft '" + aircraft.flightPlan.callsign + "' from '" + ((aircraft.owner == SimObject.Owner.Network) ? aircraft.nodeId.ToString() : "Me") + "' - Model '" + aircraft.modelTitle + "'");
 			}
 
 			if (aircraft.IsRemote && IsBroadcast(aircraft)) {
-				main.äéôìöåå.óùåþüêúõòïøìúûøéøèþîòþèüõêùü(aircraft.netId, time, aircraft, ref position);
-                main.äéôìöåå.îúæåçëòîÿ.þûããéñøþõ();
+				main.network.WriteAircraftPosition(aircraft.netId, time, aircraft, ref position);
+                main.network.localNode.SendAll();
 			}
 
 			if (aircraft is Plane && !plane || aircraft is Helicopter & plane) {
@@ -1074,7 +1074,7 @@ namespace JoinFS
 				return null;
 			}
 
-			aircraft.expiry = main.ûøëøíòîäåíæ + ExpireTime;
+			aircraft.expiry = main.Time + ExpireTime;
 			if (!model.Equals(aircraft.modelTitle)) {
 				if (injecting != aircraft) {
 					aircraft.modelTitle = model;
@@ -1092,7 +1092,7 @@ namespace JoinFS
 			return aircraft;
 		}
 
-		public Aircraft UpdateAircraft(íëøêùåïåæ.ðàëá nodeId, uint netId, uint eventId, uint data, bool transmit) {
+		public Aircraft UpdateAircraft(Network.NodeId nodeId, uint netId, uint eventId, uint data, bool transmit) {
 			Aircraft aircraft = objectList.Find(o => o.nodeId == nodeId && o.netId == netId && o is Aircraft) as Aircraft;
 			if (aircraft != null) {
 				var target = GetTarget(aircraft) as Aircraft;
@@ -1102,48 +1102,48 @@ namespace JoinFS
 					}
 				}
 				if (aircraft.IsRemote && IsBroadcast(aircraft)) {
-					main.äéôìöåå.çàïààõðþñõìáëðöúùøþþ(aircraft.netId, eventId, data);
-					main.äéôìöåå.îúæåçëòîÿ.þûããéñøþõ();
+					main.network.WriteEvent(aircraft.netId, eventId, data);
+					main.network.localNode.SendAll();
 				}
             }
 			return aircraft;
 		}
 
-		public Aircraft UpdateAircraft(íëøêùåïåæ.ðàëá nodeId, uint netId, Dictionary<uint, int> values) {
+		public Aircraft UpdateAircraft(Network.NodeId nodeId, uint netId, Dictionary<uint, int> values) {
 			Aircraft aircraft = objectList.Find(o => o.nodeId == nodeId && o.netId == netId && o is Aircraft) as Aircraft;
 			if (aircraft != null) {
 				var target = GetTarget(aircraft) as Aircraft;
-				target.variableSet?.æÿôáçïþçåùøðåï(values);
+				target.variableSet?.SetIntValues(values);
 				if (aircraft.IsRemote && IsBroadcast(aircraft)) {
-					main.äéôìöåå.èþåïöÿëêøíâçõìâååøñõêûóêûõø(default(íëøêùåïåæ.ðàëá), aircraft.netId, values, aircraft.nodeId);
+					main.network.SendIntValues(default(Network.NodeId), aircraft.netId, values, aircraft.nodeId);
 				}
             }
 			return aircraft;
 		}
 
-		public Aircraft UpdateAircraft(íëøêùåïåæ.ðàëá nodeId, uint netId, Dictionary<uint, float> values) {
-			Aircraft aircraft = objectList.Find(o => o.nodeId == nodeId && o.netId == netId && o is Aircraft) as Aircraft;
-			if (aircraft != null) {
-				var target = GetTarget(aircraft) as Aircraft;
-				if (IsConnected && target.Created) {
-					target.variableSet?.þíáüñêõãñþáÿ(values);
-				}
-				if (aircraft.IsRemote && IsBroadcast(aircraft)) {
-					main.äéôìöåå.åõçûèàïèüûöçêöáüèéáæåæàãü(default(íëøêùåïåæ.ðàëá), aircraft.netId, values, aircraft.nodeId);
-				}
-            }
-			return aircraft;
-		}
-
-		public Aircraft UpdateAircraft(íëøêùåïåæ.ðàëá nodeId, uint netId, Dictionary<uint, string> values) {
+		public Aircraft UpdateAircraft(Network.NodeId nodeId, uint netId, Dictionary<uint, float> values) {
 			Aircraft aircraft = objectList.Find(o => o.nodeId == nodeId && o.netId == netId && o is Aircraft) as Aircraft;
 			if (aircraft != null) {
 				var target = GetTarget(aircraft) as Aircraft;
 				if (IsConnected && target.Created) {
-					target.variableSet?.èèèûêèüÿöãüùê(values);
+					target.variableSet?.SetFloatValues(values);
 				}
 				if (aircraft.IsRemote && IsBroadcast(aircraft)) {
-					main.äéôìöåå.ñóúíéáìéâôìçæÿóåäöàæëóôëêñæ(default(íëøêùåïåæ.ðàëá), aircraft.netId, values, aircraft.nodeId);
+					main.network.SendFloatValues(default(Network.NodeId), aircraft.netId, values, aircraft.nodeId);
+				}
+            }
+			return aircraft;
+		}
+
+		public Aircraft UpdateAircraft(Network.NodeId nodeId, uint netId, Dictionary<uint, string> values) {
+			Aircraft aircraft = objectList.Find(o => o.nodeId == nodeId && o.netId == netId && o is Aircraft) as Aircraft;
+			if (aircraft != null) {
+				var target = GetTarget(aircraft) as Aircraft;
+				if (IsConnected && target.Created) {
+					target.variableSet?.SetStringValues(values);
+				}
+				if (aircraft.IsRemote && IsBroadcast(aircraft)) {
+					main.network.SendStringValues(default(Network.NodeId), aircraft.netId, values, aircraft.nodeId);
 				}
             }
 			return aircraft;
@@ -1154,41 +1154,41 @@ namespace JoinFS
             if (aircraft != null) {
 				aircraft.simPosition = new Pos(ref position);
 				aircraft.simTime = simTime;
-				if (aircraft.owner == SimObject.Owner.Me || (main.äéôìöåå.îúæåçëòîÿ.ïóåôîÿöëá && IsBroadcast(aircraft))) {
+				if (aircraft.owner == SimObject.Owner.Me || (main.network.localNode.IsOpen && IsBroadcast(aircraft))) {
 				    if (!aircraft.netControlled) {
 						aircraft.netVelocity = new Vel(ref position);
 						aircraft.localTime = simTime;
 					}
-					if (main.äéôìöåå.îúæåçëòîÿ.ïóåôîÿöëá) {
+					if (main.network.localNode.IsOpen) {
 						try {
 							if (aircraft.owner == SimObject.Owner.Me && shadowAircraft != null) {
 								if (!aircraft.netControlled) {
-									main.äéôìöåå.óùåþüêúõòïøìúûøéøèþîòþèüõêùü(uint.MaxValue, aircraft.simTime, aircraft, ref position);
-									main.äéôìöåå.îúæåçëòîÿ.Send(shadowAircraft.nodeId);
+									main.network.WriteAircraftPosition(uint.MaxValue, aircraft.simTime, aircraft, ref position);
+									main.network.localNode.Send(shadowAircraft.nodeId);
 								}
 							} else if (IsBroadcast(aircraft) && !aircraft.IsRemote) {
-								main.äéôìöåå.óùåþüêúõòïøìúûøéøèþîòþèüõêùü(aircraft.netId, aircraft.simTime, aircraft, ref position);
-								íëøêùåïåæ.ðàëá[] nodes = main.äéôìöåå.îúæåçëòîÿ.GetNodeList();
+								main.network.WriteAircraftPosition(aircraft.netId, aircraft.simTime, aircraft, ref position);
+								Network.NodeId[] nodes = main.network.localNode.GetNodeList();
 								for (int index = 0; index < nodes.Length; index++) {
-									íëøêùåïåæ.ðàëá node = nodes[index];
+									Network.NodeId node = nodes[index];
 									SimObject nodeAircraft = objectList.Find(o => o.nodeId == node && o is Aircraft && (o as Aircraft).user);
 									int mask = GetSendRateMask(aircraft, nodeAircraft);
-									if (!main.äéôìöåå.êëëÿãüúïòòçíêþöõíøîííâïçí(node)) {
+									if (!main.network.HasSimulator(node)) {
 										mask = 31;
 									}
 									if ((aircraft.sendCounter & mask) == 0) {
-										main.äéôìöåå.îúæåçëòîÿ.Send(node);
+										main.network.localNode.Send(node);
 									}
 								}
 							}
 							aircraft.sendCounter++;
 						} catch (Exception e) {
-							main.ðóüàóêüúïôêí("ERROR: Failed to write position/velocity message: " + e.Message);
+							main.Monitor("ERROR: Failed to write position/velocity message: " + e.Message);
 						}
 					}
 				}
-				if (main.êúüåáûàæ.ðãïæàõóóó && aircraft.record && !aircraft.IsRemote) {
-					main.êúüåáûàæ.öøààúù(aircraft.recorderObj, main.ûøëøíòîäåíæ, ref position);
+				if (main.recorder.isRecording && aircraft.record && !aircraft.IsRemote) {
+					main.recorder.Append(aircraft.recorderObj, main.Time, ref position);
 				}
 			}
 		}
@@ -1202,10 +1202,10 @@ namespace JoinFS
         public void Follow(Aircraft aircraft) {
 			Pos simPosition = aircraft?.Position;
 			if (userAircraft != null && aircraft.owner != SimObject.Owner.Me && simPosition != null) {
-				double dx = ñèáäÿé.àüðíæâøáîèõùáéùæ(simPosition.geo.x, simPosition.geo.z, simPosition.geo.x + 0.0000001, simPosition.geo.z);
-				double dz = ñèáäÿé.àüðíæâøáîèõùáéùæ(simPosition.geo.x, simPosition.geo.z, simPosition.geo.x, simPosition.geo.z + 0.0000001);
+				double dx = Vector.Distance(simPosition.geo.x, simPosition.geo.z, simPosition.geo.x + 0.0000001, simPosition.geo.z);
+				double dz = Vector.Distance(simPosition.geo.x, simPosition.geo.z, simPosition.geo.x, simPosition.geo.z + 0.0000001);
 				double distance = JoinFS.Properties.Settings.Default.FollowDistance;
-				var geo = new ñèáäÿé();
+				var geo = new Vector();
 				geo.x = simPosition.geo.x - distance * Math.Sin(simPosition.angles.y) / dx * 0.0000001;
 				geo.z = simPosition.geo.z - distance * Math.Cos(simPosition.angles.y) / dz * 0.0000001;
 				geo.y = simPosition.geo.y;
@@ -1238,7 +1238,7 @@ namespace JoinFS
 					Vel userVelocity = userAircraft.netVelocity;
 
                     savedPosition = userPosition.Clone();
-					savedVelocity = new Vel(userVelocity.velocity.óêêíòúùöï(userPosition.angles), userVelocity.angularVelocity.Clone(), userVelocity.acceleration.óêêíòúùöï(userPosition.angles));
+					savedVelocity = new Vel(userVelocity.velocity.ToBodyAxes(userPosition.angles), userVelocity.angularVelocity.Clone(), userVelocity.acceleration.ToBodyAxes(userPosition.angles));
 
 					Update(userAircraft, position, aircraft.netVelocity);
 
@@ -1249,11 +1249,11 @@ namespace JoinFS
 
                     shadowAircraft = aircraft;
 					Unload(aircraft);
-					if (IsBroadcast(aircraft) && main.äéôìöåå.îúæåçëòîÿ.ïóåôîÿöëá) {
-						main.äéôìöåå.êçéìæéúàûåðîìíôüåóôéîòè(aircraft.netId);
+					if (IsBroadcast(aircraft) && main.network.localNode.IsOpen) {
+						main.network.SendRemoved(aircraft.netId);
 					}
 
-                    userAircraft.variableHoldTime = main.ûøëøíòîäåíæ + 6;
+                    userAircraft.variableHoldTime = main.Time + 6;
 
                     return true;
 				}
@@ -1280,21 +1280,21 @@ namespace JoinFS
             }
         }
 
-        public void SetFlags(íëøêùåïåæ.ðàëá nodeId, byte flags) {
+        public void SetFlags(Network.NodeId nodeId, byte flags) {
             Aircraft aircraft = objectList.Find(o => o.nodeId == nodeId && o is Aircraft && (o as Aircraft).user) as Aircraft;
             if (aircraft != null) {
                 aircraft.flags = flags;
             }
         }
 
-		public void TransmitEvent(uint simId, äçøöâîâêüøô.ñåùåóîôøàã simEvent, uint data) {
+		public void TransmitEvent(uint simId, Variables.SimEvent simEvent, uint data) {
 		}
 
 		public void TransmitEvent(uint simId, Event simEvent, uint data) {
 			simulator?.TransmitEvent(simId, simEvent, data);
 		}
 
-        public void TransmitEvent(íëøêùåïåæ.ðàëá nodeId, uint eventId, uint data) {
+        public void TransmitEvent(Network.NodeId nodeId, uint eventId, uint data) {
             Aircraft aircraft = objectList.Find(o => o.nodeId == nodeId && o is Aircraft && (o as Aircraft).user) as Aircraft;
             if (aircraft != null) {
                 TransmitEvent(aircraft.simId, (Event)eventId, data);
@@ -1314,7 +1314,7 @@ namespace JoinFS
 			}
 		}
 
-        public void RequestMetar(íëøêùåïåæ.ðàëá nodeId, string metar) {
+        public void RequestMetar(Network.NodeId nodeId, string metar) {
 			foreach (SimObject obj in objectList.FindAll(o => o.nodeId == nodeId && o is Aircraft)) {
                 if (obj == weatherAircraft) {
                     RequestMetar(metar);
@@ -1326,7 +1326,7 @@ namespace JoinFS
 
 		private void AnimateSlow() {
 			if (IsConnected && injecting == null) {
-				injecting = objectList.Find(o => o.IsRemote && !o.Created && !o.injectFailed && o.NetValid && o != shadowAircraft && o.distance * 0.00053995680346 <= main.øååìéòùççùäçêÿïõíôëÿñõ);
+				injecting = objectList.Find(o => o.IsRemote && !o.Created && !o.injectFailed && o.NetValid && o != shadowAircraft && o.distance * 0.00053995680346 <= main.range);
 				if (injecting != null) {
 					simulator.Create(injecting.SubTitle, new ObjectPlacement(injecting.netPosition));
 				}
@@ -1336,7 +1336,7 @@ namespace JoinFS
 		private void AnimateFast() {
 			foreach (SimObject obj in objectList) {
 				if (obj.Created && obj.netControlled && obj.NetValid && !obj.paused) {
-					double period = obj.smoothTime + (main.ûøëøíòîäåíæ - obj.localTime) - obj.netTime;
+					double period = obj.smoothTime + (main.Time - obj.localTime) - obj.netTime;
 					Update(obj, obj.netPosition.Extrapolate(obj.netVelocity, period), obj.netVelocity.Extrapolate(period));
 				}
 			}
@@ -1376,17 +1376,17 @@ namespace JoinFS
 			simulatorName = "";
 			connectAttempts = MaxConnectAttempts;
 			connectTimer.Reset();
-			main.ÿíòçòìáüæòôøáíôëùüéûëþíäñ();
-			main.ðóüàóêüúïôêí("Disconnected from simulator");
+			main.SimulatorDisconnected();
+			main.Monitor("Disconnected from simulator");
 		}
 
 		public void TryConnect() {
 			if (IsConnected) {
 				return;
 			}
-			simulator = Simulator.Open(main.ùéíúæõóöþáñ);
+			simulator = Simulator.Open(main.storageFolder);
 			if (simulator == null) {
-				main.ðóüàóêüúïôêí("Unable to connect to simulator");
+				main.Monitor("Unable to connect to simulator");
 			}
 		}
 
@@ -1414,11 +1414,11 @@ namespace JoinFS
 			SimObject obj = objectList.Find(o => o.simId == simId);
 			if (obj == null) {
 				obj = plane ? (SimObject)new Plane(simId, callsign, aircraftType, model, user) : new Helicopter(simId, callsign, aircraftType, model, user);
-				main.éçóâãúòçðïçå?.àîúùûðèãíõ(model, out obj.subModel, out obj.subType);
-				if (main.éçóâãúòçðïçå != null) {
-					obj.typeRole = main.éçóâãúòçðïçå.æöäæåôøåêüà(obj.modelTitle);
+				main.substitution?.MatchTitle(model, out obj.subModel, out obj.subType);
+				if (main.substitution != null) {
+					obj.typeRole = main.substitution.GetTypeRole(obj.modelTitle);
 				}
-				obj.expiry = main.ûøëøíòîäåíæ + ExpireTime;
+				obj.expiry = main.Time + ExpireTime;
 				CreateVariableSet(obj);
 				objectList.Add(obj);
 				Aircraft aircraft = obj as Aircraft;
@@ -1427,27 +1427,27 @@ namespace JoinFS
 						userAircraft = aircraft;
 						userAircraft.flightPlan = userFlightPlan;
 					}
-					aircraft.flightPlan.callsign = main.éçóâãúòçðïçå != null ? main.éçóâãúòçðïçå.üìðììåéð(aircraft.modelTitle, aircraft.originalCallsign) : aircraft.originalCallsign;
-					main.ðóüàóêüúïôêí("Listing aircraft '" + aircraft.flightPlan.callsign + "' User 'Me' - ID '" + obj.simId + "' - Model '" + obj.modelTitle + "'");
+					aircraft.flightPlan.callsign = main.substitution != null ? main.substitution.GetCallsign(aircraft.modelTitle, aircraft.originalCallsign) : aircraft.originalCallsign;
+					main.Monitor("Listing aircraft '" + aircraft.flightPlan.callsign + "' User 'Me' - ID '" + obj.simId + "' - Model '" + obj.modelTitle + "'");
 					return;
 				}
-				main.ðóüàóêüúïôêí("Listing object 'Me' - ID '" + obj.simId + "' - Model '" + obj.modelTitle + "'");
+				main.Monitor("Listing object 'Me' - ID '" + obj.simId + "' - Model '" + obj.modelTitle + "'");
 				return;
 			}
 			if (obj is Plane && !plane || obj is Helicopter & plane) {
 				Remove(obj);
 				return;
 			}
-			obj.expiry = main.ûøëøíòîäåíæ + ExpireTime;
+			obj.expiry = main.Time + ExpireTime;
 			if (!obj.modelTitle.Equals(model)) {
 				obj.modelTitle = model;
-				main.éçóâãúòçðïçå?.àîúùûðèãíõ(model, out obj.subModel, out obj.subType);
+				main.substitution?.MatchTitle(model, out obj.subModel, out obj.subType);
 			}
 			if (obj is Aircraft) {
 				Aircraft aircraft = obj as Aircraft;
 				if (!aircraft.originalCallsign.Equals(callsign)) {
 					aircraft.originalCallsign = callsign;
-					aircraft.flightPlan.callsign = main.éçóâãúòçðïçå != null ? main.éçóâãúòçðïçå.üìðììåéð(aircraft.modelTitle, aircraft.originalCallsign) : aircraft.originalCallsign;
+					aircraft.flightPlan.callsign = main.substitution != null ? main.substitution.GetCallsign(aircraft.modelTitle, aircraft.originalCallsign) : aircraft.originalCallsign;
 				}
 				aircraft.flightPlan.aircraftType = aircraftType;
 				aircraft.user = user;
@@ -1455,13 +1455,13 @@ namespace JoinFS
 		}
 
 		private void OnXPlaneConnected(short version) {
-			main.ðóüàóêüúïôêí("Connected to simulator");
-			main.ðóüàóêüúïôêí("X-Plane " + version);
+			main.Monitor("Connected to simulator");
+			main.Monitor("X-Plane " + version);
 			simulatorName = "X-Plane";
 			simulatorVersion = version.ToString();
-			main.ÿòñåãêâüöãþêøøþõãööîüçåö();
-			main.õáñéæõëüêõöÿãñüõêúõõÿþþíòïâç();
-			main.åùóìòóúéôûô.Reset();
+			main.LoadHeightAdjustments();
+			main.SimulatorConnected();
+			main.statusTimer.Reset();
 			LoadVariables();
 		}
 
@@ -1512,11 +1512,11 @@ namespace JoinFS
 										obj = new SimObject(objectId, title);
 										break;
 								}
-								if (main.éçóâãúòçðïçå != null) {
-									obj.typeRole = main.éçóâãúòçðïçå.æöäæåôøåêüà(obj.modelTitle);
+								if (main.substitution != null) {
+									obj.typeRole = main.substitution.GetTypeRole(obj.modelTitle);
 								}
-								main.éçóâãúòçðïçå?.àîúùûðèãíõ(obj.modelTitle, out obj.subModel, out obj.subType);
-								obj.expiry = main.ûøëøíòîäåíæ + ExpireTime;
+								main.substitution?.MatchTitle(obj.modelTitle, out obj.subModel, out obj.subType);
+								obj.expiry = main.Time + ExpireTime;
 								CreateVariableSet(obj);
 								objectList.Add(obj);
 								if (obj.owner == SimObject.Owner.Me && obj is Aircraft) {
@@ -1526,14 +1526,14 @@ namespace JoinFS
 								}
 								if (obj is Aircraft) {
 									Aircraft aircraft = obj as Aircraft;
-									aircraft.flightPlan.callsign = main.éçóâãúòçðïçå != null ? main.éçóâãúòçðïçå.üìðììåéð(aircraft.modelTitle, callsign) : callsign;
-									main.ðóüàóêüúïôêí("Listing aircraft '" + aircraft.flightPlan.callsign + "' User 'Me' - ID '" + obj.simId + "' - Model '" + obj.modelTitle + "'");
+									aircraft.flightPlan.callsign = main.substitution != null ? main.substitution.GetCallsign(aircraft.modelTitle, callsign) : callsign;
+									main.Monitor("Listing aircraft '" + aircraft.flightPlan.callsign + "' User 'Me' - ID '" + obj.simId + "' - Model '" + obj.modelTitle + "'");
 								} else {
-									main.ðóüàóêüúïôêí("Listing object 'Me' - ID '" + obj.simId + "' - Model '" + obj.modelTitle + "'");
+									main.Monitor("Listing object 'Me' - ID '" + obj.simId + "' - Model '" + obj.modelTitle + "'");
 								}
 							}
 						} else if (!obj.IsRemote) {
-							obj.expiry = main.ûøëøíòîäåíæ + ExpireTime;
+							obj.expiry = main.Time + ExpireTime;
 						}
 						break;
 					}
@@ -1542,44 +1542,44 @@ namespace JoinFS
 						if (obj != null) {
 							ObjectPositionVelocity position = (ObjectPositionVelocity)content;
 							obj.simPosition = new Pos(ref position);
-							obj.simTime = main.ûøëøíòîäåíæ;
-							if (obj.owner == SimObject.Owner.Me || (main.äéôìöåå.îúæåçëòîÿ.ïóåôîÿöëá && IsBroadcast(obj))) {
+							obj.simTime = main.Time;
+							if (obj.owner == SimObject.Owner.Me || (main.network.localNode.IsOpen && IsBroadcast(obj))) {
 								if (!obj.netControlled) {
 									obj.netVelocity = new Vel(ref position);
-									obj.localTime = main.ûøëøíòîäåíæ;
+									obj.localTime = main.Time;
 								}
-								if (main.äéôìöåå.îúæåçëòîÿ.ïóåôîÿöëá) {
+								if (main.network.localNode.IsOpen) {
 									try {
 										if (IsBroadcast(obj)) {
-											main.äéôìöåå.æõöãûøêîöîþäâûêüëÿáêãþääúâûüâðóîíÿ(obj, ref position);
-											íëøêùåïåæ.ðàëá[] nodes = main.äéôìöåå.îúæåçëòîÿ.GetNodeList();
+											main.network.WriteObjectPosition(obj, ref position);
+											Network.NodeId[] nodes = main.network.localNode.GetNodeList();
 											for (int index = 0; index < nodes.Length; index++) {
-												íëøêùåïåæ.ðàëá node = nodes[index];
+												Network.NodeId node = nodes[index];
 												SimObject nodeAircraft = objectList.Find(o => o.nodeId == node && o is Aircraft && (o as Aircraft).user);
 												int mask = GetSendRateMask(obj, nodeAircraft);
-												if (!main.äéôìöåå.êëëÿãüúïòòçíêþöõíøîííâïçí(node)) {
+												if (!main.network.HasSimulator(node)) {
 													mask = 31;
 												}
 												if ((obj.sendCounter & mask) == 0) {
-													main.äéôìöåå.îúæåçëòîÿ.Send(node);
+													main.network.localNode.Send(node);
 												}
 											}
 										}
 										obj.sendCounter++;
 									} catch (Exception e) {
-										main.ðóüàóêüúïôêí("ERROR - Failed to write position/velocity message: " + e.Message);
+										main.Monitor("ERROR - Failed to write position/velocity message: " + e.Message);
 									}
 								}
 							}
-							if (main.êúüåáûàæ.ðãïæàõóóó && obj.record && !obj.IsRemote) {
-								main.êúüåáûàæ.öøààúù(obj.recorderObj, main.ûøëøíòîäåíæ, ref position);
+							if (main.recorder.isRecording && obj.record && !obj.IsRemote) {
+								main.recorder.Append(obj.recorderObj, main.Time, ref position);
 							}
 						}
 						break;
 					}
 					case Request.AircraftPosition: {
 						AircraftPosition position = (AircraftPosition)content;
-						ProcessAircraftPosition(objectId, main.ûøëøíòîäåíæ, ref position);
+						ProcessAircraftPosition(objectId, main.Time, ref position);
 						break;
 					}
 					case Request.ObjectPosition: {
@@ -1588,21 +1588,21 @@ namespace JoinFS
 							if (obj.owner != SimObject.Owner.Me || shadowAircraft != null) {
 								ObjectPosition position = (ObjectPosition)content;
 								obj.simPosition = new Pos(ref position);
-								obj.simTime = main.ûøëøíòîäåíæ;
+								obj.simTime = main.Time;
 							}
 						}
 						break;
 					}
 					default:
 						if (requestId < 100) {
-							main.ðóüàóêüúïôêí("ERROR - Unknown request ID '" + requestId + "'");
+							main.Monitor("ERROR - Unknown request ID '" + requestId + "'");
 						}
 						break;
 				}
 				if (requestId >= 100) {
 					Aircraft aircraft = objectList.Find(o => o.simId == objectId) as Aircraft;
 					if (aircraft != null) {
-						aircraft.variableSet?.ëäïùæúæõïëéùñâæñ((äçøöâîâêüøô.íÿàöììáìá)requestId, content);
+						aircraft.variableSet?.ReceiveValue((Variables.Request)requestId, content);
 					}
 				}
 			}
@@ -1618,9 +1618,9 @@ namespace JoinFS
 							(obj as Aircraft).SetMetar(metar);
 						}
 					}
-					if (main.äéôìöåå.îúæåçëòîÿ.ïóåôîÿöëá) {
-						main.äéôìöåå.ÿïõæáüéøéçåäõþìæåüõçúâêãó(metar);
-						main.äéôìöåå.îúæåçëòîÿ.þûããéñøþõ();
+					if (main.network.localNode.IsOpen) {
+						main.network.WriteWeather(metar);
+						main.network.localNode.SendAll();
 					}
 				}
 			}
@@ -1631,7 +1631,7 @@ namespace JoinFS
 				SimObject obj = injecting;
 				injecting = null;
 				obj.simId = objectId;
-				main.ðóüàóêüúïôêí("Injected " + ((obj is Aircraft) ? "aircraft '" + (obj as Aircraft).flightPlan.callsign + "'" : "object") + " - User '" + ((obj.owner == SimObject.Owner.Network) ? obj.nodeId.ToString() : "Recorder") + "' - ID '" + obj.simId + "' - Sub '" + obj.SubTitle + "'");
+				main.Monitor("Injected " + ((obj is Aircraft) ? "aircraft '" + (obj as Aircraft).flightPlan.callsign + "'" : "object") + " - User '" + ((obj.owner == SimObject.Owner.Network) ? obj.nodeId.ToString() : "Recorder") + "' - ID '" + obj.simId + "' - Sub '" + obj.SubTitle + "'");
 				CreateVariableSet(obj);
 				if (obj is Aircraft) {
 					CallsignChanged(obj as Aircraft);
@@ -1658,7 +1658,7 @@ namespace JoinFS
 		public void OnRecvEvent(uint eventId, uint data) {
 			Event simEvent = (Event)eventId;
 			if (simEvent == Event.Pause) {
-				main.öúïâêæîöüíÿïïá("Simulator Pause '" + data + "'");
+				main.MonitorSimulator("Simulator Pause '" + data + "'");
 				foreach (SimObject obj in objectList) {
 					if (obj.owner != SimObject.Owner.Network) {
 						obj.paused = data == 1;
@@ -1666,20 +1666,20 @@ namespace JoinFS
 				}
 			} else if (simEvent >= Event.Custom0 && simEvent <= Event.Custom10) {
 				Aircraft aircraft = objectList.Find(o => o.owner == SimObject.Owner.Me) as Aircraft;
-				if (aircraft != null && main.äéôìöåå.îúæåçëòîÿ.ïóåôîÿöëá) {
+				if (aircraft != null && main.network.localNode.IsOpen) {
 					try {
 						if (aircraft.owner == SimObject.Owner.Me && shadowAircraft != null) {
-							main.äéôìöåå.çàïààõðþñõìáëðöúùøþþ(aircraft.netId, eventId, data);
-							main.äéôìöåå.îúæåçëòîÿ.Send(shadowAircraft.nodeId);
+							main.network.WriteEvent(aircraft.netId, eventId, data);
+							main.network.localNode.Send(shadowAircraft.nodeId);
 						} else if (IsBroadcast(aircraft) && !aircraft.IsRemote) {
-							main.äéôìöåå.çàïààõðþñõìáëðöúùøþþ(aircraft.netId, eventId, data);
-							main.äéôìöåå.îúæåçëòîÿ.þûããéñøþõ();
+							main.network.WriteEvent(aircraft.netId, eventId, data);
+							main.network.localNode.SendAll();
 						}
 					} catch (Exception e) {
-						main.ðóüàóêüúïôêí("ERROR - Failed to write sim event message: " + e.Message);
+						main.Monitor("ERROR - Failed to write sim event message: " + e.Message);
 					}
-					if (main.êúüåáûàæ.ðãïæàõóóó && aircraft.record) {
-						main.êúüåáûàæ.öøààúù(aircraft.recorderObj, eventId, data);
+					if (main.recorder.isRecording && aircraft.record) {
+						main.recorder.Append(aircraft.recorderObj, eventId, data);
 					}
 				}
 			}
@@ -1687,7 +1687,7 @@ namespace JoinFS
 
 		public string GetSimulatorName() {
 			if (!IsConnected || simulatorName == "") {
-				return JoinFS.Resources.òâøõóçç.àþêþþæþòïâæà;
+				return JoinFS.Resources.Strings.NoSimulator;
 			}
 			return simulatorName;
 		}
@@ -1700,14 +1700,14 @@ namespace JoinFS
 			if (applicationName == "KittyHawk") {
 				applicationName = "Microsoft Flight Simulator 2020";
 			}
-			main.ðóüàóêüúïôêí("Connected to simulator");
-			main.ðóüàóêüúïôêí("SimConnect '" + simConnectMajor + "." + simConnectMinor + "." + simConnectBuildMajor + "." + simConnectBuildMinor + "'");
-			main.ðóüàóêüúïôêí(applicationName + " '" + applicationMajor + "." + applicationMinor + "." + applicationBuildMajor + "." + applicationBuildMinor + "'");
+			main.Monitor("Connected to simulator");
+			main.Monitor("SimConnect '" + simConnectMajor + "." + simConnectMinor + "." + simConnectBuildMajor + "." + simConnectBuildMinor + "'");
+			main.Monitor(applicationName + " '" + applicationMajor + "." + applicationMinor + "." + applicationBuildMajor + "." + applicationBuildMinor + "'");
 			simulatorName = applicationName;
 			simulatorVersion = applicationMajor + "." + applicationMinor;
-			main.ÿòñåãêâüöãþêøøþõãööîüçåö();
-			main.õáñéæõëüêõöÿãñüõêúõõÿþþíòïâç();
-			main.åùóìòóúéôûô.Reset();
+			main.LoadHeightAdjustments();
+			main.SimulatorConnected();
+			main.statusTimer.Reset();
 			LoadVariables();
 		}
 
@@ -1723,26 +1723,26 @@ namespace JoinFS
 						injecting = null;
 						if (obj is Aircraft) {
 							Aircraft aircraft = obj as Aircraft;
-							main.ðóüàóêüúïôêí("ERROR - Failed to inject aircraft '" + aircraft.flightPlan.callsign + "' - User '" + ((obj.owner == SimObject.Owner.Network) ? obj.nodeId.ToString() : "Me") + "' - ID '" + obj.simId + "' - Sub '" + obj.SubTitle + "'");
+							main.Monitor("ERROR - Failed to inject aircraft '" + aircraft.flightPlan.callsign + "' - User '" + ((obj.owner == SimObject.Owner.Network) ? obj.nodeId.ToString() : "Me") + "' - ID '" + obj.simId + "' - Sub '" + obj.SubTitle + "'");
 						} else {
-							main.ðóüàóêüúïôêí("ERROR - Failed to inject object - User '" + ((obj.owner == SimObject.Owner.Network) ? obj.nodeId.ToString() : "Me") + "' - ID '" + obj.simId + "' Sub - '" + obj.SubTitle + "'");
+							main.Monitor("ERROR - Failed to inject object - User '" + ((obj.owner == SimObject.Owner.Network) ? obj.nodeId.ToString() : "Me") + "' - ID '" + obj.simId + "' Sub - '" + obj.SubTitle + "'");
 						}
 						obj.injectFailed = true;
 						return;
 					}
-					main.ðóüàóêüúïôêí("ERROR - Failed to create object");
+					main.Monitor("ERROR - Failed to create object");
 					return;
 				case 5:
-					main.ðóüàóêüúïôêí("ERROR - Simconnect version mismatch");
+					main.Monitor("ERROR - Simconnect version mismatch");
 					return;
 				case 14:
-					main.ðóüàóêüúïôêí("ERROR - Invalid METAR");
+					main.Monitor("ERROR - Invalid METAR");
 					return;
 				case 15:
-					main.ðóüàóêüúïôêí("ERROR - Unable to get weather observation");
+					main.Monitor("ERROR - Unable to get weather observation");
 					return;
 				default:
-					main.ðóüàóêüúïôêí("ERROR - Simconnect exception - " + exception);
+					main.Monitor("ERROR - Simconnect exception - " + exception);
 					return;
 			}
 		}
@@ -1753,21 +1753,21 @@ namespace JoinFS
 		//-------------------------------------------------------------------------------------------------
 		#region Height adjustments
 
-		public int GetHeightAdjustment(þëèÿíôáéçùõð.ðèåçá model) {
-			if (model != null && heightAdjustments.ContainsKey(model.æìûæíéàâ)) {
-				return heightAdjustments[model.æìûæíéàâ];
+		public int GetHeightAdjustment(Substitution.Model model) {
+			if (model != null && heightAdjustments.ContainsKey(model.heightKey)) {
+				return heightAdjustments[model.heightKey];
 			}
 			return 0;
 		}
 
-		public void SetHeightAdjustment(þëèÿíôáéçùõð.ðèåçá model, int adjustment) {
+		public void SetHeightAdjustment(Substitution.Model model, int adjustment) {
 			if (model != null) {
 				if (adjustment == 0) {
-					if (heightAdjustments.ContainsKey(model.æìûæíéàâ)) {
-						heightAdjustments.Remove(model.æìûæíéàâ);
+					if (heightAdjustments.ContainsKey(model.heightKey)) {
+						heightAdjustments.Remove(model.heightKey);
 					}
 				} else {
-					heightAdjustments[model.æìûæíéàâ] = adjustment;
+					heightAdjustments[model.heightKey] = adjustment;
 				}
 			}
 		}
@@ -1775,7 +1775,7 @@ namespace JoinFS
 		public void LoadHeightAdjustments() {
 			if (IsConnected) {
 				try {
-					string filename = main.ùéíúæõóöþáñ + "\\heights - " + GetSimulatorName() + ".txt";
+					string filename = main.storageFolder + "\\heights - " + GetSimulatorName() + ".txt";
 					if (File.Exists(filename)) {
 						heightAdjustments.Clear();
 						StreamReader reader = File.OpenText(filename);
@@ -1785,44 +1785,44 @@ namespace JoinFS
 							if (parts.Length == 2) {
 								string title = parts[0].TrimStart(' ').TrimEnd(' ');
 								if (int.TryParse(parts[1].TrimStart(' ').TrimEnd(' '), NumberStyles.Number, CultureInfo.InvariantCulture, out int adjustment) && title.Length > 0) {
-									þëèÿíôáéçùõð.ðèåçá model = main.éçóâãúòçðïçå?.òæöùéüàæ(title);
+									Substitution.Model model = main.substitution?.GetModel(title);
 									if (model != null) {
-										heightAdjustments[model.æìûæíéàâ] = adjustment;
+										heightAdjustments[model.heightKey] = adjustment;
 									} else {
 										heightAdjustments[title] = adjustment;
 									}
 								}
 							} else {
-								main.çøÿîååóäèëë(JoinFS.Resources.òâøõóçç.äõöèïþõæíâÿçô + ": " + line);
+								main.MonitorError(JoinFS.Resources.Strings.BadHeightAdjustment + ": " + line);
 							}
 						}
 						reader.Close();
-						main.ðóüàóêüúïôêí("Loaded " + heightAdjustments.Count + " height adjustments");
+						main.Monitor("Loaded " + heightAdjustments.Count + " height adjustments");
 					}
 				} catch (Exception ex) {
-					main.çøÿîååóäèëë(ex.Message);
+					main.MonitorError(ex.Message);
 				}
 			} else {
-				main.ðóüàóêüúïôêí("Unable to load height adjustments because a simulator is not connected.");
+				main.Monitor("Unable to load height adjustments because a simulator is not connected.");
 			}
 		}
 
 		public void SaveHeightAdjustments() {
 			if (IsConnected) {
 				try {
-					StreamWriter writer = new StreamWriter(main.ùéíúæõóöþáñ + "\\heights - " + GetSimulatorName() + ".txt");
+					StreamWriter writer = new StreamWriter(main.storageFolder + "\\heights - " + GetSimulatorName() + ".txt");
 					if (writer != null) {
 						foreach (var adjustment in heightAdjustments) {
 							writer.WriteLine(adjustment.Key + "=" + adjustment.Value);
 						}
 						writer.Close();
 					}
-					main.ðóüàóêüúïôêí("Saved " + heightAdjustments.Count + " height adjustments");
+					main.Monitor("Saved " + heightAdjustments.Count + " height adjustments");
 				} catch (Exception ex) {
-					main.çøÿîååóäèëë(ex.Message);
+					main.MonitorError(ex.Message);
 				}
 			} else {
-				main.ðóüàóêüúïôêí("Unable to save height adjustments because a simulator is not connected.");
+				main.Monitor("Unable to save height adjustments because a simulator is not connected.");
 			}
 		}
 		#endregion
@@ -1833,7 +1833,7 @@ namespace JoinFS
 		#region Variable sets
 
 		private string VariablesFilename() {
-			return main.ùéíúæõóöþáñ + "\\variables.txt";
+			return main.storageFolder + "\\variables.txt";
 		}
 
 		private void ParseLegacyVariableLine(string line) {
@@ -1865,9 +1865,9 @@ namespace JoinFS
 						}
 					}
 				}
-				main.ðóüàóêüúïôêí("Loaded " + variableSets.Count + " variable set(s)");
+				main.Monitor("Loaded " + variableSets.Count + " variable set(s)");
 			} catch (Exception ex) {
-				main.çøÿîååóäèëë(ex.Message);
+				main.MonitorError(ex.Message);
 			}
 		}
 
@@ -1885,9 +1885,9 @@ namespace JoinFS
 					}
 				}
 				writer.Close();
-				main.ðóüàóêüúïôêí("Saved " + variableSets.Count + " variable set(s)");
+				main.Monitor("Saved " + variableSets.Count + " variable set(s)");
 			} catch (Exception ex) {
-				main.çøÿîååóäèëë(ex.Message);
+				main.MonitorError(ex.Message);
 				if (writer != null) {
 					writer.Close();
 				}
@@ -1913,9 +1913,9 @@ namespace JoinFS
 
 		public List<string> GetDefaultVariableFiles(string title) {
 			List<string> files = new List<string>();
-			þëèÿíôáéçùõð.ðèåçá model = main.éçóâãúòçðïçå?.òæöùéüàæ(title);
+			Substitution.Model model = main.substitution?.GetModel(title);
 			if (model != null) {
-				switch (model.òãöööáÿì) {
+				switch (model.engineType) {
 					case 1:
 						files.Add("Plane.txt");
 						files.Add("SingleProp.txt");
@@ -1968,8 +1968,8 @@ namespace JoinFS
 			} else if (obj is Helicopter) {
 				files.Add("Rotorcraft.txt");
 			}
-			obj.variableSet?.âõóîèöööùëôä();
-			obj.variableSet = new äçøöâîâêüøô.îâù(main, obj.simId, obj.IsRemote, files);
+			obj.variableSet?.Release();
+			obj.variableSet = new Variables.Set(main, obj.simId, obj.IsRemote, files);
 		}
 		#endregion
 
@@ -2243,7 +2243,7 @@ namespace JoinFS
             public float bank;
 			public float heading;
 			
-			public ObjectEuler(ñèáäÿé angles) {
+			public ObjectEuler(Vector angles) {
                 pitch = (float)angles.x;
                 bank = (float)angles.z;
 				heading = (float)angles.y;
@@ -2293,7 +2293,7 @@ namespace JoinFS
 			public float accelerationY;
 			public float accelerationZ;
 
-			public ObjectVelocity(ñèáäÿé velocity, ñèáäÿé angularVelocity, ñèáäÿé acceleration) {
+			public ObjectVelocity(Vector velocity, Vector angularVelocity, Vector acceleration) {
 				velocityX = (float)velocity.x;
 				velocityY = (float)velocity.y;
 				velocityZ = (float)velocity.z;

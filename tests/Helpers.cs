@@ -43,7 +43,7 @@ namespace JoinFS.Tests
 		// A has a simulator and broadcasts its boat; B, with options and the files given, joins A
 		public static Main[] Pair(string[] options, params string[] files) {
 			Main a = NewMain(NewFolder("simulator.txt", SimulatorTests.Objects, "broadcast.txt", "Ferry\n"), "-nickname", "Alice");
-			var args = new System.Collections.Generic.List<string> { "-join", "127.0.0.1:" + a.äéôìöåå.îúæåçëòîÿ.êñòûöèëöçòøè().port };
+			var args = new System.Collections.Generic.List<string> { "-join", "127.0.0.1:" + a.network.localNode.GetNodeId().port };
 			args.AddRange(options);
 			Main b = NewMain(NewFolder(files), args.ToArray());
 			Assert.True(WaitFor(b, () => b.sim.objectList.FindAll(o => o.IsRemote).Count == 2, 5));
@@ -66,14 +66,14 @@ namespace JoinFS.Tests
 			return output.ToString();
 		}
 
-		public static íëøêùåïåæ.ðàëá Node(int port) {
-			return new íëøêùåïåæ.ðàëá(new IPEndPoint(IPAddress.Loopback, port));
+		public static Network.NodeId Node(int port) {
+			return new Network.NodeId(new IPEndPoint(IPAddress.Loopback, port));
 		}
 
-		public static Sim.Aircraft AddAircraft(Main main, íëøêùåïåæ.ðàëá node, uint netId, string callsign, double latitude, double longitude) {
+		public static Sim.Aircraft AddAircraft(Main main, Network.NodeId node, uint netId, string callsign, double latitude, double longitude) {
 			var position = new Sim.AircraftPosition { latitude = latitude, longitude = longitude, altitude = 1000 };
 			lock (main.sim) {
-				return main.sim.UpdateAircraft(node, netId, true, true, callsign, "", "Model", 1, main.ûøëøíòîäåíæ, ref position);
+				return main.sim.UpdateAircraft(node, netId, true, true, callsign, "", "Model", 1, main.Time, ref position);
 			}
 		}
 	}

@@ -8,7 +8,7 @@ namespace JoinFS.Tests
 	{
 
 		static double Metres(Sim.Pos a, Sim.Pos b) {
-			return ñèáäÿé.àüðíæâøáîèõùáéùæ(a.geo.x, a.geo.z, b.geo.x, b.geo.z);
+			return Vector.Distance(a.geo.x, a.geo.z, b.geo.x, b.geo.z);
 		}
 
 		[Fact]
@@ -23,9 +23,9 @@ namespace JoinFS.Tests
 				lock (nodes[0].sim) {
 					Assert.InRange(Metres(aircraft.simPosition, nodes[0].sim.userAircraft.simPosition), 0, 50);
 				}
-				File.Delete(Path.Combine(b.ùéíúæõóöþáñ, "simulator.txt"));
+				File.Delete(Path.Combine(b.storageFolder, "simulator.txt"));
 				Assert.True(Helpers.WaitFor(b, () => !b.sim.IsConnected && !aircraft.Created, 2));
-				File.WriteAllText(Path.Combine(b.ùéíúæõóöþáñ, "simulator.txt"), Helpers.Cub);
+				File.WriteAllText(Path.Combine(b.storageFolder, "simulator.txt"), Helpers.Cub);
 				lock (b.sim) {
 					b.sim.Connect();
 				}

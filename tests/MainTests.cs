@@ -42,7 +42,7 @@ namespace JoinFS.Tests
 			Main main = Helpers.NewMain(Helpers.NewFolder(), "-atc", "egll");
 			try {
 				Sim.Aircraft aircraft = Helpers.AddAircraft(main, Helpers.Node(9000), 5, "A", 0, 0);
-				double expected = ñèáäÿé.àüðíæâøáîèõùáéùæ(0, 0, -0.461941 * System.Math.PI / 180, 51.4706 * System.Math.PI / 180);
+				double expected = Vector.Distance(0, 0, -0.461941 * System.Math.PI / 180, 51.4706 * System.Math.PI / 180);
 				Assert.True(Helpers.WaitFor(main, () => System.Math.Abs(aircraft.distance - expected) < 1, 2));
 			} finally {
 				main.Close();
@@ -51,20 +51,20 @@ namespace JoinFS.Tests
 
 		[Fact]
 		public void SubstitutionMatchOrderAndCallsign() {
-			var substitution = new þëèÿíôáéçùõð(Helpers.NewFolder("models.txt", "Alpha|2|1|\nBravo|3|6|BAW1\nCharlie|3|2|\n"));
-			Assert.True(substitution.Match("Charlie", 3, out þëèÿíôáéçùõð.ðèåçá model, out þëèÿíôáéçùõð.Type type));
-			Assert.Equal("Charlie", model.óçîäè);
+			var substitution = new Substitution(Helpers.NewFolder("models.txt", "Alpha|2|1|\nBravo|3|6|BAW1\nCharlie|3|2|\n"));
+			Assert.True(substitution.Match("Charlie", 3, out Substitution.Model model, out Substitution.Type type));
+			Assert.Equal("Charlie", model.title);
 			substitution.Match("Other", 3, out model, out type);
-			Assert.Equal("Bravo", model.óçîäè);
+			Assert.Equal("Bravo", model.title);
 			substitution.Match("Other", 9, out model, out type);
-			Assert.Equal("Alpha", model.óçîäè);
-			Assert.False(substitution.àîúùûðèãíõ("Other", out model, out type));
+			Assert.Equal("Alpha", model.title);
+			Assert.False(substitution.MatchTitle("Other", out model, out type));
 			Assert.Null(model);
-			Assert.Equal("BAW1", substitution.üìðììåéð("Bravo", "X"));
-			Assert.Equal("X", substitution.üìðììåéð("Alpha", "X"));
-			Assert.Equal(3, substitution.æöäæåôøåêüà("Bravo"));
-			Assert.Equal(1, substitution.æöäæåôøåêüà("Other"));
-			Assert.False(new þëèÿíôáéçùõð(Helpers.NewFolder()).Match("Alpha", 2, out model, out type));
+			Assert.Equal("BAW1", substitution.GetCallsign("Bravo", "X"));
+			Assert.Equal("X", substitution.GetCallsign("Alpha", "X"));
+			Assert.Equal(3, substitution.GetTypeRole("Bravo"));
+			Assert.Equal(1, substitution.GetTypeRole("Other"));
+			Assert.False(new Substitution(Helpers.NewFolder()).Match("Alpha", 2, out model, out type));
 		}
 
 		[Fact]
@@ -81,14 +81,14 @@ namespace JoinFS.Tests
 
 		[Fact]
 		public void VariableSetReadsItsFilesAndTakesValues() {
-			uint heading = äçøöâîâêüøô.òöîûøëÿÿôã("sim/cockpit/autopilot/heading_mag");
-			uint altitude = äçøöâîâêüøô.òöîûøëÿÿôã("sim/cockpit/autopilot/altitude");
-			var set = new äçøöâîâêüøô.îâù(null, 1, false, new List<string> { "Plane.txt" });
-			set.æÿôáçïþçåùøðåï(new Dictionary<uint, int> { { heading, 90 }, { 12345, 5 } });
-			Assert.Equal(90, set.éãõççþÿõ[heading]);
-			Assert.False(set.éãõççþÿõ.ContainsKey(12345));
-			set.ëäïùæúæõïëéùñâæñ((äçøöâîâêüøô.íÿàöììáìá)101, new Sim.FloatValue { value = 2500 });
-			Assert.Equal(2500, set.òðøéïë[altitude]);
+			uint heading = Variables.GetId("sim/cockpit/autopilot/heading_mag");
+			uint altitude = Variables.GetId("sim/cockpit/autopilot/altitude");
+			var set = new Variables.Set(null, 1, false, new List<string> { "Plane.txt" });
+			set.SetIntValues(new Dictionary<uint, int> { { heading, 90 }, { 12345, 5 } });
+			Assert.Equal(90, set.intValues[heading]);
+			Assert.False(set.intValues.ContainsKey(12345));
+			set.ReceiveValue((Variables.Request)101, new Sim.FloatValue { value = 2500 });
+			Assert.Equal(2500, set.floatValues[altitude]);
 		}
 
 		[Fact]

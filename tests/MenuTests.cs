@@ -8,7 +8,7 @@ namespace JoinFS.Tests
 {
 	public class MenuTests
 	{
-		static readonly uint Heading = äçøöâîâêüøô.òöîûøëÿÿôã("sim/cockpit/autopilot/heading_mag");
+		static readonly uint Heading = Variables.GetId("sim/cockpit/autopilot/heading_mag");
 
 		// B (with Cub's simulator and a window) joined A; A's user aircraft listed at B
 		static Main[] Window(params string[] files) {
@@ -36,7 +36,7 @@ namespace JoinFS.Tests
 
 		static double Metres(Main b, Main a) {
 			lock (a.sim) {
-				return ñèáäÿé.àüðíæâøáîèõùáéùæ(b.sim.userAircraft.simPosition.geo.x, b.sim.userAircraft.simPosition.geo.z, a.sim.userAircraft.simPosition.geo.x, a.sim.userAircraft.simPosition.geo.z);
+				return Vector.Distance(b.sim.userAircraft.simPosition.geo.x, b.sim.userAircraft.simPosition.geo.z, a.sim.userAircraft.simPosition.geo.x, a.sim.userAircraft.simPosition.geo.z);
 			}
 		}
 
@@ -80,7 +80,7 @@ namespace JoinFS.Tests
 				}
 				Click(b, "Simulator", "Load heights");
 				Assert.Equal(10, b.sim.GetHeightAdjustment(aircraft.subModel));
-				Assert.Equal("Cessna 172=10", File.ReadAllText(Path.Combine(b.ùéíúæõóöþáñ, "heights - Stand-in.txt")).Trim());
+				Assert.Equal("Cessna 172=10", File.ReadAllText(Path.Combine(b.storageFolder, "heights - Stand-in.txt")).Trim());
 			} finally {
 				Close(nodes);
 			}
@@ -119,9 +119,9 @@ namespace JoinFS.Tests
 			Main b = nodes[1];
 			try {
 				Click(b, "Object", "Track", Helpers.RemoteUser(b));
-				Assert.True(Helpers.WaitFor(b, () => b.sim.userAircraft.variableSet.éãõççþÿõ.ContainsKey(Heading) && b.sim.userAircraft.variableSet.éãõççþÿõ[Heading] == 90, 2));
+				Assert.True(Helpers.WaitFor(b, () => b.sim.userAircraft.variableSet.intValues.ContainsKey(Heading) && b.sim.userAircraft.variableSet.intValues[Heading] == 90, 2));
 				Click(b, "Object", "Bearing", Helpers.RemoteUser(b));
-				Assert.True(Helpers.WaitFor(b, () => Math.Abs(b.sim.userAircraft.variableSet.éãõççþÿõ[Heading] - 270) < 10, 2));
+				Assert.True(Helpers.WaitFor(b, () => Math.Abs(b.sim.userAircraft.variableSet.intValues[Heading] - 270) < 10, 2));
 			} finally {
 				Close(nodes);
 			}

@@ -5,7 +5,7 @@ namespace JoinFS.Tests
 {
 	public class NetworkTests
 	{
-		static readonly uint Heading = äçøöâîâêüøô.òöîûøëÿÿôã("sim/cockpit/autopilot/heading_mag");
+		static readonly uint Heading = Variables.GetId("sim/cockpit/autopilot/heading_mag");
 
 		[Fact]
 		public void AircraftAndBoatReachTheJoinedNodeAndMove() {
@@ -15,7 +15,7 @@ namespace JoinFS.Tests
 				Sim.SimObject boat = b.sim.objectList.Find(o => !(o is Sim.Aircraft));
 				Assert.Equal("N172SP", Helpers.RemoteUser(b).flightPlan.callsign);
 				Assert.Equal("Ferry", boat.modelTitle);
-				Assert.Equal(nodes[0].äéôìöåå.îúæåçëòîÿ.êñòûöèëöçòøè().port, boat.nodeId.port);
+				Assert.Equal(nodes[0].network.localNode.GetNodeId().port, boat.nodeId.port);
 				double latitude = boat.netPosition.geo.z;
 				double distance = boat.distance;
 				Assert.True(Helpers.WaitFor(b, () => boat.netPosition.geo.z > latitude && boat.distance != distance, 3));
@@ -30,11 +30,11 @@ namespace JoinFS.Tests
 			Main[] nodes = Helpers.Pair(new string[0]);
 			try {
 				lock (nodes[0].sim) {
-					nodes[0].sim.userAircraft.variableSet.çãáàúåüæåðþìø(Heading, 123);
+					nodes[0].sim.userAircraft.variableSet.SetValue(Heading, 123);
 					nodes[0].sim.userAircraft.flightPlan.destination = "EGKK";
 				}
 				Sim.Aircraft aircraft = Helpers.RemoteUser(nodes[1]);
-				Assert.True(Helpers.WaitFor(nodes[1], () => aircraft.variableSet.éãõççþÿõ[Heading] == 123, 3));
+				Assert.True(Helpers.WaitFor(nodes[1], () => aircraft.variableSet.intValues[Heading] == 123, 3));
 				Assert.True(Helpers.WaitFor(nodes[1], () => aircraft.flightPlan.destination == "EGKK", 7));
 				Assert.True(Helpers.WaitFor(nodes[1], () => aircraft.metar == "EGLL 141150Z 24010KT 9999 Q1015", 3));
 			} finally {
@@ -46,16 +46,16 @@ namespace JoinFS.Tests
 		[Fact]
 		public void GoodbyeAndTimeoutRemoveTheNode() {
 			Main[] nodes = Helpers.Pair(new string[0]);
-			Main c = Helpers.NewMain(Helpers.NewFolder(), "-join", "127.0.0.1:" + nodes[1].äéôìöåå.îúæåçëòîÿ.êñòûöèëöçòøè().port);
+			Main c = Helpers.NewMain(Helpers.NewFolder(), "-join", "127.0.0.1:" + nodes[1].network.localNode.GetNodeId().port);
 			Main b = nodes[1];
 			try {
-				Assert.True(Helpers.WaitFor(b, () => b.äéôìöåå.îúæåçëòîÿ.nodes.Count == 2, 3));
+				Assert.True(Helpers.WaitFor(b, () => b.network.localNode.nodes.Count == 2, 3));
 				nodes[0].Close();
-				Assert.True(Helpers.WaitFor(b, () => b.sim.objectList.Count == 0 && b.äéôìöåå.îúæåçëòîÿ.nodes.Count == 1, 1));
+				Assert.True(Helpers.WaitFor(b, () => b.sim.objectList.Count == 0 && b.network.localNode.nodes.Count == 1, 1));
 				lock (b.sim) {
-					b.äéôìöåå.îúæåçëòîÿ.nodes[b.äéôìöåå.îúæåçëòîÿ.GetNodeList()[0]].lastHeard = -100;
+					b.network.localNode.nodes[b.network.localNode.GetNodeList()[0]].lastHeard = -100;
 				}
-				Assert.True(Helpers.WaitFor(b, () => b.äéôìöåå.îúæåçëòîÿ.nodes.Count == 0, 6));
+				Assert.True(Helpers.WaitFor(b, () => b.network.localNode.nodes.Count == 0, 6));
 			} finally {
 				c.Close();
 				b.Close();

@@ -83,15 +83,15 @@ namespace JoinFS.Tests
 
 		[Fact]
 		public void VectorDistanceBearingAndBodyAxes() {
-			Assert.Equal(63710, ñèáäÿé.àüðíæâøáîèõùáéùæ(0, 0, 0, 0.01), 0);
-			Assert.Equal(System.Math.PI / 2, ñèáäÿé.áôòæõðøôùêñçúðû(0, 0, 0.01, 0), 6);
-			Assert.Equal(System.Math.PI, ñèáäÿé.áôòæõðøôùêñçúðû(0, 0.01, 0, 0), 6);
+			Assert.Equal(63710, Vector.Distance(0, 0, 0, 0.01), 0);
+			Assert.Equal(System.Math.PI / 2, Vector.Bearing(0, 0, 0.01, 0), 6);
+			Assert.Equal(System.Math.PI, Vector.Bearing(0, 0.01, 0, 0), 6);
 			// moving north while heading east is moving to the left
-			ñèáäÿé body = new ñèáäÿé(0, 0, 10).óêêíòúùöï(new ñèáäÿé(0, System.Math.PI / 2, 0));
+			Vector body = new Vector(0, 0, 10).ToBodyAxes(new Vector(0, System.Math.PI / 2, 0));
 			Assert.Equal(-10, body.x, 6);
 			Assert.Equal(0, body.z, 6);
 			// climbing with the nose up 90 degrees is moving forward
-			body = new ñèáäÿé(0, 10, 0).óêêíòúùöï(new ñèáäÿé(System.Math.PI / 2, 0, 0));
+			body = new Vector(0, 10, 0).ToBodyAxes(new Vector(System.Math.PI / 2, 0, 0));
 			Assert.Equal(10, body.z, 6);
 		}
 	}

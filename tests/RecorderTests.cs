@@ -9,7 +9,7 @@ namespace JoinFS.Tests
 			Main main = Helpers.NewMain(Helpers.NewFolder("simulator.txt", SimulatorTests.Objects));
 			Assert.True(Helpers.WaitFor(main, () => main.sim.userAircraft?.SimValid == true, 3));
 			lock (main.sim) {
-				main.êúüåáûàæ.Record();
+				main.recorder.Record();
 			}
 			Thread.Sleep((int)(seconds * 1000));
 			return main;
@@ -24,7 +24,7 @@ namespace JoinFS.Tests
 					count = main.sim.userAircraft.recorderObj.entries.Count;
 					Assert.True(count > 10);
 					Assert.Null(main.sim.objectList.Find(o => o is Sim.Boat).recorderObj);
-					main.êúüåáûàæ.Stop();
+					main.recorder.Stop();
 					count = main.sim.userAircraft.recorderObj.entries.Count;
 				}
 				Thread.Sleep(300);
@@ -39,12 +39,12 @@ namespace JoinFS.Tests
 			Main main = Recorded(1.5);
 			try {
 				lock (main.sim) {
-					main.êúüåáûàæ.Stop();
-					main.êúüåáûàæ.Play();
+					main.recorder.Stop();
+					main.recorder.Play();
 				}
 				Sim.SimObject replay = null;
 				Assert.True(Helpers.WaitFor(main, () => (replay = main.sim.objectList.Find(o => o.owner == Sim.SimObject.Owner.Recorder)) != null, 1));
-				var entries = main.êúüåáûàæ.recording[0].entries;
+				var entries = main.recorder.recording[0].entries;
 				double first = ((Sim.AircraftPosition)entries[0].Value).longitude;
 				double last = ((Sim.AircraftPosition)entries.FindLast(e => e.Value is Sim.AircraftPosition).Value).longitude;
 				lock (main.sim) {

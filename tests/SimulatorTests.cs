@@ -59,9 +59,9 @@ namespace JoinFS.Tests
 				Helpers.WaitFor(main, () => main.sim.userAircraft != null, 3);
 			});
 			try {
-				Assert.Contains("ERROR - " + Resources.òâøõóçç.äõöèïþõæíâÿçô + ": garbage", output);
+				Assert.Contains("ERROR - " + Resources.Strings.BadHeightAdjustment + ": garbage", output);
 				lock (main.sim) {
-					þëèÿíôáéçùõð.ðèåçá model = main.sim.userAircraft.subModel;
+					Substitution.Model model = main.sim.userAircraft.subModel;
 					Assert.Equal(25, main.sim.GetHeightAdjustment(model));
 					main.sim.SetHeightAdjustment(model, 40);
 					main.sim.SaveHeightAdjustments();
@@ -84,7 +84,7 @@ namespace JoinFS.Tests
 				lock (main.sim) {
 					Assert.Equal(new[] { "Plane.txt", "TwinTurbine.txt" }, main.sim.variableSets["Boeing 737"]);
 					Assert.Equal(new[] { "Plane.txt", "SingleProp.txt" }, main.sim.GetVariableFiles("Cessna 172"));
-					Assert.Equal(2, main.sim.userAircraft.variableSet.òðøéïë.Count);
+					Assert.Equal(2, main.sim.userAircraft.variableSet.floatValues.Count);
 					main.sim.SaveVariables();
 				}
 				Assert.Equal("Cessna 172[+]Plane.txt[+]SingleProp.txt", File.ReadAllText(Path.Combine(folder, "variables.txt")).Trim());

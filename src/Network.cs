@@ -9,38 +9,38 @@ namespace JoinFS
 	//=================================================================================================
 	// Network: UDP between copies of the program
 	//=================================================================================================
-	public class íëøêùåïåæ
+	public class Network
 	{
 		public const double NodeTimeout = 30d;
 
 		//-------------------------------------------------------------------------------------------------
 		// A node's id: its address and port; default is no node
 		//-------------------------------------------------------------------------------------------------
-		public struct ðàëá
+		public struct NodeId
 		{
 			public uint address;
 			public int port;
 
-			public ðàëá(IPEndPoint endPoint) {
+			public NodeId(IPEndPoint endPoint) {
 				address = BitConverter.ToUInt32(endPoint.Address.MapToIPv4().GetAddressBytes(), 0);
 				port = endPoint.Port;
 			}
 
 			public IPEndPoint EndPoint => new IPEndPoint(new IPAddress(address), port);
 
-			public static bool operator ==(ðàëá a, ðàëá b) => a.address == b.address && a.port == b.port;
+			public static bool operator ==(NodeId a, NodeId b) => a.address == b.address && a.port == b.port;
 
-			public static bool operator !=(ðàëá a, ðàëá b) => !(a == b);
+			public static bool operator !=(NodeId a, NodeId b) => !(a == b);
 
-			public override bool Equals(object obj) => obj is ðàëá && this == (ðàëá)obj;
+			public override bool Equals(object obj) => obj is NodeId && this == (NodeId)obj;
 
 			public override int GetHashCode() => (int)address ^ (port << 16);
 
 			public override string ToString() => EndPoint.ToString();
 
-			public bool çãüèÿóà() => address == 0 && port == 0;
+			public bool IsNone() => address == 0 && port == 0;
 
-			public bool ëöüæþ() => !çãüèÿóà();
+			public bool IsValid() => !IsNone();
 		}
 
 		public enum Message : byte
@@ -59,39 +59,39 @@ namespace JoinFS
 		}
 
 		private Main main;
-		public LocalNode îúæåçëòîÿ;
-		public ðàëá æäââåóúíñèìæõùÿäíçç;
+		public LocalNode localNode;
+		public NodeId controllingNode;
 		private BinaryWriter writer;
 
 		//-------------------------------------------------------------------------------------------------
 		// Constructor
 		//-------------------------------------------------------------------------------------------------
-		public íëøêùåïåæ(Main main, int port, bool lowBandwidth) {
+		public Network(Main main, int port, bool lowBandwidth) {
 			this.main = main;
-			îúæåçëòîÿ = new LocalNode(port, lowBandwidth);
-			writer = new BinaryWriter(îúæåçëòîÿ.message);
-			main.ðóüàóêüúïôêí("Network open on port " + îúæåçëòîÿ.êñòûöèëöçòøè().port);
+			localNode = new LocalNode(port, lowBandwidth);
+			writer = new BinaryWriter(localNode.message);
+			main.Monitor("Network open on port " + localNode.GetNodeId().port);
 		}
 
-		public string èôæéàáïðãèþ(ðàëá node) {
-			return îúæåçëòîÿ.nodes.TryGetValue(node, out NodeStatus status) ? status.nickname : "";
+		public string GetNickname(NodeId node) {
+			return localNode.nodes.TryGetValue(node, out NodeStatus status) ? status.nickname : "";
 		}
 
-		public bool êëëÿãüúïòòçíêþöõíøîííâïçí(ðàëá node) {
-			return îúæåçëòîÿ.nodes.TryGetValue(node, out NodeStatus status) && status.simulator;
+		public bool HasSimulator(NodeId node) {
+			return localNode.nodes.TryGetValue(node, out NodeStatus status) && status.simulator;
 		}
 
 		//-------------------------------------------------------------------------------------------------
 		// Writers: each writes one message, which the caller then sends
 		//-------------------------------------------------------------------------------------------------
 		private BinaryWriter Begin(Message type) {
-			îúæåçëòîÿ.message.SetLength(0);
+			localNode.message.SetLength(0);
 			writer.Write(Sim.Version);
 			writer.Write((byte)type);
 			return writer;
 		}
 
-		public void óùåþüêúõòïøìúûøéøèþîòþèüõêùü(uint netId, double time, Sim.Aircraft aircraft, ref Sim.AircraftPosition position) {
+		public void WriteAircraftPosition(uint netId, double time, Sim.Aircraft aircraft, ref Sim.AircraftPosition position) {
 			Begin(Message.AircraftPosition).Write(netId);
 			writer.Write(time);
 			writer.Write(aircraft.flightPlan.callsign);
@@ -103,7 +103,7 @@ namespace JoinFS
 			Sim.Write(writer, ref position);
 		}
 
-		public void æõöãûøêîöîþäâûêüëÿáêãþääúâûüâðóîíÿ(Sim.SimObject obj, ref Sim.ObjectPositionVelocity position) {
+		public void WriteObjectPosition(Sim.SimObject obj, ref Sim.ObjectPositionVelocity position) {
 			Begin(Message.ObjectPosition).Write(obj.netId);
 			writer.Write(obj.simTime);
 			writer.Write(obj.SubTitle);
@@ -111,56 +111,56 @@ namespace JoinFS
 			Sim.Write(writer, ref position);
 		}
 
-		public void çàïààõðþñõìáëðöúùøþþ(uint netId, uint eventId, uint data) {
+		public void WriteEvent(uint netId, uint eventId, uint data) {
 			Begin(Message.Event).Write(netId);
 			writer.Write(eventId);
 			writer.Write(data);
 		}
 
-		public void ÿïõæáüéøéçåäõþìæåüõçúâêãó(string metar) {
+		public void WriteWeather(string metar) {
 			Begin(Message.Weather).Write(metar);
 		}
 
 		//-------------------------------------------------------------------------------------------------
 		// Writers that also send, to node or to all when it is default
 		//-------------------------------------------------------------------------------------------------
-		private void SendTo(ðàëá node) {
-			if (node.ëöüæþ()) {
-				îúæåçëòîÿ.Send(node);
+		private void SendTo(NodeId node) {
+			if (node.IsValid()) {
+				localNode.Send(node);
 			} else {
-				îúæåçëòîÿ.þûããéñøþõ();
+				localNode.SendAll();
 			}
 		}
 
-		public void èþåïöÿëêøíâçõìâååøñõêûóêûõø(ðàëá node, uint netId, Dictionary<uint, int> values, ðàëá origin) {
+		public void SendIntValues(NodeId node, uint netId, Dictionary<uint, int> values, NodeId origin) {
 			Begin(Message.IntValues).Write(netId);
 			Sim.Write(writer, values);
 			SendTo(node);
 		}
 
-		public void åõçûèàïèüûöçêöáüèéáæåæàãü(ðàëá node, uint netId, Dictionary<uint, float> values, ðàëá origin) {
+		public void SendFloatValues(NodeId node, uint netId, Dictionary<uint, float> values, NodeId origin) {
 			Begin(Message.FloatValues).Write(netId);
 			Sim.Write(writer, values);
 			SendTo(node);
 		}
 
-		public void ñóúíéáìéâôìçæÿóåäöàæëóôëêñæ(ðàëá node, uint netId, Dictionary<uint, string> values, ðàëá origin) {
+		public void SendStringValues(NodeId node, uint netId, Dictionary<uint, string> values, NodeId origin) {
 			Begin(Message.StringValues).Write(netId);
 			Sim.Write(writer, values);
 			SendTo(node);
 		}
 
-		public void ïõëþæÿþäüóåíäêíäöüëèô(ðàëá origin, uint netId, Sim.FlightPlan plan) {
+		public void SendFlightPlan(NodeId origin, uint netId, Sim.FlightPlan plan) {
 			Begin(Message.FlightPlan).Write(netId);
 			foreach (string field in new string[] { plan.callsign, plan.aircraftType, plan.rules, plan.departure, plan.destination, plan.alternate, plan.route, plan.remarks, plan.speed, plan.altitude }) {
 				writer.Write(field);
 			}
-			SendTo(default(ðàëá));
+			SendTo(default(NodeId));
 		}
 
-		public void êçéìæéúàûåðîìíôüåóôéîòè(uint netId) {
+		public void SendRemoved(uint netId) {
 			Begin(Message.Removed).Write(netId);
-			SendTo(default(ðàëá));
+			SendTo(default(NodeId));
 		}
 
 		//-------------------------------------------------------------------------------------------------
@@ -169,42 +169,42 @@ namespace JoinFS
 		private void WriteStatus() {
 			Begin(Message.Status).Write(main.nickname);
 			writer.Write(main.sim.IsConnected);
-			writer.Write(îúæåçëòîÿ.îçóøâïõïçâêù);
+			writer.Write(localNode.lowBandwidth);
 		}
 
 		public void Join(string address) {
 			string[] parts = address.Split(':');
 			IPAddress ip = Array.Find(Dns.GetHostAddresses(parts[0]), a => a.AddressFamily == AddressFamily.InterNetwork);
 			if (ip == null || parts.Length != 2) {
-				main.çøÿîååóäèëë("Unable to join '" + address + "'");
+				main.MonitorError("Unable to join '" + address + "'");
 				return;
 			}
-			main.ðóüàóêüúïôêí("Joining " + address);
+			main.Monitor("Joining " + address);
 			WriteStatus();
-			îúæåçëòîÿ.Send(new ðàëá(new IPEndPoint(ip, int.Parse(parts[1]))));
+			localNode.Send(new NodeId(new IPEndPoint(ip, int.Parse(parts[1]))));
 		}
 
 		public void SendStatus() {
-			foreach (ðàëá node in îúæåçëòîÿ.GetNodeList()) {
-				if (îúæåçëòîÿ.nodes[node].lastHeard < main.ûøëøíòîäåíæ - NodeTimeout) {
-					main.ðóüàóêüúïôêí("Node " + node + " timed out");
+			foreach (NodeId node in localNode.GetNodeList()) {
+				if (localNode.nodes[node].lastHeard < main.Time - NodeTimeout) {
+					main.Monitor("Node " + node + " timed out");
 					Drop(node);
 				}
 			}
 			WriteStatus();
-			îúæåçëòîÿ.þûããéñøþõ();
+			localNode.SendAll();
 		}
 
-		private void Drop(ðàëá node) {
-			îúæåçëòîÿ.nodes.Remove(node);
+		private void Drop(NodeId node) {
+			localNode.nodes.Remove(node);
 			main.sim.Remove(node);
 		}
 
 		public void Close() {
-			if (îúæåçëòîÿ.ïóåôîÿöëá) {
+			if (localNode.IsOpen) {
 				Begin(Message.Goodbye);
-				îúæåçëòîÿ.þûããéñøþõ();
-				îúæåçëòîÿ.Close();
+				localNode.SendAll();
+				localNode.Close();
 			}
 		}
 
@@ -212,47 +212,47 @@ namespace JoinFS
 		// Receiving: every waiting datagram, handed to Sim
 		//-------------------------------------------------------------------------------------------------
 		public void Receive() {
-			while (îúæåçëòîÿ.ïóåôîÿöëá && îúæåçëòîÿ.socket.Available > 0) {
+			while (localNode.IsOpen && localNode.socket.Available > 0) {
 				var endPoint = new IPEndPoint(IPAddress.Any, 0);
 				try {
-					byte[] data = îúæåçëòîÿ.socket.Receive(ref endPoint);
-					Process(new ðàëá(endPoint), new BinaryReader(new MemoryStream(data)));
+					byte[] data = localNode.socket.Receive(ref endPoint);
+					Process(new NodeId(endPoint), new BinaryReader(new MemoryStream(data)));
 				} catch (Exception ex) {
-					main.çøÿîååóäèëë("Failed to read message from " + endPoint + ": " + ex.Message);
+					main.MonitorError("Failed to read message from " + endPoint + ": " + ex.Message);
 				}
 			}
 		}
 
-		private void Process(ðàëá node, BinaryReader reader) {
+		private void Process(NodeId node, BinaryReader reader) {
 			short version = reader.ReadInt16();
 			var type = (Message)reader.ReadByte();
 			if (type == Message.Status) {
 				string nickname = reader.ReadString();
-				bool known = îúæåçëòîÿ.nodes.TryGetValue(node, out NodeStatus status);
+				bool known = localNode.nodes.TryGetValue(node, out NodeStatus status);
 				if (!known) {
-					status = îúæåçëòîÿ.nodes[node] = new NodeStatus();
-					main.ðóüàóêüúïôêí("Node " + node + " '" + nickname + "' joined");
+					status = localNode.nodes[node] = new NodeStatus();
+					main.Monitor("Node " + node + " '" + nickname + "' joined");
 				}
 				bool renamed = status.nickname != nickname;
 				status.nickname = nickname;
 				status.simulator = reader.ReadBoolean();
 				status.lowBandwidth = reader.ReadBoolean();
-				status.lastHeard = main.ûøëøíòîäåíæ;
+				status.lastHeard = main.Time;
 				if (!known) {
 					WriteStatus();
-					îúæåçëòîÿ.Send(node);
+					localNode.Send(node);
 				} else if (renamed) {
 					main.sim.CallsignChanged(node);
 				}
 				return;
 			}
-			if (!îúæåçëòîÿ.nodes.ContainsKey(node)) {
+			if (!localNode.nodes.ContainsKey(node)) {
 				return;
 			}
-			îúæåçëòîÿ.nodes[node].lastHeard = main.ûøëøíòîäåíæ;
+			localNode.nodes[node].lastHeard = main.Time;
 			switch (type) {
 				case Message.Goodbye: {
-					main.ðóüàóêüúïôêí("Node " + node + " left");
+					main.Monitor("Node " + node + " left");
 					Drop(node);
 					break;
 				}

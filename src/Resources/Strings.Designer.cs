@@ -14,31 +14,31 @@ namespace JoinFS.Resources {
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "17.0.0.0")]
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
     [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
-    internal class òâøõóçç {
+    internal class Strings {
         
         private static global::System.Resources.ResourceManager resourceMan;
         
-        internal òâøõóçç() {
+        internal Strings() {
         }
         
         internal static global::System.Resources.ResourceManager ResourceManager {
             get {
                 if (object.ReferenceEquals(resourceMan, null)) {
-                    resourceMan = new global::System.Resources.ResourceManager("JoinFS.Resources.òâøõóçç", typeof(òâøõóçç).Assembly);
+                    resourceMan = new global::System.Resources.ResourceManager("JoinFS.Resources.Strings", typeof(Strings).Assembly);
                 }
                 return resourceMan;
             }
         }
         
-        internal static string àþêþþæþòïâæà {
+        internal static string NoSimulator {
             get {
-                return ResourceManager.GetString("àþêþþæþòïâæà");
+                return ResourceManager.GetString("NoSimulator");
             }
         }
         
-        internal static string äõöèïþõæíâÿçô {
+        internal static string BadHeightAdjustment {
             get {
-                return ResourceManager.GetString("äõöèïþõæíâÿçô");
+                return ResourceManager.GetString("BadHeightAdjustment");
             }
         }
     }

@@ -8,13 +8,13 @@ namespace JoinFS
 	//=================================================================================================
 	// Variables
 	//=================================================================================================
-	public class äçøöâîâêüøô
+	public class Variables
 	{
-		public enum ñåùåóîôøàã
+		public enum SimEvent
 		{
 		}
 
-		public enum íÿàöììáìá
+		public enum Request
 		{
 			First = 100
 		}
@@ -22,7 +22,7 @@ namespace JoinFS
 		//-------------------------------------------------------------------------------------------------
 		// A stable 32-bit id of a name (FNV-1a of its UTF-8 bytes)
 		//-------------------------------------------------------------------------------------------------
-		public static uint òöîûøëÿÿôã(string name) {
+		public static uint GetId(string name) {
 			uint hash = 2166136261;
 			foreach (byte b in Encoding.UTF8.GetBytes(name)) {
 				hash = (hash ^ b) * 16777619;
@@ -33,28 +33,28 @@ namespace JoinFS
 		//=================================================================================================
 		// One object's variable set
 		//=================================================================================================
-		public class îâù
+		public class Set
 		{
 			private List<uint> variables = new List<uint>();
-			public Dictionary<uint, int> éãõççþÿõ = new Dictionary<uint, int>();
-			public Dictionary<uint, float> òðøéïë = new Dictionary<uint, float>();
-			public Dictionary<uint, string> úêãþáèþä = new Dictionary<uint, string>();
+			public Dictionary<uint, int> intValues = new Dictionary<uint, int>();
+			public Dictionary<uint, float> floatValues = new Dictionary<uint, float>();
+			public Dictionary<uint, string> stringValues = new Dictionary<uint, string>();
 
-			public îâù(Main main, uint simId, bool isRemote, List<string> files) {
+			public Set(Main main, uint simId, bool isRemote, List<string> files) {
 				foreach (string file in files) {
 					string filename = Main.ProgramFolder + "Variables\\" + file;
 					if (!File.Exists(filename)) {
-						main?.çøÿîååóäèëë("Variable file not found: " + file);
+						main?.MonitorError("Variable file not found: " + file);
 						continue;
 					}
 					foreach (string line in File.ReadAllLines(filename)) {
 						string[] parts = line.Trim().Split(new char[] { ' ', '\t' }, 2, StringSplitOptions.RemoveEmptyEntries);
 						if (parts.Length == 2) {
-							uint id = òöîûøëÿÿôã(parts[1].Trim());
+							uint id = GetId(parts[1].Trim());
 							switch (parts[0]) {
-								case "int": éãõççþÿõ[id] = 0; break;
-								case "float": òðøéïë[id] = 0f; break;
-								case "string": úêãþáèþä[id] = ""; break;
+								case "int": intValues[id] = 0; break;
+								case "float": floatValues[id] = 0f; break;
+								case "string": stringValues[id] = ""; break;
 								default: continue;
 							}
 							variables.Add(id);
@@ -63,30 +63,30 @@ namespace JoinFS
 				}
 			}
 
-			public void çãáàúåüæåðþìø(uint id, int value) {
-				éãõççþÿõ[id] = value;
+			public void SetValue(uint id, int value) {
+				intValues[id] = value;
 			}
 
-			public void æÿôáçïþçåùøðåï(Dictionary<uint, int> values) {
+			public void SetIntValues(Dictionary<uint, int> values) {
 				foreach (var pair in values) {
-					if (éãõççþÿõ.ContainsKey(pair.Key)) {
-						éãõççþÿõ[pair.Key] = pair.Value;
+					if (intValues.ContainsKey(pair.Key)) {
+						intValues[pair.Key] = pair.Value;
 					}
 				}
 			}
 
-			public void þíáüñêõãñþáÿ(Dictionary<uint, float> values) {
+			public void SetFloatValues(Dictionary<uint, float> values) {
 				foreach (var pair in values) {
-					if (òðøéïë.ContainsKey(pair.Key)) {
-						òðøéïë[pair.Key] = pair.Value;
+					if (floatValues.ContainsKey(pair.Key)) {
+						floatValues[pair.Key] = pair.Value;
 					}
 				}
 			}
 
-			public void èèèûêèüÿöãüùê(Dictionary<uint, string> values) {
+			public void SetStringValues(Dictionary<uint, string> values) {
 				foreach (var pair in values) {
-					if (úêãþáèþä.ContainsKey(pair.Key)) {
-						úêãþáèþä[pair.Key] = pair.Value;
+					if (stringValues.ContainsKey(pair.Key)) {
+						stringValues[pair.Key] = pair.Value;
 					}
 				}
 			}
@@ -94,26 +94,26 @@ namespace JoinFS
 			//-------------------------------------------------------------------------------------------------
 			// A value from the simulator for the variable of that request id (100 + its index)
 			//-------------------------------------------------------------------------------------------------
-			public void ëäïùæúæõïëéùñâæñ(íÿàöììáìá request, object content) {
-				int index = (int)request - (int)íÿàöììáìá.First;
+			public void ReceiveValue(Request request, object content) {
+				int index = (int)request - (int)Request.First;
 				if (index < 0 || index >= variables.Count) {
 					return;
 				}
 				uint id = variables[index];
 				if (content is Sim.IntegerValue) {
-					éãõççþÿõ[id] = ((Sim.IntegerValue)content).value;
+					intValues[id] = ((Sim.IntegerValue)content).value;
 				} else if (content is Sim.FloatValue) {
-					òðøéïë[id] = ((Sim.FloatValue)content).value;
+					floatValues[id] = ((Sim.FloatValue)content).value;
 				} else if (content is Sim.ShortString) {
-					úêãþáèþä[id] = ((Sim.ShortString)content).value;
+					stringValues[id] = ((Sim.ShortString)content).value;
 				}
 			}
 
-			public void âõóîèöööùëôä() {
+			public void Release() {
 				variables.Clear();
-				éãõççþÿõ.Clear();
-				òðøéïë.Clear();
-				úêãþáèþä.Clear();
+				intValues.Clear();
+				floatValues.Clear();
+				stringValues.Clear();
 			}
 		}
 	}

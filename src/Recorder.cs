@@ -6,12 +6,12 @@ namespace JoinFS
 	//=================================================================================================
 	// Recorder: records the objects and plays a recording back under the recorder's node
 	//=================================================================================================
-	public class ûîðöðùöÿ
+	public class Recorder
 	{
 		//-------------------------------------------------------------------------------------------------
 		// One recorded object and its timed entries
 		//-------------------------------------------------------------------------------------------------
-		public class äâô
+		public class RecordedObject
 		{
 			public uint netId;
 			public string callsign = "";
@@ -23,13 +23,13 @@ namespace JoinFS
 		}
 
 		private Main main;
-		public bool ðãïæàõóóó;
-		public List<äâô> recording = new List<äâô>();
-		private List<KeyValuePair<äâô, KeyValuePair<double, object>>> playList;
+		public bool isRecording;
+		public List<RecordedObject> recording = new List<RecordedObject>();
+		private List<KeyValuePair<RecordedObject, KeyValuePair<double, object>>> playList;
 		private int playIndex;
 		private double playOffset;
 
-		public ûîðöðùöÿ(Main main) {
+		public Recorder(Main main) {
 			this.main = main;
 		}
 
@@ -41,54 +41,54 @@ namespace JoinFS
 		public void Record() {
 			Stop();
 			recording.Clear();
-			ðãïæàõóóó = true;
-			main.ðóüàóêüúïôêí("Recording");
+			isRecording = true;
+			main.Monitor("Recording");
 		}
 
 		public void Stop() {
-			if (ðãïæàõóóó) {
-				ðãïæàõóóó = false;
-				main.ðóüàóêüúïôêí("Recorded " + recording.Count + " object(s)");
+			if (isRecording) {
+				isRecording = false;
+				main.Monitor("Recorded " + recording.Count + " object(s)");
 			}
 			if (Playing) {
 				playList = null;
 				// replayed objects share the recorder's node with the local ones: remove them by id
-				foreach (äâô obj in recording) {
-					main.sim.Remove(default(íëøêùåïåæ.ðàëá), obj.netId);
+				foreach (RecordedObject obj in recording) {
+					main.sim.Remove(default(Network.NodeId), obj.netId);
 				}
-				main.ðóüàóêüúïôêí("Playback ended");
+				main.Monitor("Playback ended");
 			}
 		}
 
 		public void Play() {
 			Stop();
-			playList = new List<KeyValuePair<äâô, KeyValuePair<double, object>>>();
-			foreach (äâô obj in recording) {
+			playList = new List<KeyValuePair<RecordedObject, KeyValuePair<double, object>>>();
+			foreach (RecordedObject obj in recording) {
 				foreach (var entry in obj.entries) {
-					playList.Add(new KeyValuePair<äâô, KeyValuePair<double, object>>(obj, entry));
+					playList.Add(new KeyValuePair<RecordedObject, KeyValuePair<double, object>>(obj, entry));
 				}
 			}
 			playList.Sort((a, b) => a.Value.Key.CompareTo(b.Value.Key));
 			playIndex = 0;
-			playOffset = playList.Count > 0 ? main.ûøëøíòîäåíæ - playList[0].Value.Key : 0;
-			main.ðóüàóêüúïôêí("Playing " + recording.Count + " object(s)");
+			playOffset = playList.Count > 0 ? main.Time - playList[0].Value.Key : 0;
+			main.Monitor("Playing " + recording.Count + " object(s)");
 		}
 
 		//-------------------------------------------------------------------------------------------------
 		// Called by the work loop under its lock
 		//-------------------------------------------------------------------------------------------------
 		public void DoWork() {
-			if (ðãïæàõóóó) {
+			if (isRecording) {
 				foreach (Sim.SimObject obj in main.sim.objectList) {
 					if (obj.record && (obj.recorderObj == null || !recording.Contains(obj.recorderObj))) {
 						var aircraft = obj as Sim.Aircraft;
 						// ids of their own: local objects also sit under the recorder's node
-						obj.recorderObj = new äâô { netId = 0x80000000 + (uint)recording.Count, callsign = aircraft?.flightPlan.callsign ?? "", model = obj.SubTitle, typeRole = obj.typeRole, plane = obj is Sim.Plane, user = aircraft != null && aircraft.user };
+						obj.recorderObj = new RecordedObject { netId = 0x80000000 + (uint)recording.Count, callsign = aircraft?.flightPlan.callsign ?? "", model = obj.SubTitle, typeRole = obj.typeRole, plane = obj is Sim.Plane, user = aircraft != null && aircraft.user };
 						recording.Add(obj.recorderObj);
 					}
 				}
 			}
-			while (Playing && playIndex < playList.Count && playList[playIndex].Value.Key + playOffset <= main.ûøëøíòîäåíæ) {
+			while (Playing && playIndex < playList.Count && playList[playIndex].Value.Key + playOffset <= main.Time) {
 				Replay(playList[playIndex].Key, playList[playIndex].Value.Key + playOffset, playList[playIndex].Value.Value);
 				playIndex++;
 			}
@@ -97,8 +97,8 @@ namespace JoinFS
 			}
 		}
 
-		private void Replay(äâô obj, double time, object data) {
-			var node = default(íëøêùåïåæ.ðàëá);
+		private void Replay(RecordedObject obj, double time, object data) {
+			var node = default(Network.NodeId);
 			if (data is Sim.AircraftPosition) {
 				var position = (Sim.AircraftPosition)data;
 				main.sim.UpdateAircraft(node, obj.netId, obj.user, obj.plane, obj.callsign, "", obj.model, obj.typeRole, time, ref position);
@@ -119,32 +119,32 @@ namespace JoinFS
 		//-------------------------------------------------------------------------------------------------
 		// Entries
 		//-------------------------------------------------------------------------------------------------
-		private void Add(äâô obj, double time, object data) {
+		private void Add(RecordedObject obj, double time, object data) {
 			obj?.entries.Add(new KeyValuePair<double, object>(time, data));
 		}
 
-		public void öøààúù(äâô obj, Dictionary<uint, int> values) {
-			Add(obj, main.ûøëøíòîäåíæ, new Dictionary<uint, int>(values));
+		public void Append(RecordedObject obj, Dictionary<uint, int> values) {
+			Add(obj, main.Time, new Dictionary<uint, int>(values));
 		}
 
-		public void öøààúù(äâô obj, Dictionary<uint, float> values) {
-			Add(obj, main.ûøëøíòîäåíæ, new Dictionary<uint, float>(values));
+		public void Append(RecordedObject obj, Dictionary<uint, float> values) {
+			Add(obj, main.Time, new Dictionary<uint, float>(values));
 		}
 
-		public void öøààúù(äâô obj, Dictionary<uint, string> values) {
-			Add(obj, main.ûøëøíòîäåíæ, new Dictionary<uint, string>(values));
+		public void Append(RecordedObject obj, Dictionary<uint, string> values) {
+			Add(obj, main.Time, new Dictionary<uint, string>(values));
 		}
 
-		public void öøààúù(äâô obj, double time, ref Sim.ObjectPositionVelocity position) {
+		public void Append(RecordedObject obj, double time, ref Sim.ObjectPositionVelocity position) {
 			Add(obj, time, position);
 		}
 
-		public void öøààúù(äâô obj, double time, ref Sim.AircraftPosition position) {
+		public void Append(RecordedObject obj, double time, ref Sim.AircraftPosition position) {
 			Add(obj, time, position);
 		}
 
-		public void öøààúù(äâô obj, uint eventId, uint data) {
-			Add(obj, main.ûøëøíòîäåíæ, new uint[] { eventId, data });
+		public void Append(RecordedObject obj, uint eventId, uint data) {
+			Add(obj, main.Time, new uint[] { eventId, data });
 		}
 	}
 }

@@ -8,13 +8,13 @@ namespace JoinFS
 	//=================================================================================================
 	// Substitution: remote models onto local ones, from models.txt (title|typeRole|engineType|callsign)
 	//=================================================================================================
-	public class þëèÿíôáéçùõð
+	public class Substitution
 	{
-		public class ðèåçá
+		public class Model
 		{
-			public string óçîäè = "";
-			public string æìûæíéàâ = "";
-			public int òãöööáÿì = 0;
+			public string title = "";
+			public string heightKey = "";
+			public int engineType = 0;
 			public int typeRole = 1;
 			public string callsign = "";
 		}
@@ -27,22 +27,22 @@ namespace JoinFS
 			Default
 		}
 
-		private List<ðèåçá> models = new List<ðèåçá>();
+		private List<Model> models = new List<Model>();
 
 		//-------------------------------------------------------------------------------------------------
 		// Constructor
 		//-------------------------------------------------------------------------------------------------
-		public þëèÿíôáéçùõð(string folder) {
+		public Substitution(string folder) {
 			string filename = folder + "\\models.txt";
 			if (File.Exists(filename)) {
 				foreach (string line in File.ReadAllLines(filename)) {
 					string[] parts = line.Split('|');
 					if (parts.Length >= 3 && parts[0].Trim().Length > 0) {
-						var model = new ðèåçá();
-						model.óçîäè = parts[0].Trim();
-						model.æìûæíéàâ = model.óçîäè;
+						var model = new Model();
+						model.title = parts[0].Trim();
+						model.heightKey = model.title;
 						int.TryParse(parts[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out model.typeRole);
-						int.TryParse(parts[2], NumberStyles.Integer, CultureInfo.InvariantCulture, out model.òãöööáÿì);
+						int.TryParse(parts[2], NumberStyles.Integer, CultureInfo.InvariantCulture, out model.engineType);
 						model.callsign = parts.Length > 3 ? parts[3].Trim() : "";
 						models.Add(model);
 					}
@@ -50,8 +50,8 @@ namespace JoinFS
 			}
 		}
 
-		public bool Match(string title, int typeRole, out ðèåçá model, out Type type) {
-			model = òæöùéüàæ(title);
+		public bool Match(string title, int typeRole, out Model model, out Type type) {
+			model = GetModel(title);
 			type = Type.Title;
 			if (model == null) {
 				model = models.Find(m => m.typeRole == typeRole);
@@ -67,24 +67,24 @@ namespace JoinFS
 			return model != null;
 		}
 
-		public bool àîúùûðèãíõ(string title, out ðèåçá model, out Type type) {
-			model = òæöùéüàæ(title);
+		public bool MatchTitle(string title, out Model model, out Type type) {
+			model = GetModel(title);
 			type = (model != null) ? Type.Title : Type.None;
 			return model != null;
 		}
 
-		public int æöäæåôøåêüà(string title) {
-			ðèåçá model = òæöùéüàæ(title);
+		public int GetTypeRole(string title) {
+			Model model = GetModel(title);
 			return (model != null) ? model.typeRole : 1;
 		}
 
-		public string üìðììåéð(string title, string callsign) {
-			ðèåçá model = òæöùéüàæ(title);
+		public string GetCallsign(string title, string callsign) {
+			Model model = GetModel(title);
 			return (model != null && model.callsign.Length > 0) ? model.callsign : callsign;
 		}
 
-		public ðèåçá òæöùéüàæ(string title) {
-			return models.Find(m => m.óçîäè.Equals(title, StringComparison.Ordinal));
+		public Model GetModel(string title) {
+			return models.Find(m => m.title.Equals(title, StringComparison.Ordinal));
 		}
 	}
 }
