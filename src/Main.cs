@@ -23,7 +23,7 @@ namespace JoinFS
 		public Network network;
 		public Substitution substitution;
 		public Recorder recorder;
-		public Lists log;
+		public Lists lists;
 		public string storageFolder;
 		public string nickname = Environment.UserName;
 		public bool autoConnect = true;
@@ -81,7 +81,7 @@ namespace JoinFS
 					}
 				}
 			}
-			log = new Lists(storageFolder);
+			lists = new Lists(storageFolder);
 			substitution = new Substitution(storageFolder);
 			recorder = new Recorder(this);
 			network = new Network(this, port, lowBandwidth);

@@ -13,7 +13,7 @@ using System.Security.Policy;
 namespace JoinFS
 {
 	//=================================================================================================
-	// Main
+	// Sim
 	//=================================================================================================
 	public class Sim
 	{
@@ -242,7 +242,7 @@ namespace JoinFS
 
 			double lat = 0;
 			double lon = 0;
-			double alt = main.range;
+			double range = main.range;
 			if (userAircraft != null) {
 				lat = userAircraft.simPosition.geo.z;
 				lon = userAircraft.simPosition.geo.x;
@@ -251,10 +251,10 @@ namespace JoinFS
 				lon = objectList[0].netPosition.geo.x;
 			}
             if (main.atcMode && userAircraft == null) {
-                string model = main.atcAirport;
-                if (main.airports.ContainsKey(model)) {
-					lat = Math.Min(90, Math.Max(-90, main.airports[model].latitude)) * Math.PI / 180;
-					lon = Math.Min(180, Math.Max(-180, main.airports[model].longitude)) * Math.PI / 180;
+                string icao = main.atcAirport;
+                if (main.airports.ContainsKey(icao)) {
+					lat = Math.Min(90, Math.Max(-90, main.airports[icao].latitude)) * Math.PI / 180;
+					lon = Math.Min(180, Math.Max(-180, main.airports[icao].longitude)) * Math.PI / 180;
 				}
 			}
 
@@ -279,10 +279,10 @@ namespace JoinFS
 						removeList.Add(obj);
 					} else {
 						obj.distance = Vector.Distance((obj.Position ?? obj.netPosition).geo.x, (obj.Position ?? obj.netPosition).geo.z, lon, lat);
-						if (obj.IsRemote && obj.Created && obj.distance * 0.00053995680346 > alt + ExpireTime) {
+						if (obj.IsRemote && obj.Created && obj.distance * 0.00053995680346 > range + ExpireTime) {
 							Unload(obj);
 						}
-						if (obj is Aircraft && obj.owner == SimObject.Owner.Sim && main.log.IsHidden((obj as Aircraft).flightPlan.callsign) && obj.SimValid && obj.simPosition.geo.y < 30000) {
+						if (obj is Aircraft && obj.owner == SimObject.Owner.Sim && main.lists.IsHidden((obj as Aircraft).flightPlan.callsign) && obj.SimValid && obj.simPosition.geo.y < 30000) {
 							obj.simPosition.geo.y = 50000;
 							Update(obj, obj.simPosition);
 						}
@@ -995,7 +995,7 @@ namespace JoinFS
 				obj.owner != SimObject.Owner.Network && 
 				height < 150000 && (
 					obj.broadcast || 
-					main.log.IsBroadcast(obj.SubTitle) || 
+					main.lists.IsBroadcast(obj.SubTitle) || 
 					JoinFS.Properties.Settings.Default.AutoBroadcast || 
 					(JoinFS.Properties.Settings.Default.BroadcastTacpack && IsTacpack(obj.SubTitle))
 				)
