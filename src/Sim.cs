@@ -557,8 +557,8 @@ namespace JoinFS
 				netControlled = true;
 				this.nodeId = nodeId;
 				this.netId = netId;
-				broadcast = nodeId.IsNone() ? true : false;
-				record = nodeId.IsNone() ? false : true;
+				broadcast = nodeId.IsNone();
+				record = !nodeId.IsNone();
             }
 
 			public bool IsRemote => owner == Owner.Network || owner == Owner.Recorder;
@@ -1413,7 +1413,7 @@ namespace JoinFS
 			callsign = callsign.TrimStart(' ', '\t').TrimEnd(' ', '\t');
 			SimObject obj = objectList.Find(o => o.simId == simId);
 			if (obj == null) {
-				obj = plane ? (SimObject)new Plane(simId, callsign, aircraftType, model, user) : new Helicopter(simId, callsign, aircraftType, model, user);
+				obj = plane ? new Plane(simId, callsign, aircraftType, model, user) : new Helicopter(simId, callsign, aircraftType, model, user);
 				main.substitution?.MatchTitle(model, out obj.subModel, out obj.subType);
 				if (main.substitution != null) {
 					obj.typeRole = main.substitution.GetTypeRole(obj.modelTitle);
@@ -1594,12 +1594,12 @@ namespace JoinFS
 						break;
 					}
 					default:
-						if (requestId < 100) {
+						if (requestId < (uint)Variables.Request.First) {
 							main.Monitor("ERROR - Unknown request ID '" + requestId + "'");
 						}
 						break;
 				}
-				if (requestId >= 100) {
+				if (requestId >= (uint)Variables.Request.First) {
 					Aircraft aircraft = objectList.Find(o => o.simId == objectId) as Aircraft;
 					if (aircraft != null) {
 						aircraft.variableSet?.ReceiveValue((Variables.Request)requestId, content);
@@ -1650,7 +1650,7 @@ namespace JoinFS
 		}
 
 		public void OnRecvEventFrame(uint eventId) {
-			if (eventId == 2) {
+			if ((Event)eventId == Event.Frame) {
 				frameCount++;
 			}
 		}
