@@ -267,7 +267,10 @@ namespace JoinFS
 					byte flags = reader.ReadByte();
 					var position = new Sim.AircraftPosition();
 					Sim.Read(version, reader, ref position);
-					main.sim.UpdateAircraft(node, netId, user, plane, callsign, "", model, typeRole, time, ref position);
+					Sim.Aircraft aircraft = main.sim.UpdateAircraft(node, netId, user, plane, callsign, "", model, typeRole, time, ref position);
+					if (main.recorder.isRecording && aircraft != null && aircraft.record) {
+						main.recorder.Append(aircraft.recorderObj, main.Time, ref position);
+					}
 					main.sim.SetFlags(node, flags);
 					break;
 				}
@@ -278,7 +281,10 @@ namespace JoinFS
 					int typeRole = reader.ReadInt32();
 					var position = new Sim.ObjectPositionVelocity();
 					Sim.Read(version, reader, ref position);
-					main.sim.Update(node, netId, model, typeRole, time, ref position);
+					Sim.SimObject obj = main.sim.Update(node, netId, model, typeRole, time, ref position);
+					if (main.recorder.isRecording && obj.record) {
+						main.recorder.Append(obj.recorderObj, main.Time, ref position);
+					}
 					break;
 				}
 				case Message.IntValues: {

@@ -57,5 +57,25 @@ namespace JoinFS.Tests
 				main.Close();
 			}
 		}
+
+		[Fact]
+		public void TheOtherNodesAircraftIsRecordedAndPlayed() {
+			Main[] nodes = Helpers.Pair(new string[0]);
+			Main b = nodes[1];
+			try {
+				lock (b.sim) {
+					b.recorder.Record();
+				}
+				Thread.Sleep(1000);
+				lock (b.sim) {
+					b.recorder.Stop();
+					b.recorder.Play();
+				}
+				Assert.True(Helpers.WaitFor(b, () => b.sim.objectList.Exists(o => o.owner == Sim.SimObject.Owner.Recorder && (o as Sim.Aircraft)?.flightPlan.callsign == "N172SP"), 2));
+			} finally {
+				b.Close();
+				nodes[0].Close();
+			}
+		}
 	}
 }
